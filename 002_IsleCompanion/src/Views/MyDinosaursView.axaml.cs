@@ -1,0 +1,11 @@
+using Avalonia.Controls;
+
+namespace IsleCompanion.Views;
+
+public partial class MyDinosaursView : UserControl
+{
+    /// <summary>
+    /// Loads the markup; its compiled bindings expect a MainViewModel data context.
+    /// </summary>
+    public MyDinosaursView() => InitializeComponent();
+}

@@ -1,0 +1,210 @@
+using System;
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Data;
+using Avalonia.Layout;
+using Avalonia.Media;
+using Avalonia.Media.Immutable;
+using IsleCompanion.Controls;
+
+namespace IsleCompanion.Views;
+
+public partial class SkinCatalogEditorView : UserControl
+{
+    private partial class XamlClosure_12
+    {
+        /// <summary>
+        /// Builds one catalog card; every binding path is relative to the DataContext the host
+        /// sets, so all but "Definition" read through its Card property.
+        /// </summary>
+        public static object Build_3(IServiceProvider _)
+        {
+            var card = new Border
+            {
+                Width = 250.0,
+                MinHeight = 230.0,
+                Margin = new Thickness(0.0, 0.0, 12.0, 12.0),
+                Padding = new Thickness(14.0),
+                Background = new ImmutableSolidColorBrush(3759478550u),
+                BorderThickness = new Thickness(2.0),
+                CornerRadius = new CornerRadius(12.0)
+            };
+            card.Bind(Border.BorderBrushProperty, new Binding("Card.Border"));
+            card.Bind(Border.BoxShadowProperty, new Binding("Card.Shadow"));
+
+            // Five rows: palette, title, badge, highlights (the only star row, taking leftover
+            // height) and definition. Overlays span all five rows so they cover the whole card.
+            var grid = new Grid
+            {
+                RowDefinitions = new RowDefinitions("Auto,Auto,Auto,*,Auto")
+            };
+            card.Child = grid;
+
+            // Decorations are added before the content rows; Grid draws children in insertion
+            // order, so these sit behind the palette and text.
+            var bats = new HalloweenExclusiveBats();
+            Grid.SetRowSpan(bats, 5);
+            bats.Bind(Visual.IsVisibleProperty, new Binding("Card.HasHalloweenExclusiveBats"));
+            grid.Children.Add(bats);
+
+            // Negative top and right margins push the corner past the grid edge into the card's
+            // 14-unit padding so it hugs the border.
+            var corner = new HalloweenCorner
+            {
+                HorizontalAlignment = HorizontalAlignment.Right,
+                VerticalAlignment = VerticalAlignment.Top,
+                Margin = new Thickness(0.0, -12.0, -12.0, 0.0)
+            };
+            Grid.SetRowSpan(corner, 5);
+            corner.Bind(Visual.IsVisibleProperty, new Binding("Card.IsHalloweenCorner"));
+            grid.Children.Add(corner);
+
+            // Margins of -11 and -18 let the pulse and wave extend beyond the grid; with the
+            // 2-unit border plus 14 padding, -18 reaches slightly past the card's border.
+            var pulse = new SkinPremiumPulse
+            {
+                Margin = new Thickness(-11.0)
+            };
+            Grid.SetRowSpan(pulse, 5);
+            // Both premium effects bind to the whole Card object rather than a flag, so they
+            // receive the full card data.
+            pulse.Bind(SkinPremiumPulse.SkinProperty, new Binding("Card"));
+            grid.Children.Add(pulse);
+
+            var wave = new SkinPremiumWave
+            {
+                Margin = new Thickness(-18.0)
+            };
+            Grid.SetRowSpan(wave, 5);
+            wave.Bind(SkinPremiumWave.SkinProperty, new Binding("Card"));
+            grid.Children.Add(wave);
+
+            // Large faint watermark glyph centered over the card; not hit-testable so it never
+            // blocks clicks on content beneath it.
+            TextBlock CreateGlyph(string glyph, double fontSize, uint color, double opacity, string visibilityPath)
+            {
+                var text = new TextBlock
+                {
+                    Text = glyph,
+                    FontSize = fontSize,
+                    FontWeight = FontWeight.Bold,
+                    HorizontalAlignment = HorizontalAlignment.Center,
+                    VerticalAlignment = VerticalAlignment.Center,
+                    Foreground = new ImmutableSolidColorBrush(color),
+                    Opacity = opacity,
+                    IsHitTestVisible = false
+                };
+                Grid.SetRowSpan(text, 5);
+                text.Bind(Visual.IsVisibleProperty, new Binding(visibilityPath));
+                return text;
+            }
+
+            // Colors are packed ARGB as uint; uint.MaxValue is opaque white, and the low opacities
+            // keep each watermark faint.
+            grid.Children.Add(CreateGlyph("✦", 104.0, uint.MaxValue, 0.07, "Card.IsArgyleLimited"));
+            grid.Children.Add(CreateGlyph("♛", 100.0, 4294929297u, 0.09, "Card.IsKingCrown"));
+            grid.Children.Add(CreateGlyph("⚙", 94.0, 4294937131u, 0.1, "Card.IsGear"));
+            grid.Children.Add(CreateGlyph("◆", 98.0, 4294924890u, 0.08, "Card.IsDiamondMaster"));
+
+            var palette = new SkinPalettePreview
+            {
+                HorizontalAlignment = HorizontalAlignment.Center
+            };
+            // Several palette previews share row 0 and rely on their visibility flags so that,
+            // when the flags don't overlap, only one shows at a time.
+            Grid.SetRow(palette, 0);
+            palette.Bind(SkinPalettePreview.ColorsProperty, new Binding("Card.ColorPalette"));
+            // Hidden when Card.HasColorPalette is true; the "!" negates the bound value, so this
+            // default preview only shows for cards without that flag.
+            palette.Bind(Visual.IsVisibleProperty, new Binding("!Card.HasColorPalette"));
+            grid.Children.Add(palette);
+
+            var halloweenPalette = new HalloweenPalettePreview
+            {
+                HorizontalAlignment = HorizontalAlignment.Center
+            };
+            Grid.SetRow(halloweenPalette, 0);
+            halloweenPalette.Bind(HalloweenPalettePreview.ColorsProperty, new Binding("Card.ColorPalette"));
+            halloweenPalette.Bind(Visual.IsVisibleProperty, new Binding("Card.IsHalloweenCorner"));
+            grid.Children.Add(halloweenPalette);
+
+            var thanksgivingPalette = new ThanksgivingPalettePreview();
+            thanksgivingPalette.Bind(ThanksgivingPalettePreview.IsExclusiveProperty, new Binding("Card.IsThanksgivingExclusive"));
+            thanksgivingPalette.Bind(ThanksgivingPalettePreview.ColorsProperty, new Binding("Card.ColorPalette"));
+            Grid.SetRow(thanksgivingPalette, 0);
+            thanksgivingPalette.HorizontalAlignment = HorizontalAlignment.Center;
+            thanksgivingPalette.Bind(Visual.IsVisibleProperty, new Binding("Card.IsThanksgivingPortrait"));
+            grid.Children.Add(thanksgivingPalette);
+
+            var gotPalette = new GotPalettePreview
+            {
+                HorizontalAlignment = HorizontalAlignment.Center
+            };
+            Grid.SetRow(gotPalette, 0);
+            gotPalette.Bind(GotPalettePreview.SkinCodeProperty, new Binding("Card.Code"));
+            gotPalette.Bind(Visual.IsVisibleProperty, new Binding("Card.IsGotPalette"));
+            grid.Children.Add(gotPalette);
+
+            var title = new TextBlock
+            {
+                Margin = new Thickness(0.0, 8.0, 0.0, 5.0),
+                HorizontalAlignment = HorizontalAlignment.Center,
+                FontWeight = FontWeight.Bold,
+                TextAlignment = TextAlignment.Center,
+                TextWrapping = TextWrapping.Wrap,
+                MaxLines = 2
+            };
+            Grid.SetRow(title, 1);
+            title.Bind(TextBlock.TextProperty, new Binding("Card.Name"));
+            title.Bind(TextBlock.FontSizeProperty, new Binding("Card.NameFontSize"));
+            grid.Children.Add(title);
+
+            var badge = new Border
+            {
+                Padding = new Thickness(8.0, 3.0, 8.0, 3.0),
+                HorizontalAlignment = HorizontalAlignment.Center,
+                BorderThickness = new Thickness(1.0),
+                CornerRadius = new CornerRadius(10.0)
+            };
+            Grid.SetRow(badge, 2);
+            badge.Bind(Border.BackgroundProperty, new Binding("Card.EquipmentBg"));
+            // The badge shares the card's border brush so its outline matches the card frame.
+            badge.Bind(Border.BorderBrushProperty, new Binding("Card.Border"));
+            var badgeText = new TextBlock
+            {
+                FontSize = 11.0,
+                FontWeight = FontWeight.Bold
+            };
+            badgeText.Bind(TextBlock.TextProperty, new Binding("Card.EquipmentBadge"));
+            badgeText.Bind(TextBlock.ForegroundProperty, new Binding("Card.EquipmentBadgeFg"));
+            badge.Child = badgeText;
+            grid.Children.Add(badge);
+
+            var highlights = new TextBlock
+            {
+                Margin = new Thickness(2.0, 8.0, 2.0, 8.0),
+                TextAlignment = TextAlignment.Center,
+                TextWrapping = TextWrapping.Wrap,
+                FontStyle = FontStyle.Italic,
+                Opacity = 0.7
+            };
+            Grid.SetRow(highlights, 3);
+            highlights.Bind(TextBlock.TextProperty, new Binding("Card.HighlightsText"));
+            grid.Children.Add(highlights);
+
+            var definition = new TextBlock
+            {
+                HorizontalAlignment = HorizontalAlignment.Center,
+                Foreground = new ImmutableSolidColorBrush(4294231362u),
+                FontWeight = FontWeight.SemiBold
+            };
+            Grid.SetRow(definition, 4);
+            // Bound to "Definition" on the DataContext itself, not "Card.Definition", so the
+            // footer text comes from the item that owns Card.
+            definition.Bind(TextBlock.TextProperty, new Binding("Definition"));
+            grid.Children.Add(definition);
+
+            return card;
+        }
+    }
+}

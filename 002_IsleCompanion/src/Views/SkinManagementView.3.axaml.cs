@@ -1,0 +1,60 @@
+using Avalonia;
+using Avalonia.Controls;
+using Avalonia.Controls.Templates;
+using Avalonia.Data;
+using Avalonia.Input;
+using Avalonia.Layout;
+using Avalonia.Markup.Xaml;
+using Avalonia.Media;
+
+namespace IsleCompanion.Views;
+
+public partial class SkinManagementView : UserControl
+{
+    /// <summary>
+    /// Both inputs are ignored, so every item gets a new row built the same way, bound to its own
+    /// "Name" and "Detail".
+    /// </summary>
+    private static readonly FuncDataTemplate<object> SkinEntryTemplate = new((_, _) => BuildSkinEntryRow());
+
+    /// <summary>
+    /// Items flow left to right and wrap onto new lines.
+    /// </summary>
+    private static readonly FuncTemplate<Panel?> SkinItemsPanelTemplate = new(() => new WrapPanel
+    {
+        Orientation = Orientation.Horizontal,
+        HorizontalAlignment = HorizontalAlignment.Left
+    });
+
+    private static Control BuildSkinEntryRow()
+    {
+        // The star column takes the leftover width for the name, and the auto column sizes to the
+        // detail, keeping it right-aligned.
+        var grid = new Grid
+        {
+            ColumnDefinitions = new ColumnDefinitions
+            {
+                new ColumnDefinition(1, GridUnitType.Star),
+                new ColumnDefinition(0, GridUnitType.Auto)
+            },
+            MinWidth = 310,
+            Margin = new Thickness(2, 3, 2, 3)
+        };
+
+        var name = new TextBlock();
+        grid.Children.Add(name);
+        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.FontWeight = FontWeight.SemiBold;
+
+        var detail = new TextBlock();
+        grid.Children.Add(detail);
+        Grid.SetColumn(detail, 1);
+        detail.Margin = new Thickness(16, 0, 0, 0);
+        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        // The brush is looked up from resources each time the theme's "SecondaryTextBrush"
+        // changes, so the detail text follows theme switches instead of keeping the first value.
+        detail.Bind(TextBlock.ForegroundProperty, detail.GetResourceObservable("SecondaryTextBrush"));
+
+        return grid;
+    }
+}
