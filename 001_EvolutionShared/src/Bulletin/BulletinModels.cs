@@ -71,3 +71,50 @@ public sealed record BulletinPlayer(Guid Id, string Username)
 }
 
 public sealed record BulletinMedia(string Base64);
+
+/// <summary>
+/// One flyer, announcement, newspaper or bounty on the board; Images holds media ids.
+/// </summary>
+public sealed class BulletinPost
+{
+    public Guid Id { get; set; }
+    public string Kind { get; set; } = "";
+    public Guid AuthorId { get; set; }
+    public string Author { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string Description { get; set; } = "";
+    public string Terms { get; set; } = "";
+    public string Issue { get; set; } = "";
+    public string? Url { get; set; }
+    public int Price { get; set; }
+    public List<string> Images { get; set; } = [];
+    public DateTimeOffset? StartsUtc { get; set; }
+    public DateTimeOffset ExpiresUtc { get; set; }
+    public bool Removed { get; set; }
+    public bool RewardHeld { get; set; }
+    public bool Closed { get; set; }
+}
+
+/// <summary>
+/// A player's or moderator's action on the board; JobId is Guid.Empty for post-level actions.
+/// </summary>
+public sealed class BulletinCommand
+{
+    public Guid RequestId { get; set; }
+    public string Action { get; set; } = "";
+    public Guid PostId { get; set; }
+    public Guid JobId { get; set; }
+    public string Note { get; set; } = "";
+    public string Reason { get; set; } = "";
+    public string Kind { get; set; } = "";
+    public string Title { get; set; } = "";
+    public string Description { get; set; } = "";
+    public string Terms { get; set; } = "";
+    public int Price { get; set; }
+    public Guid? TargetId { get; set; }
+    public string Issue { get; set; } = "";
+    public string Url { get; set; } = "";
+    public DateTimeOffset? StartsUtc { get; set; }
+    public DateTimeOffset? EndsUtc { get; set; }
+    public List<string> ImagesBase64 { get; set; } = [];
+}

@@ -61,7 +61,8 @@ public enum StoredDinoStatus
 public enum DinoOperationType
 {
     Store,
-    Activate
+    Activate,
+    Apply
 }
 
 public enum DinoOperationStatus
@@ -75,7 +76,11 @@ public enum DinoOperationStatus
     /// <summary>
     /// Used when an operation stopped partway and neither completed nor cancelled applies.
     /// </summary>
-    RecoveryRequired
+    RecoveryRequired,
+    Spawning,
+    Storing,
+    Finishing,
+    RolledBack
 }
 
 public enum RedeemCodeStatus
