@@ -1,3 +1,5 @@
+using System;
+using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using IsleCompanion.Models;
 using IsleCompanion.Services;
@@ -5,7 +7,7 @@ using System.Threading.Tasks;
 
 namespace IsleCompanion.ViewModels;
 
-public sealed class AdminControlViewModel : ViewModelBase
+public sealed partial class AdminControlViewModel : ViewModelBase, IDisposable
 {
     private readonly EvolutionApiService _api;
     private bool _canControlServer;
@@ -34,13 +36,53 @@ public sealed class AdminControlViewModel : ViewModelBase
     public OwnerServerViewModel Server { get; }
     public IAsyncRelayCommand RefreshAccessCommand { get; }
 
+    /// <summary>UI stacks show this while access is being confirmed, so an admin never flickers and a non-admin never peeks.</summary>
+    [ObservableProperty]
+    private bool accessCheckCompleted;
+
+    [ObservableProperty]
+    private string toggleOwnerKey = "";
+
+    [ObservableProperty]
+    private string toggleOwnerLabel = "";
+
+    [ObservableProperty]
+    private bool includeGrantedAccess;
+
+    [ObservableProperty]
+    private bool canGrantAccess;
+
+    /// <summary>
+    /// Index zero gives an empty argument rather than "0".
+    /// </summary>
+    public string DefaultTabChosenArg => DefaultTabIndex != 0 ? $"{DefaultTabIndex}" : "";
+
+    [ObservableProperty]
+    private int populationTintA;
+
+    [ObservableProperty]
+    private int populationTintB;
+
+    [ObservableProperty]
+    private bool refreshing;
+
+    [ObservableProperty]
+    private bool showPopulationSplit;
+
     /// <summary>
     /// Reading the access from the API comes first. Raising the notifications afterwards makes
     /// bindings re-read the flags the service may have updated.
     /// </summary>
     public async Task RefreshAccessAsync()
     {
-        CanControlServer = await _api.GetServerControlAccessAsync();
+        try
+        {
+            CanControlServer = await _api.GetServerControlAccessAsync();
+        }
+        finally
+        {
+            AccessCheckCompleted = true;
+        }
         // These properties read straight from the service and have no setter of their own, so
         // nothing else tells the view that they changed.
         OnPropertyChanged(nameof(CanManageStreamerSkins));
@@ -58,11 +100,15 @@ public sealed class AdminControlViewModel : ViewModelBase
         SeasonalDecorations = new SeasonalDecorationsViewModel(apiService);
         SkinAssignments = new SkinAssignmentsViewModel(apiService);
 
-        // With the selector hidden, this editor stays fixed to the Admin scope.
-        CatalogEditor = new SkinCatalogEditorViewModel(apiService, SkinCatalogEditorScope.Admin, showScopeSelector: false);
+        // This editor stays fixed to the Admin scope.
+        CatalogEditor = new SkinCatalogEditorViewModel(apiService, SkinCatalogEditorScope.Admin);
 
         EvoCoins = new AdminEvoCoinsViewModel(apiService);
         SkinDistribution = new AdminSkinGrantViewModel(apiService);
         SkinVault = new SkinVaultViewModel(apiService);
+    }
+
+    public void Dispose()
+    {
     }
 }

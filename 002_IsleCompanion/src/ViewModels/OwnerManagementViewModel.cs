@@ -36,13 +36,12 @@ public sealed class OwnerManagementViewModel : ViewModelBase
             || (showcaseOverride && authSession.Role == UserRole.Owner);
         ManagedCatalog = new SkinCatalogEditorViewModel(
             api,
-            SkinCatalogEditorScope.OwnerManaged,
-            includeTestSkins: false);
+            SkinCatalogEditorScope.OwnerManaged);
         AuditLog = new OwnerAuditViewModel(api);
+        // The Animated Skins tab is shown only when CanManageOwnerPrismatic is true.
         OwnerPrismaticCodes = new SkinManagementViewModel(
             api,
-            ownerPrismaticOnly: true,
-            canManage: CanManageOwnerPrismatic);
+            ownerPrismaticOnly: true);
     }
 
     public OwnerServerViewModel Server { get; }
