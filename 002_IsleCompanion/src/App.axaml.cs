@@ -166,6 +166,7 @@ public partial class App : Application
                                 new SteamAuthenticationService())
                         };
 
+                        loginWindow.StaffLoginSucceeded += (_, _) => ReplaceWithMainWindow();
                         desktop.MainWindow = loginWindow;
                         loginWindow.Show();
                     }

@@ -8,10 +8,11 @@ namespace IsleCompanion.ViewModels
     using Evolution.Shared.Auth;
 
     using System;
+    using System.Diagnostics;
 
     using IsleCompanion.Services;
 
-    public partial class LoginViewModel : ObservableObject
+    public partial class LoginViewModel : ViewModelBase
     {
         private readonly AuthenticationService _authenticationService;
         private readonly SteamAuthenticationService _steamAuthenticationService;
@@ -30,6 +31,10 @@ namespace IsleCompanion.ViewModels
 
         [ObservableProperty]
         private bool _isStaffLoginVisible;
+
+        /// <summary>"pending" | "denied" | "error"</summary>
+        [ObservableProperty]
+        private string status = "pending";
 
         public event EventHandler? SteamLoginRequested;
         public event EventHandler? StaffLoginSucceeded;
@@ -53,7 +58,27 @@ namespace IsleCompanion.ViewModels
 
             // Only starts the flow; the Steam result is handled outside this view model.
             this._steamAuthenticationService.StartLogin();
+            this.StatusMessage = "Opening Steam sign-in in your browser...";
         }
+
+        /// <summary>
+        /// ShowRetryButton is computed from Status, so bindings must be told to re-read it whenever
+        /// Status changes.
+        /// </summary>
+        partial void OnStatusChanged(string value)
+        {
+            OnPropertyChanged(nameof(ShowRetryButton));
+        }
+
+        /// <summary>Retry + cancel buttons, visible only in error state.</summary>
+        public bool ShowRetryButton => Status == "error";
+
+        [RelayCommand]
+        private void Retry() => this.SignInWithSteam();
+
+        [RelayCommand]
+        private void OpenSupportEmail() =>
+            Process.Start(new ProcessStartInfo("mailto:support@isle-companion.example") { UseShellExecute = true });
 
         [RelayCommand]
         private void ShowStaffLogin()
@@ -95,9 +120,9 @@ namespace IsleCompanion.ViewModels
                     return;
                 }
 
-                // A successful login without a response or with UserRole.None is rejected, since
+                // A successful login without a response or with the player role is rejected, since
                 // this path is for staff only.
-                if (result.Response == null || result.Response.Role == UserRole.None)
+                if (result.Response == null || result.Response.Role == UserRole.Player)
                 {
                     this.StatusMessage = "This sign-in is restricted to staff accounts.";
                     return;
