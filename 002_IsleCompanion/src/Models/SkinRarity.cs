@@ -14,5 +14,6 @@ public enum SkinRarity
     Streamer = 6,
     Founder = 7,
     Secret = 8,
-    Owner = 9
+    Owner = 9,
+    Common = 10
 }
