@@ -122,7 +122,7 @@ public static class GatewayZoneOverlayRenderer
                     context.EndFigure(isClosed: true);
                 }
 
-                target.Children.Add(new Path
+                target.Children.Add(new Avalonia.Controls.Shapes.Path
                 {
                     Data = geometry,
                     Fill = fill,

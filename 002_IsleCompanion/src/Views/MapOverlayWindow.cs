@@ -52,6 +52,15 @@ public partial class MapOverlayWindow : Window
         "EvolutionCompanion", 
         "map-overlay-view.json");
 
+    /// <summary>
+    /// For the XAML compiler and designer only; the app opens the overlay with its MapViewModel.
+    /// </summary>
+    public MapOverlayWindow()
+    {
+        _viewModel = null!;
+        InitializeComponent();
+    }
+
     public MapOverlayWindow(MapViewModel viewModel)
     {
         _viewModel = viewModel;

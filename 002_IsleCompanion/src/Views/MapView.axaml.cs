@@ -20,7 +20,7 @@ namespace IsleCompanion.Views;
 
 public partial class MapView : UserControl
 {
-    private const double WaypointSize = 16.0;
+    private const double WaypointSize = 12.0;
     private const double ZoomStepPercent = 20.0;
     private const double ZoneSourceWidth = 1000.0;
     private const double ZoneSourceHeight = 1003.0;
@@ -379,6 +379,9 @@ public partial class MapView : UserControl
     /// </summary>
     private async void AdminOverlayToggle_Changed(object? sender, RoutedEventArgs e)
     {
+        // The switch raises this before its two-way binding writes back, so the view model takes
+        // the switch's new value first.
+        if (DataContext is MapViewModel model) model.IsAdminOverlayEnabled = AdminOverlayToggle.IsChecked == true;
         if (DataContext is not MapViewModel viewModel ||
             !viewModel.IsAdminOverlayEnabled)
         {
@@ -387,7 +390,7 @@ public partial class MapView : UserControl
             return;
         }
 
-        await UpdateMapAsync();
+        await UpdateMapOnceAsync();
     }
 
     private void UpdateSpeciesFilterButton()
@@ -504,8 +507,8 @@ public partial class MapView : UserControl
             return;
         }
 
-        Canvas.SetLeft(WaypointMarker, viewModel.WaypointX - 16 / 2.0);
-        Canvas.SetTop(WaypointMarker, viewModel.WaypointY - 16 / 2.0);
+        Canvas.SetLeft(WaypointMarker, viewModel.WaypointX - WaypointSize / 2.0);
+        Canvas.SetTop(WaypointMarker, viewModel.WaypointY - WaypointSize / 2.0);
         WaypointMarker.IsVisible = true;
         ClearWaypointButton.IsEnabled = true;
     }
@@ -590,7 +593,8 @@ public partial class MapView : UserControl
         // Markers get the inverse of the map scale so they keep a constant on-screen size at any
         // zoom. Admin markers made later copy the same 1/zoom scale when they are created.
         PlayerMarker.RenderTransform = new ScaleTransform(1 / _zoomLevel, 1 / _zoomLevel);
-        WaypointMarker.RenderTransform = new ScaleTransform(1 / _zoomLevel, 1 / _zoomLevel);
+        // The waypoint keeps the 45° turn its markup gives it, so it stays a diamond.
+        WaypointMarker.RenderTransform = new TransformGroup { Children = { new RotateTransform(45), new ScaleTransform(1 / _zoomLevel, 1 / _zoomLevel) } };
         LocationLabelLayer.SetZoomScale(_zoomLevel);
 
         foreach (var marker in AdminMarkerCanvas.Children.OfType<Control>())

@@ -37,9 +37,9 @@ public partial class SettingsView : UserControl
             await vm.ApplyAudioDevicesAsync();
     }
     private void PushToTalkMode_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
-        => (DataContext as SettingsViewModel)?.SetVoiceMode(voiceActivation: false);
+        => (DataContext as SettingsViewModel)?.SetVoiceMode(openMic: false);
     private void OpenMicMode_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
-        => (DataContext as SettingsViewModel)?.SetVoiceMode(voiceActivation: true);
+        => (DataContext as SettingsViewModel)?.SetVoiceMode(openMic: true);
     private void SetVoiceHotkey_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         _captureTarget = CaptureTarget.Voice;
@@ -94,13 +94,13 @@ public partial class SettingsView : UserControl
     private void ClearMapHotkey_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         _captureTarget = CaptureTarget.None;
-        (DataContext as SettingsViewModel)?.ClearHotkey(isMapHotkey: true);
+        (DataContext as SettingsViewModel)?.ClearHotkey(isMap: true);
     }
 
     private void ClearPrimeHotkey_Click(object sender, Avalonia.Interactivity.RoutedEventArgs e)
     {
         _captureTarget = CaptureTarget.None;
-        (DataContext as SettingsViewModel)?.ClearHotkey(isMapHotkey: false);
+        (DataContext as SettingsViewModel)?.ClearHotkey(isMap: false);
     }
 
     // Mouse buttons often reserve KeyDown, especially Mouse 4/5. Track the pressed
