@@ -25,6 +25,7 @@ public static class Program
         app.MapAuthRoutes();
         app.MapShellRoutes();
         app.MapGameStateRoutes();
+        app.MapMapRoutes();
         return app;
     }
 }
