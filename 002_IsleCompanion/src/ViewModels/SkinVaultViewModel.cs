@@ -68,7 +68,7 @@ public sealed class SkinVaultViewModel : ViewModelBase
         Editor = new SkinCatalogEditorViewModel(
             apiService,
             SkinCatalogEditorScope.Admin,
-            allowFieldEdits: true);
+            vaultOnly: true);
         SaveStatusCommand = new AsyncRelayCommand(SaveStatusAsync, CanSaveStatus);
         ReleaseCommand = new AsyncRelayCommand(ReleaseAsync, CanRelease);
         RefreshCommand = new AsyncRelayCommand(RefreshAllAsync, () => !IsBusy);
