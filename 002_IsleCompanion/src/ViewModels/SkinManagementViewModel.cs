@@ -257,11 +257,11 @@ public sealed class SkinManagementViewModel : ViewModelBase
         if (SelectedSkin is null) return;
         IsBusy = true;
         GeneratedCode = string.Empty;
-        StatusMessage = $"Generating a secure {SelectedSkin.Skin.Name} code...";
+        StatusMessage = $"Generating {CodeQuantity} secure {SelectedSkin.Skin.Name} code(s)...";
 
         SkinApiResult<GeneratedSkinCodes> result =
-            await _apiService.GenerateSkinCodesAsync(SelectedSkin.CatalogEntry.ItemId, 1);
-        // An empty code array counts as failure, so Codes[0] below is always present.
+            await _apiService.GenerateSkinCodesAsync(SelectedSkin.CatalogEntry.ItemId, CodeQuantity);
+        // An empty code array counts as failure.
         if (!result.Succeeded || result.Value is null || result.Value.Codes.Length == 0)
         {
             StatusMessage = result.Error;
@@ -269,8 +269,9 @@ public sealed class SkinManagementViewModel : ViewModelBase
             return;
         }
 
-        GeneratedCode = result.Value.Codes[0];
-        StatusMessage = $"A single-use {SelectedSkin.Skin.Name} code is ready to copy.";
+        // One code a line, so the whole batch copies at once.
+        GeneratedCode = string.Join(Environment.NewLine, result.Value.Codes);
+        StatusMessage = $"{result.Value.Codes.Length} single-use {SelectedSkin.Skin.Name} code(s) ready to copy.";
         IsBusy = false;
     }
 

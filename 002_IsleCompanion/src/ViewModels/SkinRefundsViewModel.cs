@@ -17,7 +17,7 @@ public partial class SkinRefundsViewModel : ViewModelBase, IDisposable
         // An explicit demoMode argument wins; otherwise demo mode turns on only if the exact
         // "--refund-demo" argument is present.
         IsDemoMode = demoMode ?? Array.Exists(Environment.GetCommandLineArgs(), static a => a == "--refund-demo");
-        if (IsDemoMode) ResetDemo();
+        if (IsDemoMode) ResetDemo(); else _ = RefreshAsync();
     }
     public bool IsDemoMode { get; }
     private readonly List<Evolution.Shared.Market.SkinRefundOption> demoPurchases = [];
