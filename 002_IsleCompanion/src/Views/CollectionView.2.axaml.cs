@@ -15,17 +15,14 @@ namespace IsleCompanion.Views;
 /// </summary>
 public partial class CollectionView : UserControl
 {
-    public CollectionView()
-    {
-        InitializeComponent();
-    }
-
     /// <summary>
     /// Builds the whole tree in code; bindings resolve against the inherited DataContext, except
     /// the Refunds tab, which rebinds to its Refunds property.
     /// </summary>
     private void InitializeComponent()
     {
+        // Loads the markup first: it holds the owned-skin card template used below.
+        Avalonia.Markup.Xaml.AvaloniaXamlLoader.Load(this);
         var tabs = new TabControl { Margin = new Thickness(12, 12, 12, 0) };
 
         var ownedGrid = new Grid
@@ -53,7 +50,7 @@ public partial class CollectionView : UserControl
             Child = new TextBlock
             {
                 FontWeight = FontWeight.SemiBold,
-                [!TextBlock.TextProperty] = new Binding("OwnedCountText")
+                [!TextBlock.TextProperty] = new Binding("CollectionCount")
             }
         };
         Grid.SetColumn(countBadge, 1);
@@ -130,7 +127,7 @@ public partial class CollectionView : UserControl
 
         var statusMessage = new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Redeem.StatusMessage"),
+            [!TextBlock.TextProperty] = new Binding("Redeem.NotificationMessage"),
             TextWrapping = TextWrapping.Wrap
         };
         statusMessage.Bind(TextBlock.ForegroundProperty, statusMessage.GetResourceObservable("PrimaryTextBrush"));
@@ -138,9 +135,9 @@ public partial class CollectionView : UserControl
         var statusPanel = new StackPanel { Orientation = Orientation.Horizontal, Spacing = 8 };
         statusPanel.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Redeem.StatusTitle"),
+            [!TextBlock.TextProperty] = new Binding("Redeem.NotificationTitle"),
             FontWeight = FontWeight.Bold,
-            [!TextBlock.ForegroundProperty] = new Binding("Redeem.StatusAccentBrush")
+            [!TextBlock.ForegroundProperty] = new Binding("Redeem.NotificationForeground")
         });
         statusPanel.Children.Add(statusMessage);
 
@@ -150,10 +147,10 @@ public partial class CollectionView : UserControl
             CornerRadius = new CornerRadius(8),
             HorizontalAlignment = HorizontalAlignment.Right,
             MaxWidth = 520,
-            [!Border.BackgroundProperty] = new Binding("Redeem.StatusBackground"),
-            [!Border.BorderBrushProperty] = new Binding("Redeem.StatusBorderBrush"),
+            [!Border.BackgroundProperty] = new Binding("Redeem.NotificationBackground"),
+            [!Border.BorderBrushProperty] = new Binding("Redeem.NotificationBorderBrush"),
             BorderThickness = new Thickness(1),
-            [!Visual.IsVisibleProperty] = new Binding("Redeem.HasStatus"),
+            [!Visual.IsVisibleProperty] = new Binding("Redeem.HasNotification"),
             Child = statusPanel
         });
 
@@ -161,14 +158,14 @@ public partial class CollectionView : UserControl
         {
             FontSize = 13,
             Opacity = 0.72,
-            [!TextBlock.TextProperty] = new Binding("SummaryText"),
+            [!TextBlock.TextProperty] = new Binding("StatusMessage"),
             TextWrapping = TextWrapping.Wrap
         });
         ownedGrid.Children.Add(header);
 
         var skinList = new ItemsControl
         {
-            [!ItemsControl.ItemsSourceProperty] = new Binding("OwnedSkins"),
+            [!ItemsControl.ItemsSourceProperty] = new Binding("Skins"),
             ItemsPanel = new FuncTemplate<Panel?>(CreateOwnedSkinsPanel),
             ItemTemplate = new FuncDataTemplate<SkinDefinition>((skin, _) => CreateOwnedSkinCard(skin))
         };

@@ -4,6 +4,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Layout;
+using IsleCompanion.Models;
 using IsleCompanion.ViewModels;
 
 // CollectionView · userControl
@@ -18,13 +19,11 @@ namespace IsleCompanion.Views
             HorizontalAlignment = HorizontalAlignment.Left
         });
 
-        // constructor
-        public CollectionView()
-        {
-            // loads the controls declared in the axaml file; it must run first, since generated
-            // fields for named controls stay null until it has.
-            InitializeComponent();
-        }
+        private static Panel? CreateOwnedSkinsPanel() => CollectionItemsPanel.Build();
+
+        // one owned-skin card, from the template in the axaml file
+        private Control CreateOwnedSkinCard(SkinDefinition skin) =>
+            new ContentControl { Content = skin, ContentTemplate = (IDataTemplate)Resources["OwnedSkinCard"]! };
 
     } // end of class
 
