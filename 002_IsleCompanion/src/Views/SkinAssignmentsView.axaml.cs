@@ -5,7 +5,7 @@ using Evolution.Shared.Skins;
 
 namespace IsleCompanion.Views;
 
-public class SkinAssignmentsView : UserControl
+public partial class SkinAssignmentsView : UserControl
 {
     public SkinAssignmentsView()
     {
