@@ -41,7 +41,7 @@ public partial class SkinManagementView : UserControl
             CornerRadius = new CornerRadius(10)
         };
         Grid.SetRow(generatorBorder, 0);
-        generatorBorder.Bind(IsVisibleProperty, new Binding("IsCodeGeneratorVisible"));
+        generatorBorder.Bind(IsVisibleProperty, new Binding("ShowStandardSkinManagement"));
         root.Children.Add(generatorBorder);
 
         var generatorGrid = new Grid
@@ -79,7 +79,7 @@ public partial class SkinManagementView : UserControl
             FontSize = 16,
             FontWeight = FontWeight.Bold
         };
-        selectedSkinName.Bind(TextBlock.TextProperty, new Binding("SelectedIssuableSkin.Skin.Name"));
+        selectedSkinName.Bind(TextBlock.TextProperty, new Binding("SelectedSkin.Skin.Name"));
         selectedSkinPanel.Children.Add(selectedSkinName);
 
         var rarityBadge = new Border
@@ -88,8 +88,8 @@ public partial class SkinManagementView : UserControl
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(10)
         };
-        rarityBadge.Bind(Border.BackgroundProperty, new Binding("SelectedIssuableSkin.Skin.RarityBackground"));
-        rarityBadge.Bind(Border.BorderBrushProperty, new Binding("SelectedIssuableSkin.Skin.RarityBorderBrush"));
+        rarityBadge.Bind(Border.BackgroundProperty, new Binding("SelectedSkin.Skin.RarityBadgeBackground"));
+        rarityBadge.Bind(Border.BorderBrushProperty, new Binding("SelectedSkin.Skin.RarityBrush"));
         selectedSkinPanel.Children.Add(rarityBadge);
 
         var rarityText = new TextBlock
@@ -97,8 +97,8 @@ public partial class SkinManagementView : UserControl
             FontSize = 11,
             FontWeight = FontWeight.Bold
         };
-        rarityText.Bind(TextBlock.TextProperty, new Binding("SelectedIssuableSkin.Skin.RarityLabel"));
-        rarityText.Bind(TextBlock.ForegroundProperty, new Binding("SelectedIssuableSkin.Skin.RarityForeground"));
+        rarityText.Bind(TextBlock.TextProperty, new Binding("SelectedSkin.Skin.RarityName"));
+        rarityText.Bind(TextBlock.ForegroundProperty, new Binding("SelectedSkin.Skin.RarityTextBrush"));
         rarityBadge.Child = rarityText;
 
         var statusText = new TextBlock
@@ -110,7 +110,7 @@ public partial class SkinManagementView : UserControl
         Grid.SetRow(statusText, 0);
         Grid.SetColumn(statusText, 2);
         statusText.Bind(TextBlock.ForegroundProperty, statusText.GetResourceObservable("SecondaryTextBrush"));
-        statusText.Bind(TextBlock.TextProperty, new Binding("StatusText"));
+        statusText.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
         generatorGrid.Children.Add(statusText);
 
         var codeCount = new NumericUpDown
@@ -125,7 +125,7 @@ public partial class SkinManagementView : UserControl
         };
         Grid.SetRow(codeCount, 0);
         Grid.SetColumn(codeCount, 3);
-        codeCount.Bind(NumericUpDown.ValueProperty, new Binding("CodeCount"));
+        codeCount.Bind(NumericUpDown.ValueProperty, new Binding("CodeQuantity"));
         generatorGrid.Children.Add(codeCount);
 
         var generateCodesButton = new Button
@@ -160,7 +160,7 @@ public partial class SkinManagementView : UserControl
             FontSize = 14
         };
         Grid.SetColumn(generatedCodesText, 0);
-        generatedCodesText.Bind(TextBox.TextProperty, new Binding("GeneratedCodeText"));
+        generatedCodesText.Bind(TextBox.TextProperty, new Binding("GeneratedCode"));
         generatedCodesGrid.Children.Add(generatedCodesText);
 
         var copyAllButton = new Button
@@ -179,14 +179,14 @@ public partial class SkinManagementView : UserControl
             Margin = new Thickness(0, 0, 0, 12)
         };
         Grid.SetRow(searchGrid, 1);
-        searchGrid.Bind(IsVisibleProperty, new Binding("IsCodeGeneratorVisible"));
+        searchGrid.Bind(IsVisibleProperty, new Binding("ShowStandardSkinManagement"));
         root.Children.Add(searchGrid);
 
         var searchBox = new TextBox
         {
             PlaceholderText = "Search by skin name, rarity, or creator..."
         };
-        searchBox.Bind(TextBox.TextProperty, new Binding("SkinSearchText"));
+        searchBox.Bind(TextBox.TextProperty, new Binding("SearchText"));
         searchGrid.Children.Add(searchBox);
 
         var searchClearButton = new SearchClearButton
@@ -195,7 +195,7 @@ public partial class SkinManagementView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 3, 0)
         };
-        searchClearButton.Bind(SearchClearButton.TextProperty, new Binding("SkinSearchText"));
+        searchClearButton.Bind(SearchClearButton.TextProperty, new Binding("SearchText"));
         searchGrid.Children.Add(searchClearButton);
 
         // Issuing layout
@@ -205,7 +205,7 @@ public partial class SkinManagementView : UserControl
         };
         Grid.SetRow(issueGrid, 0);
         Grid.SetRowSpan(issueGrid, 4);
-        issueGrid.Bind(IsVisibleProperty, new Binding("IsAdminIssueVisible"));
+        issueGrid.Bind(IsVisibleProperty, new Binding("ShowOwnerPrismaticRemoval"));
         root.Children.Add(issueGrid);
 
         var codeGenerationBorder = new Border
@@ -254,7 +254,7 @@ public partial class SkinManagementView : UserControl
             FontSize = 13
         };
         Grid.SetColumn(generatedCodeText, 2);
-        generatedCodeText.Bind(TextBox.TextProperty, new Binding("GeneratedCodeText"));
+        generatedCodeText.Bind(TextBox.TextProperty, new Binding("GeneratedCode"));
         generatedCodeText.Bind(IsVisibleProperty, new Binding("HasGeneratedCode"));
         codeGenerationGrid.Children.Add(generatedCodeText);
 
@@ -303,7 +303,7 @@ public partial class SkinManagementView : UserControl
 
         var recipientSelector = new AutoCompleteBox
         {
-            ValueMemberBinding = new Binding("DisplayName"),
+            ValueMemberBinding = new Binding("Username"),
             PlaceholderText = "Start typing a name, Steam ID, or role...",
             MinimumPrefixLength = 1,
             MinimumPopulateDelay = TimeSpan.Zero,
@@ -313,8 +313,8 @@ public partial class SkinManagementView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             ItemTemplate = CreateRecipientItemTemplate()
         };
-        recipientSelector.Bind(AutoCompleteBox.TextProperty, new Binding("AdminRecipientSearchText") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
-        recipientSelector.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("AdminRecipientResults"));
+        recipientSelector.Bind(AutoCompleteBox.TextProperty, new Binding("RecipientSearchText") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
+        recipientSelector.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("Recipients"));
         recipientSelector.Bind(AutoCompleteBox.SelectedItemProperty, new Binding("SelectedRecipient"));
         recipientGrid.Children.Add(recipientSelector);
 
@@ -324,7 +324,7 @@ public partial class SkinManagementView : UserControl
             VerticalAlignment = VerticalAlignment.Center,
             Margin = new Thickness(0, 0, 3, 0)
         };
-        recipientClearButton.Bind(SearchClearButton.TextProperty, new Binding("AdminRecipientSearchText"));
+        recipientClearButton.Bind(SearchClearButton.TextProperty, new Binding("RecipientSearchText"));
         recipientGrid.Children.Add(recipientClearButton);
 
         var giveSkinButton = new Button
@@ -335,7 +335,7 @@ public partial class SkinManagementView : UserControl
             Foreground = white
         };
         Grid.SetColumn(giveSkinButton, 2);
-        giveSkinButton.Bind(Button.CommandProperty, new Binding("GiveSkinToAccountCommand"));
+        giveSkinButton.Bind(Button.CommandProperty, new Binding("GrantToCollectionCommand"));
         playerAccessGrid.Children.Add(giveSkinButton);
 
         var revokeSkinButton = new Button
@@ -345,8 +345,8 @@ public partial class SkinManagementView : UserControl
             Foreground = white
         };
         Grid.SetColumn(revokeSkinButton, 3);
-        revokeSkinButton.Bind(ContentControl.ContentProperty, new Binding("RevokeSkinButtonText"));
-        revokeSkinButton.Bind(Button.CommandProperty, new Binding("RevokeSkinCommand"));
+        revokeSkinButton.Bind(ContentControl.ContentProperty, new Binding("RemoveButtonText"));
+        revokeSkinButton.Bind(Button.CommandProperty, new Binding("RemoveFromCollectionCommand"));
         playerAccessGrid.Children.Add(revokeSkinButton);
 
         var issueSkinList = new ListBox
@@ -358,8 +358,8 @@ public partial class SkinManagementView : UserControl
             ItemTemplate = CreateIssueSkinItemTemplate()
         };
         Grid.SetRow(issueSkinList, 2);
-        issueSkinList.Bind(ItemsControl.ItemsSourceProperty, new Binding("IssuableSkins"));
-        issueSkinList.Bind(ListBox.SelectedItemProperty, new Binding("SelectedIssuableSkin"));
+        issueSkinList.Bind(ItemsControl.ItemsSourceProperty, new Binding("VisibleSkins"));
+        issueSkinList.Bind(ListBox.SelectedItemProperty, new Binding("SelectedSkin"));
         issueGrid.Children.Add(issueSkinList);
 
         // Skin list for the code generator
@@ -371,9 +371,9 @@ public partial class SkinManagementView : UserControl
             ItemTemplate = CreateSkinItemTemplate()
         };
         Grid.SetRow(skinList, 3);
-        skinList.Bind(ItemsControl.ItemsSourceProperty, new Binding("IssuableSkins"));
-        skinList.Bind(ListBox.SelectedItemProperty, new Binding("SelectedIssuableSkin"));
-        skinList.Bind(IsVisibleProperty, new Binding("IsCodeGeneratorVisible"));
+        skinList.Bind(ItemsControl.ItemsSourceProperty, new Binding("VisibleSkins"));
+        skinList.Bind(ListBox.SelectedItemProperty, new Binding("SelectedSkin"));
+        skinList.Bind(IsVisibleProperty, new Binding("ShowStandardSkinManagement"));
         root.Children.Add(skinList);
     }
 }

@@ -6,6 +6,7 @@ using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
+using IsleCompanion.ViewModels;
 
 namespace IsleCompanion.Views;
 
@@ -13,7 +14,7 @@ public partial class SkinManagementView : UserControl
 {
     /// <summary>
     /// Both inputs are ignored, so every item gets a new row built the same way, bound to its own
-    /// "Name" and "Detail".
+    /// "Username" and "SteamId".
     /// </summary>
     private static readonly FuncDataTemplate<object> SkinEntryTemplate = new((_, _) => BuildSkinEntryRow());
 
@@ -43,18 +44,31 @@ public partial class SkinManagementView : UserControl
 
         var name = new TextBlock();
         grid.Children.Add(name);
-        name.Bind(TextBlock.TextProperty, new Binding("Name"));
+        name.Bind(TextBlock.TextProperty, new Binding("Username"));
         name.FontWeight = FontWeight.SemiBold;
 
         var detail = new TextBlock();
         grid.Children.Add(detail);
         Grid.SetColumn(detail, 1);
         detail.Margin = new Thickness(16, 0, 0, 0);
-        detail.Bind(TextBlock.TextProperty, new Binding("Detail"));
+        detail.Bind(TextBlock.TextProperty, new Binding("SteamId"));
         // The brush is looked up from resources each time the theme's "SecondaryTextBrush"
         // changes, so the detail text follows theme switches instead of keeping the first value.
         detail.Bind(TextBlock.ForegroundProperty, detail.GetResourceObservable("SecondaryTextBrush"));
 
         return grid;
     }
+
+    private static ITemplate<Panel?> CreateSkinItemsPanel() => SkinItemsPanelTemplate;
+
+    private static ITemplate<Panel?> CreateIssueSkinItemsPanel() => SkinItemsPanelTemplate;
+
+    private static IDataTemplate CreateSkinItemTemplate() => new FuncDataTemplate<IssuableSkinViewModel>((_, _) => BuildSkinCard());
+
+    private static IDataTemplate CreateIssueSkinItemTemplate() => new FuncDataTemplate<IssuableSkinViewModel>((_, _) => BuildEditionCards());
+
+    /// <summary>
+    /// Recipient rows of the owner's Player Access box: each account's username and Steam id.
+    /// </summary>
+    private static IDataTemplate CreateRecipientItemTemplate() => SkinEntryTemplate;
 }

@@ -4,7 +4,6 @@ using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
-using CompiledBindingExtension = Avalonia.Markup.Xaml.MarkupExtensions.CompiledBindingExtension;
 
 namespace IsleCompanion.Views;
 
@@ -25,9 +24,9 @@ public partial class SkinManagementView : UserControl
     {
         // The frame's bound accent brush fills a 2px band around the inner border (frame padding
         // 2). This makes the accent appear as the card's outer edge.
-        var card = CreateCardFrame("Skin.IsAdminSkin", "Skin.AdminAccentBrush", "Skin.AdminGlow");
+        var card = CreateCardFrame("Skin.IsAnimatedAdmin", "Skin.AnimatedPaletteBrush", "Skin.AnimatedPaletteShadow");
 
-        var inner = CreateCardInner("Skin.AdminCardBackground", "Skin.AdminAccentBrush");
+        var inner = CreateCardInner("Skin.AnimatedCardBackground", "Skin.AnimatedPaletteBrush");
         card.Child = inner;
 
         var content = new StackPanel
@@ -50,10 +49,10 @@ public partial class SkinManagementView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF)
         };
-        name.Bind(TextBlock.TextProperty, new Binding("Skin.DisplayName"));
+        name.Bind(TextBlock.TextProperty, new Binding("Skin.Name"));
         // A control can have only one visual parent, so each card builds its own name TextBlock
         // before handing it to CreateAvatar.
-        content.Children.Add(CreateAvatar("Skin.AdminAccentBrush", "Skin.AdminGlow", name, "ADMIN EDITION"));
+        content.Children.Add(CreateAvatar("Skin.AnimatedPaletteBrush", "Skin.AnimatedPaletteShadow", name, "ADMIN EDITION"));
 
         var badge = new Border
         {
@@ -66,7 +65,7 @@ public partial class SkinManagementView : UserControl
         };
         // The admin badge outline follows the bound accent brush, while the owner badge below uses
         // a fixed colour.
-        badge.Bind(Border.BorderBrushProperty, new Binding("Skin.AdminAccentBrush"));
+        badge.Bind(Border.BorderBrushProperty, new Binding("Skin.AnimatedPaletteBrush"));
         content.Children.Add(badge);
 
         var description = new TextBlock
@@ -87,9 +86,9 @@ public partial class SkinManagementView : UserControl
 
     private static Border BuildOwnerCard()
     {
-        var card = CreateCardFrame("Skin.IsOwnerSkin", "Skin.OwnerAccentBrush", "Skin.OwnerGlow");
+        var card = CreateCardFrame("Skin.IsOwnerPrismatic", "Skin.OwnerPrismaticBrush", "Skin.OwnerPrismaticShadow");
 
-        var inner = CreateCardInner("Skin.OwnerCardBackground", "Skin.OwnerBorderBrush");
+        var inner = CreateCardInner("Skin.OwnerPrismaticCardBackground", "Skin.OwnerPrismaticInnerBorderBrush");
         card.Child = inner;
 
         var content = new StackPanel
@@ -106,8 +105,8 @@ public partial class SkinManagementView : UserControl
             HorizontalAlignment = HorizontalAlignment.Center,
             Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF)
         };
-        name.Bind(TextBlock.TextProperty, new Binding("Skin.DisplayName"));
-        content.Children.Add(CreateAvatar("Skin.OwnerAccentBrush", "Skin.OwnerAvatarGlow", name, "OWNER EDITION"));
+        name.Bind(TextBlock.TextProperty, new Binding("Skin.Name"));
+        content.Children.Add(CreateAvatar("Skin.OwnerPrismaticBrush", "Skin.OwnerPrismaticEmblemShadow", name, "OWNER EDITION"));
 
         content.Children.Add(new Border
         {

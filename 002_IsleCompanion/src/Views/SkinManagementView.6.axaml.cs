@@ -12,7 +12,6 @@ using Avalonia.Media;
 using Avalonia.Media.Immutable;
 using IsleCompanion.Controls;
 using IsleCompanion.Models;
-using IsleCompanion.Resources;
 using IsleCompanion.Services;
 
 namespace IsleCompanion.Views;
@@ -74,9 +73,9 @@ public partial class SkinManagementView : UserControl
             BorderThickness = new Thickness(2),
             CornerRadius = new CornerRadius(12)
         };
-        BindSkin(card, Visual.IsVisibleProperty, "ShowStandardCard");
-        BindSkin(card, Border.BorderBrushProperty, "AccentBrush");
-        BindSkin(card, Border.BoxShadowProperty, "CardShadow");
+        BindSkin(card, Visual.IsVisibleProperty, "IsNotOwnerPrismatic");
+        BindSkin(card, Border.BorderBrushProperty, "RarityBrush");
+        BindSkin(card, Border.BoxShadowProperty, "RarityCardShadow");
 
         // Row 3 is star-sized so the description absorbs spare height from MinHeight 280, keeping
         // the footer pinned at the bottom.
@@ -100,14 +99,14 @@ public partial class SkinManagementView : UserControl
 
         // The four glyphs are added before the text rows so they render behind the palette, title,
         // badge, description and footer.
-        layout.Children.Add(CreateGlyph("✦", 108, 0xFFFFFFFF, 0.07, "ShowSparkleGlyph"));
-        layout.Children.Add(CreateGlyph("♛", 104, 0xFFFF6B91, 0.09, "ShowCrownGlyph"));
-        layout.Children.Add(CreateGlyph("⚙", 98, 0xFFFF8A2B, 0.1, "ShowGearGlyph"));
-        layout.Children.Add(CreateGlyph("◆", 102, 0xFFFF5A5A, 0.08, "ShowDiamondGlyph"));
+        layout.Children.Add(CreateGlyph("✦", 108, 0xFFFFFFFF, 0.07, "IsSecret"));
+        layout.Children.Add(CreateGlyph("♛", 104, 0xFFFF6B91, 0.09, "IsOwner"));
+        layout.Children.Add(CreateGlyph("⚙", 98, 0xFFFF8A2B, 0.1, "IsAdmin"));
+        layout.Children.Add(CreateGlyph("◆", 102, 0xFFFF5A5A, 0.08, "IsExclusive"));
 
         var palette = new SkinPalettePreview { HorizontalAlignment = HorizontalAlignment.Center };
         Grid.SetRow(palette, 0);
-        BindSkin(palette, SkinPalettePreview.ColorsProperty, "PaletteBrushes");
+        BindSkin(palette, SkinPalettePreview.ColorsProperty, "Colors");
         layout.Children.Add(palette);
 
         var title = new TextBlock
@@ -120,8 +119,8 @@ public partial class SkinManagementView : UserControl
             MaxLines = 2
         };
         Grid.SetRow(title, 1);
-        BindSkin(title, TextBlock.FontSizeProperty, "TitleFontSize");
-        BindSkin(title, TextBlock.TextProperty, "DisplayName");
+        BindSkin(title, TextBlock.FontSizeProperty, "CardNameFontSize");
+        BindSkin(title, TextBlock.TextProperty, "Name");
         layout.Children.Add(title);
 
         var badge = new Border
@@ -132,12 +131,12 @@ public partial class SkinManagementView : UserControl
             CornerRadius = new CornerRadius(10)
         };
         Grid.SetRow(badge, 2);
-        BindSkin(badge, Border.BackgroundProperty, "BadgeBackground");
-        BindSkin(badge, Border.BorderBrushProperty, "AccentBrush");
+        BindSkin(badge, Border.BackgroundProperty, "RarityBadgeBackground");
+        BindSkin(badge, Border.BorderBrushProperty, "RarityBrush");
         // The badge shares AccentBrush with the card border so both outlines always match.
         var badgeText = new TextBlock { FontSize = 11, FontWeight = FontWeight.Bold };
-        BindSkin(badgeText, TextBlock.TextProperty, "BadgeText");
-        BindSkin(badgeText, TextBlock.ForegroundProperty, "BadgeForeground");
+        BindSkin(badgeText, TextBlock.TextProperty, "RarityName");
+        BindSkin(badgeText, TextBlock.ForegroundProperty, "RarityTextBrush");
         badge.Child = badgeText;
         layout.Children.Add(badge);
 
@@ -160,7 +159,7 @@ public partial class SkinManagementView : UserControl
             Opacity = 0.6
         };
         Grid.SetRow(footer, 4);
-        BindSkin(footer, TextBlock.TextProperty, "FooterText");
+        BindSkin(footer, TextBlock.TextProperty, "Creator");
         layout.Children.Add(footer);
 
         return card;
@@ -179,9 +178,9 @@ public partial class SkinManagementView : UserControl
             Padding = new Thickness(2),
             CornerRadius = new CornerRadius(14)
         };
-        BindSkin(card, Visual.IsVisibleProperty, "ShowPrismaticCard");
-        BindSkin(card, Border.BackgroundProperty, "PrismaticBrush");
-        BindSkin(card, Border.BoxShadowProperty, "PrismaticShadow");
+        BindSkin(card, Visual.IsVisibleProperty, "IsOwnerPrismatic");
+        BindSkin(card, Border.BackgroundProperty, "OwnerPrismaticBrush");
+        BindSkin(card, Border.BoxShadowProperty, "OwnerPrismaticShadow");
 
         // The inner border's 12 corner radius is the outer 14 minus the 2 padding, so the two
         // curves stay concentric.
@@ -191,8 +190,8 @@ public partial class SkinManagementView : UserControl
             BorderThickness = new Thickness(1),
             CornerRadius = new CornerRadius(12)
         };
-        BindSkin(inner, Border.BackgroundProperty, "PrismaticInnerBrush");
-        BindSkin(inner, Border.BorderBrushProperty, "PrismaticBorderBrush");
+        BindSkin(inner, Border.BackgroundProperty, "OwnerPrismaticCardBackground");
+        BindSkin(inner, Border.BorderBrushProperty, "OwnerPrismaticInnerBorderBrush");
         card.Child = inner;
 
         var stack = new StackPanel
@@ -213,8 +212,8 @@ public partial class SkinManagementView : UserControl
             BorderBrush = new ImmutableSolidColorBrush(0xFFEAF0FA),
             BorderThickness = new Thickness(3)
         };
-        BindSkin(emblem, Border.BackgroundProperty, "PrismaticBrush");
-        BindSkin(emblem, Border.BoxShadowProperty, "PrismaticGlow");
+        BindSkin(emblem, Border.BackgroundProperty, "OwnerPrismaticBrush");
+        BindSkin(emblem, Border.BoxShadowProperty, "OwnerPrismaticEmblemShadow");
         stack.Children.Add(emblem);
 
         var emblemGrid = new Grid();
