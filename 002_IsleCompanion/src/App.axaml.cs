@@ -44,7 +44,9 @@ public partial class App : Application
 
                     var httpClient = new HttpClient
                     {
-                        BaseAddress = new Uri("https://api.companion.example/")
+                        BaseAddress = new Uri(Environment.GetEnvironmentVariable("EVOLUTION_API_URL") is { Length: > 0 } apiUrl
+                            ? apiUrl.TrimEnd('/') + "/"
+                            : "https://api.companion.example/")
                     };
 
                     var evolutionApiService = new EvolutionApiService(
@@ -163,7 +165,7 @@ public partial class App : Application
                         {
                             DataContext = new LoginViewModel(
                                 loginAuthenticationService,
-                                new SteamAuthenticationService())
+                                new SteamAuthenticationService(httpClient.BaseAddress))
                         };
 
                         loginWindow.StaffLoginSucceeded += (_, _) => ReplaceWithMainWindow();

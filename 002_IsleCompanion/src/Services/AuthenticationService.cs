@@ -27,7 +27,7 @@ public sealed class AuthenticationService(HttpClient httpClient, AuthSession aut
         {
             using var response = await httpClient.PostAsJsonAsync("api/auth/login", new LoginRequest { Username = username, Password = password }, EvolutionApiService.Json);
             if (!response.IsSuccessStatusCode)
-                return new AuthenticationResult { ErrorMessage = EvolutionApiService.ErrorText(response.StatusCode, await response.Content.ReadAsStringAsync()) };
+                return new AuthenticationResult { ErrorMessage = EvolutionApiService.ErrorText(response.StatusCode, await response.Content.ReadAsStringAsync(), withStatus: false) };
             var session = await response.Content.ReadFromJsonAsync<LoginResponse>(EvolutionApiService.Json);
             if (session is null) return new AuthenticationResult { ErrorMessage = "The server sent an empty reply." };
             if (session.Role > UserRole.Player) await ApplyAsync(httpClient, authSession, sessionStorage, session);

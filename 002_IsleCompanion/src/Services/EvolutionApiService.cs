@@ -198,10 +198,10 @@ public sealed partial class EvolutionApiService(HttpClient httpClient, AuthSessi
     }
 
     /// <summary>
-    /// The backend's own message (a JSON string, or a message, error or detail/title field) followed
-    /// by the status code; the status text alone when the body has none.
+    /// The backend's own message (a JSON string, or a message, error or detail/title field), followed
+    /// by the status code unless withStatus is false; the status text alone when the body has none.
     /// </summary>
-    internal static string ErrorText(HttpStatusCode status, string body)
+    internal static string ErrorText(HttpStatusCode status, string body, bool withStatus = true)
     {
         string? message = null;
         try
@@ -213,7 +213,7 @@ public sealed partial class EvolutionApiService(HttpClient httpClient, AuthSessi
                     .FirstOrDefault(text => !string.IsNullOrWhiteSpace(text)) : null;
         }
         catch (JsonException) { message = body.Length is > 0 and < 300 ? body.Trim() : null; }
-        return string.IsNullOrWhiteSpace(message) ? $"The server answered HTTP {(int)status} ({status})." : $"{message} (HTTP {(int)status})";
+        return string.IsNullOrWhiteSpace(message) ? $"The server answered HTTP {(int)status} ({status})." : withStatus ? $"{message} (HTTP {(int)status})" : message;
     }
 
     private static string? Refusal(object value) => value switch
