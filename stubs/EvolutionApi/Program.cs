@@ -26,6 +26,7 @@ public static class Program
         app.MapShellRoutes();
         app.MapGameStateRoutes();
         app.MapMapRoutes();
+        app.MapAdminRoutes();
         return app;
     }
 }
