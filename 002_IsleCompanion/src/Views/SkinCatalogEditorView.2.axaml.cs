@@ -4,6 +4,7 @@ using Avalonia.Controls.Templates;
 using Avalonia.Data;
 using Avalonia.Layout;
 using Avalonia.Media;
+using IsleCompanion.ViewModels;
 
 namespace IsleCompanion.Views;
 
@@ -30,17 +31,17 @@ public partial class SkinCatalogEditorView : UserControl
 
         row.Children.Add(new TextBlock
         {
-            [!TextBlock.TextProperty] = new Binding("Entry.Title"),
+            [!TextBlock.TextProperty] = new Binding("Skin.Name"),
             FontWeight = FontWeight.SemiBold,
         });
 
-        // All three bindings go through Entry, so each item's data context must expose an Entry
+        // All three bindings go through Skin, so each item's data context must expose a Skin
         // object; without one the texts stay empty.
         var detail = new TextBlock
         {
             Margin = new Thickness(16, 0, 0, 0),
-            [!TextBlock.TextProperty] = new Binding("Entry.Detail"),
-            [!TextBlock.ForegroundProperty] = new Binding("Entry.DetailBrush"),
+            [!TextBlock.TextProperty] = new Binding("Skin.RarityName"),
+            [!TextBlock.ForegroundProperty] = new Binding("Skin.RarityTextBrush"),
         };
         // Without this the detail lands in column 0 on top of the title.
         Grid.SetColumn(detail, 1);
@@ -57,4 +58,10 @@ public partial class SkinCatalogEditorView : UserControl
         Orientation = Orientation.Horizontal,
         HorizontalAlignment = HorizontalAlignment.Left,
     };
+
+    private static Control BuildSuggestionItem(SkinCatalogEditorItemViewModel item) => BuildEntryRow();
+
+    private static Panel BuildCatalogItemsPanel() => BuildEntryPanel()!;
+
+    private static Control BuildCatalogItem(SkinCatalogEditorItemViewModel item) => (Control)XamlClosure_12.Build_3(null!);
 }

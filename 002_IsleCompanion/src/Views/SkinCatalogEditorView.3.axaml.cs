@@ -15,7 +15,7 @@ public partial class SkinCatalogEditorView : UserControl
     {
         /// <summary>
         /// Builds one catalog card; every binding path is relative to the DataContext the host
-        /// sets, so all but "Definition" read through its Card property.
+        /// sets, so all but "Availability" read through its Card property.
         /// </summary>
         public static object Build_3(IServiceProvider _)
         {
@@ -29,8 +29,8 @@ public partial class SkinCatalogEditorView : UserControl
                 BorderThickness = new Thickness(2.0),
                 CornerRadius = new CornerRadius(12.0)
             };
-            card.Bind(Border.BorderBrushProperty, new Binding("Card.Border"));
-            card.Bind(Border.BoxShadowProperty, new Binding("Card.Shadow"));
+            card.Bind(Border.BorderBrushProperty, new Binding("Skin.RarityBrush"));
+            card.Bind(Border.BoxShadowProperty, new Binding("Skin.RarityCardShadow"));
 
             // Five rows: palette, title, badge, highlights (the only star row, taking leftover
             // height) and definition. Overlays span all five rows so they cover the whole card.
@@ -44,7 +44,7 @@ public partial class SkinCatalogEditorView : UserControl
             // order, so these sit behind the palette and text.
             var bats = new HalloweenExclusiveBats();
             Grid.SetRowSpan(bats, 5);
-            bats.Bind(Visual.IsVisibleProperty, new Binding("Card.HasHalloweenExclusiveBats"));
+            bats.Bind(Visual.IsVisibleProperty, new Binding("Skin.IsHalloweenExclusive"));
             grid.Children.Add(bats);
 
             // Negative top and right margins push the corner past the grid edge into the card's
@@ -56,7 +56,7 @@ public partial class SkinCatalogEditorView : UserControl
                 Margin = new Thickness(0.0, -12.0, -12.0, 0.0)
             };
             Grid.SetRowSpan(corner, 5);
-            corner.Bind(Visual.IsVisibleProperty, new Binding("Card.IsHalloweenCorner"));
+            corner.Bind(Visual.IsVisibleProperty, new Binding("Skin.IsHalloween"));
             grid.Children.Add(corner);
 
             // Margins of -11 and -18 let the pulse and wave extend beyond the grid; with the
@@ -68,7 +68,7 @@ public partial class SkinCatalogEditorView : UserControl
             Grid.SetRowSpan(pulse, 5);
             // Both premium effects bind to the whole Card object rather than a flag, so they
             // receive the full card data.
-            pulse.Bind(SkinPremiumPulse.SkinProperty, new Binding("Card"));
+            pulse.Bind(SkinPremiumPulse.SkinProperty, new Binding("Skin"));
             grid.Children.Add(pulse);
 
             var wave = new SkinPremiumWave
@@ -76,7 +76,7 @@ public partial class SkinCatalogEditorView : UserControl
                 Margin = new Thickness(-18.0)
             };
             Grid.SetRowSpan(wave, 5);
-            wave.Bind(SkinPremiumWave.SkinProperty, new Binding("Card"));
+            wave.Bind(SkinPremiumWave.SkinProperty, new Binding("Skin"));
             grid.Children.Add(wave);
 
             // Large faint watermark glyph centered over the card; not hit-testable so it never
@@ -101,10 +101,10 @@ public partial class SkinCatalogEditorView : UserControl
 
             // Colors are packed ARGB as uint; uint.MaxValue is opaque white, and the low opacities
             // keep each watermark faint.
-            grid.Children.Add(CreateGlyph("✦", 104.0, uint.MaxValue, 0.07, "Card.IsArgyleLimited"));
-            grid.Children.Add(CreateGlyph("♛", 100.0, 4294929297u, 0.09, "Card.IsKingCrown"));
-            grid.Children.Add(CreateGlyph("⚙", 94.0, 4294937131u, 0.1, "Card.IsGear"));
-            grid.Children.Add(CreateGlyph("◆", 98.0, 4294924890u, 0.08, "Card.IsDiamondMaster"));
+            grid.Children.Add(CreateGlyph("✦", 104.0, uint.MaxValue, 0.07, "Skin.IsSecret"));
+            grid.Children.Add(CreateGlyph("♛", 100.0, 4294929297u, 0.09, "Skin.IsOwner"));
+            grid.Children.Add(CreateGlyph("⚙", 94.0, 4294937131u, 0.1, "Skin.IsAdmin"));
+            grid.Children.Add(CreateGlyph("◆", 98.0, 4294924890u, 0.08, "Skin.IsExclusive"));
 
             var palette = new SkinPalettePreview
             {
@@ -113,10 +113,10 @@ public partial class SkinCatalogEditorView : UserControl
             // Several palette previews share row 0 and rely on their visibility flags so that,
             // when the flags don't overlap, only one shows at a time.
             Grid.SetRow(palette, 0);
-            palette.Bind(SkinPalettePreview.ColorsProperty, new Binding("Card.ColorPalette"));
+            palette.Bind(SkinPalettePreview.ColorsProperty, new Binding("Skin.Colors"));
             // Hidden when Card.HasColorPalette is true; the "!" negates the bound value, so this
             // default preview only shows for cards without that flag.
-            palette.Bind(Visual.IsVisibleProperty, new Binding("!Card.HasColorPalette"));
+            palette.Bind(Visual.IsVisibleProperty, new Binding("Skin.IsStandardPalette"));
             grid.Children.Add(palette);
 
             var halloweenPalette = new HalloweenPalettePreview
@@ -124,16 +124,16 @@ public partial class SkinCatalogEditorView : UserControl
                 HorizontalAlignment = HorizontalAlignment.Center
             };
             Grid.SetRow(halloweenPalette, 0);
-            halloweenPalette.Bind(HalloweenPalettePreview.ColorsProperty, new Binding("Card.ColorPalette"));
-            halloweenPalette.Bind(Visual.IsVisibleProperty, new Binding("Card.IsHalloweenCorner"));
+            halloweenPalette.Bind(HalloweenPalettePreview.ColorsProperty, new Binding("Skin.Colors"));
+            halloweenPalette.Bind(Visual.IsVisibleProperty, new Binding("Skin.IsHalloween"));
             grid.Children.Add(halloweenPalette);
 
             var thanksgivingPalette = new ThanksgivingPalettePreview();
-            thanksgivingPalette.Bind(ThanksgivingPalettePreview.IsExclusiveProperty, new Binding("Card.IsThanksgivingExclusive"));
-            thanksgivingPalette.Bind(ThanksgivingPalettePreview.ColorsProperty, new Binding("Card.ColorPalette"));
+            thanksgivingPalette.Bind(ThanksgivingPalettePreview.IsExclusiveProperty, new Binding("Skin.IsThanksgivingExclusive"));
+            thanksgivingPalette.Bind(ThanksgivingPalettePreview.ColorsProperty, new Binding("Skin.Colors"));
             Grid.SetRow(thanksgivingPalette, 0);
             thanksgivingPalette.HorizontalAlignment = HorizontalAlignment.Center;
-            thanksgivingPalette.Bind(Visual.IsVisibleProperty, new Binding("Card.IsThanksgivingPortrait"));
+            thanksgivingPalette.Bind(Visual.IsVisibleProperty, new Binding("Skin.IsThanksgiving"));
             grid.Children.Add(thanksgivingPalette);
 
             var gotPalette = new GotPalettePreview
@@ -141,8 +141,8 @@ public partial class SkinCatalogEditorView : UserControl
                 HorizontalAlignment = HorizontalAlignment.Center
             };
             Grid.SetRow(gotPalette, 0);
-            gotPalette.Bind(GotPalettePreview.SkinCodeProperty, new Binding("Card.Code"));
-            gotPalette.Bind(Visual.IsVisibleProperty, new Binding("Card.IsGotPalette"));
+            gotPalette.Bind(GotPalettePreview.SkinCodeProperty, new Binding("Skin.SkinCode"));
+            gotPalette.Bind(Visual.IsVisibleProperty, new Binding("Skin.IsGot"));
             grid.Children.Add(gotPalette);
 
             var title = new TextBlock
@@ -155,8 +155,8 @@ public partial class SkinCatalogEditorView : UserControl
                 MaxLines = 2
             };
             Grid.SetRow(title, 1);
-            title.Bind(TextBlock.TextProperty, new Binding("Card.Name"));
-            title.Bind(TextBlock.FontSizeProperty, new Binding("Card.NameFontSize"));
+            title.Bind(TextBlock.TextProperty, new Binding("Skin.Name"));
+            title.Bind(TextBlock.FontSizeProperty, new Binding("Skin.CardNameFontSize"));
             grid.Children.Add(title);
 
             var badge = new Border
@@ -167,16 +167,16 @@ public partial class SkinCatalogEditorView : UserControl
                 CornerRadius = new CornerRadius(10.0)
             };
             Grid.SetRow(badge, 2);
-            badge.Bind(Border.BackgroundProperty, new Binding("Card.EquipmentBg"));
+            badge.Bind(Border.BackgroundProperty, new Binding("Skin.RarityBadgeBackground"));
             // The badge shares the card's border brush so its outline matches the card frame.
-            badge.Bind(Border.BorderBrushProperty, new Binding("Card.Border"));
+            badge.Bind(Border.BorderBrushProperty, new Binding("Skin.RarityBrush"));
             var badgeText = new TextBlock
             {
                 FontSize = 11.0,
                 FontWeight = FontWeight.Bold
             };
-            badgeText.Bind(TextBlock.TextProperty, new Binding("Card.EquipmentBadge"));
-            badgeText.Bind(TextBlock.ForegroundProperty, new Binding("Card.EquipmentBadgeFg"));
+            badgeText.Bind(TextBlock.TextProperty, new Binding("Skin.RarityName"));
+            badgeText.Bind(TextBlock.ForegroundProperty, new Binding("Skin.RarityTextBrush"));
             badge.Child = badgeText;
             grid.Children.Add(badge);
 
@@ -189,7 +189,7 @@ public partial class SkinCatalogEditorView : UserControl
                 Opacity = 0.7
             };
             Grid.SetRow(highlights, 3);
-            highlights.Bind(TextBlock.TextProperty, new Binding("Card.HighlightsText"));
+            highlights.Bind(TextBlock.TextProperty, new Binding("Skin.Description"));
             grid.Children.Add(highlights);
 
             var definition = new TextBlock
@@ -199,9 +199,9 @@ public partial class SkinCatalogEditorView : UserControl
                 FontWeight = FontWeight.SemiBold
             };
             Grid.SetRow(definition, 4);
-            // Bound to "Definition" on the DataContext itself, not "Card.Definition", so the
+            // Bound to "Availability" on the DataContext itself, not "Card.Definition", so the
             // footer text comes from the item that owns Card.
-            definition.Bind(TextBlock.TextProperty, new Binding("Definition"));
+            definition.Bind(TextBlock.TextProperty, new Binding("Availability"));
             grid.Children.Add(definition);
 
             return card;

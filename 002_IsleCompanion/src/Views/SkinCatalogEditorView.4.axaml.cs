@@ -4,6 +4,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.Primitives;
 using Avalonia.Controls.Templates;
 using Avalonia.Data;
+using Avalonia.Input;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Immutable;
@@ -25,7 +26,7 @@ public partial class SkinCatalogEditorView : UserControl
 
     /// <summary>
     /// Builds the view in code; root has two rows, header in row 0 and both the form and the
-    /// catalog list in row 1, where IsEditing shows only one of them at a time.
+    /// catalog list in row 1, where IsEditorOpen shows only one of them at a time.
     /// </summary>
     private void InitializeComponent()
     {
@@ -60,7 +61,7 @@ public partial class SkinCatalogEditorView : UserControl
         Grid.SetRow(header, 0);
         // The header hides while editing; the "!" prefix negates the bound boolean, so header and
         // form are never visible together.
-        header.Bind(Visual.IsVisibleProperty, new Binding("!IsEditing"));
+        header.Bind(Visual.IsVisibleProperty, new Binding("!IsEditorOpen"));
 
         // Five columns: titles take the remaining width, the search box is fixed at 280, and the
         // three buttons size to their content.
@@ -74,10 +75,10 @@ public partial class SkinCatalogEditorView : UserControl
         var titles = new StackPanel { Spacing = 3 };
         Grid.SetColumn(titles, 0);
         var title = new TextBlock { FontSize = 20, FontWeight = FontWeight.Bold };
-        title.Bind(TextBlock.TextProperty, new Binding("Title"));
+        title.Bind(TextBlock.TextProperty, new Binding("CatalogTitle"));
         titles.Children.Add(title);
         var subtitle = new TextBlock { TextWrapping = TextWrapping.Wrap };
-        subtitle.Bind(TextBlock.TextProperty, new Binding("Subtitle"));
+        subtitle.Bind(TextBlock.TextProperty, new Binding("StatusMessage"));
         // Resource lookup is observable, so the subtitle colour follows a theme change without
         // rebuilding the view.
         subtitle.Bind(TextBlock.ForegroundProperty, subtitle.GetResourceObservable("SecondaryTextBrush"));
@@ -104,8 +105,8 @@ public partial class SkinCatalogEditorView : UserControl
         // Updating on every keystroke keeps SearchText, and the clear button bound to it, in step
         // while the user types rather than on focus loss.
         searchBox.Bind(AutoCompleteBox.TextProperty, new Binding("SearchText") { UpdateSourceTrigger = UpdateSourceTrigger.PropertyChanged });
-        searchBox.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("SearchSuggestions"));
-        searchBox.Bind(AutoCompleteBox.SelectedItemProperty, new Binding("SelectedSuggestion"));
+        searchBox.Bind(AutoCompleteBox.ItemsSourceProperty, new Binding("SkinSuggestions"));
+        searchBox.Bind(AutoCompleteBox.SelectedItemProperty, new Binding("SelectedSearchSuggestion"));
         searchHost.Children.Add(searchBox);
 
         // The clear button shares the search host grid and is right-aligned with a small margin so
@@ -158,7 +159,7 @@ public partial class SkinCatalogEditorView : UserControl
     }
 
     /// <summary>
-    /// The editor form shares row 1 with the catalog list and shows only while IsEditing is true.
+    /// The editor form shares row 1 with the catalog list and shows only while IsEditorOpen is true.
     /// </summary>
     private Border BuildSkinForm(NameScope nameScope)
     {
@@ -172,7 +173,7 @@ public partial class SkinCatalogEditorView : UserControl
         };
         Grid.SetRow(form, 1);
         form.Bind(Border.BorderBrushProperty, form.GetResourceObservable("ThemeBrushD97A1D"));
-        form.Bind(Visual.IsVisibleProperty, new Binding("IsEditing"));
+        form.Bind(Visual.IsVisibleProperty, new Binding("IsEditorOpen"));
 
         // Three rows: the top bar and action buttons size to content, the scrolling fields take
         // the remaining height.
@@ -196,7 +197,7 @@ public partial class SkinCatalogEditorView : UserControl
             VerticalAlignment = VerticalAlignment.Center
         };
         Grid.SetColumn(backButton, 0);
-        backButton.Bind(Button.CommandProperty, new Binding("BackToCatalogCommand"));
+        backButton.Bind(Button.CommandProperty, new Binding("CancelCommand"));
         topBar.Children.Add(backButton);
         var editorTitle = new TextBlock
         {
@@ -243,14 +244,14 @@ public partial class SkinCatalogEditorView : UserControl
             BorderBrush = new ImmutableSolidColorBrush(0xFFA96735),
             Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF)
         };
-        previewButton.Bind(Button.CommandProperty, new Binding("ApplyLivePreviewCommand"));
+        previewButton.Bind(Button.CommandProperty, new Binding("PreviewCommand"));
         actions.Children.Add(previewButton);
         var saveButton = new Button
         {
             Content = "Save Skin",
             Padding = new Thickness(18, 8)
         };
-        saveButton.Bind(Button.CommandProperty, new Binding("SaveSkinCommand"));
+        saveButton.Bind(Button.CommandProperty, new Binding("SaveCommand"));
         saveButton.Bind(TemplatedControl.BackgroundProperty, saveButton.GetResourceObservable("AccentBrush"));
         saveButton.Foreground = new ImmutableSolidColorBrush(0xFFFFFFFF);
         actions.Children.Add(saveButton);
@@ -271,7 +272,7 @@ public partial class SkinCatalogEditorView : UserControl
             Margin = new Thickness(0, 0, 0, 10)
         };
         section.Children.Add(FieldLabel("Event Theme"));
-        section.Children.Add(BoundComboBox("EventThemes", "SelectedEventTheme"));
+        section.Children.Add(BoundComboBox("EventThemeOptions", "EventTheme"));
 
         var previewFrame = new Border
         {
@@ -283,24 +284,24 @@ public partial class SkinCatalogEditorView : UserControl
             CornerRadius = new CornerRadius(11)
         };
         previewFrame.Bind(Border.BorderBrushProperty, previewFrame.GetResourceObservable("ThemeBrush705033"));
-        // The whole preview frame hides when HasPalettePreview is false, regardless of the
+        // The whole preview frame hides when ShowSeasonalCardPreview is false, regardless of the
         // individual preview visibilities below.
-        previewFrame.Bind(Visual.IsVisibleProperty, new Binding("HasPalettePreview"));
+        previewFrame.Bind(Visual.IsVisibleProperty, new Binding("ShowSeasonalCardPreview"));
 
         var previews = new StackPanel { Spacing = 6 };
         previewFrame.Child = previews;
 
-        // The two previews are toggled independently by ShowThanksgivingPreview and
-        // ShowGotPreview; both share the same frame and the name line under them.
+        // The two previews are toggled independently by ShowThanksgivingCardPreview and
+        // ShowGotCardPreview; both share the same frame and the name line under them.
         var thanksgivingPreview = new ThanksgivingPalettePreview();
-        thanksgivingPreview.Bind(ThanksgivingPalettePreview.IsExclusiveProperty, new Binding("IsExclusivePreview"));
-        thanksgivingPreview.Bind(ThanksgivingPalettePreview.ColorsProperty, new Binding("PreviewColors"));
-        thanksgivingPreview.Bind(Visual.IsVisibleProperty, new Binding("ShowThanksgivingPreview"));
+        thanksgivingPreview.Bind(ThanksgivingPalettePreview.IsExclusiveProperty, new Binding("IsExclusiveRarity"));
+        thanksgivingPreview.Bind(ThanksgivingPalettePreview.ColorsProperty, new Binding("ThanksgivingPreviewColors"));
+        thanksgivingPreview.Bind(Visual.IsVisibleProperty, new Binding("ShowThanksgivingCardPreview"));
         previews.Children.Add(thanksgivingPreview);
 
         var gotPreview = new GotPalettePreview();
-        gotPreview.Bind(GotPalettePreview.SkinCodeProperty, new Binding("SkinCode"));
-        gotPreview.Bind(Visual.IsVisibleProperty, new Binding("ShowGotPreview"));
+        gotPreview.Bind(GotPalettePreview.SkinCodeProperty, new Binding("Colors"));
+        gotPreview.Bind(Visual.IsVisibleProperty, new Binding("ShowGotCardPreview"));
         previews.Children.Add(gotPreview);
 
         // MaxWidth keeps long skin names from widening the centered frame; the excess is cut with
@@ -312,7 +313,7 @@ public partial class SkinCatalogEditorView : UserControl
             TextTrimming = TextTrimming.CharacterEllipsis,
             MaxWidth = 291
         };
-        previewName.Bind(TextBlock.TextProperty, new Binding("SkinName"));
+        previewName.Bind(TextBlock.TextProperty, new Binding("Name"));
         previews.Children.Add(previewName);
 
         section.Children.Add(previewFrame);
@@ -332,23 +333,23 @@ public partial class SkinCatalogEditorView : UserControl
             RowSpacing = 7
         };
 
-        grid.Children.Add(FieldPanel(0, 0, "Skin Name", BoundTextBox("SkinName")));
+        grid.Children.Add(FieldPanel(0, 0, "Skin Name", BoundTextBox("Name")));
 
-        var rarity = BoundComboBox("Rarities", "SelectedRarity");
+        var rarity = BoundComboBox("RarityOptions", "Rarity");
         // Rarity and release type can be locked by the view model while the other fields stay
         // editable.
-        rarity.Bind(InputElement.IsEnabledProperty, new Binding("CanEditRarity"));
+        rarity.Bind(InputElement.IsEnabledProperty, new Binding("CanChooseRarity"));
         grid.Children.Add(FieldPanel(0, 1, "Rarity", rarity));
 
-        var releaseType = BoundComboBox("ReleaseTypes", "SelectedReleaseType");
-        releaseType.Bind(InputElement.IsEnabledProperty, new Binding("CanEditReleaseType"));
+        var releaseType = BoundComboBox("PurchaseModeOptions", "PurchaseMode");
+        releaseType.Bind(InputElement.IsEnabledProperty, new Binding("CanChoosePurchaseMode"));
         grid.Children.Add(FieldPanel(1, 0, "Release Type", releaseType));
 
-        grid.Children.Add(FieldPanel(1, 1, "Catalog Status", BoundComboBox("CatalogStatuses", "SelectedCatalogStatus")));
+        grid.Children.Add(FieldPanel(1, 1, "Catalog Status", BoundComboBox("ReleaseStatusOptions", "ReleaseStatus")));
 
         grid.Children.Add(FieldPanel(2, 0, "Creator", BoundTextBox("Creator")));
 
-        var skinCode = BoundTextBox("SkinCode");
+        var skinCode = BoundTextBox("Colors");
         // The placeholder shows the expected format: six comma-separated channels, each a hex
         // colour or KEEP.
         skinCode.PlaceholderText = "KEEP, #00FFFF, #FFFF00, #FF00FF, #1AFF00, KEEP";
@@ -360,12 +361,12 @@ public partial class SkinCatalogEditorView : UserControl
         // Auto row collapses to zero height.
         var streamerPanel = FieldPanel(3, 0, "Streamer Name", streamerName);
         Grid.SetColumnSpan(streamerPanel, 2);
-        streamerPanel.Bind(Visual.IsVisibleProperty, new Binding("IsStreamerSkin"));
+        streamerPanel.Bind(Visual.IsVisibleProperty, new Binding("IsStreamerMode"));
         grid.Children.Add(streamerPanel);
 
         // Flavor text accepts Enter as a newline and wraps, with a minimum height of 44 so it
         // reads as multi-line even when empty.
-        var flavorText = BoundTextBox("FlavorText");
+        var flavorText = BoundTextBox("Description");
         flavorText.AcceptsReturn = true;
         flavorText.TextWrapping = TextWrapping.Wrap;
         flavorText.MinHeight = 44;
@@ -393,7 +394,7 @@ public partial class SkinCatalogEditorView : UserControl
         catalogList.Bind(ItemsControl.ItemsSourceProperty, new Binding("Skins"));
         // The list selection is what EditSelectedCommand and DeleteSelectedCommand act on.
         catalogList.Bind(SelectingItemsControl.SelectedItemProperty, new Binding("SelectedSkin"));
-        catalogList.Bind(Visual.IsVisibleProperty, new Binding("!IsEditing"));
+        catalogList.Bind(Visual.IsVisibleProperty, new Binding("!IsEditorOpen"));
         return catalogList;
     }
 
