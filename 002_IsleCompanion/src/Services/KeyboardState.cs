@@ -12,6 +12,7 @@ internal static class KeyboardState
 {
     private static readonly object Gate = new();
     private static nint _display;
+    private static string? _displayName;
     private static bool _opened;
 
     [DllImport("user32.dll")]
@@ -88,14 +89,17 @@ internal static class KeyboardState
         }
     }
 
+    /// <summary>
+    /// The connection to the display DISPLAY names, opened again when DISPLAY changes.
+    /// </summary>
     private static nint Display()
     {
-        if (_opened) return _display;
+        var name = Environment.GetEnvironmentVariable("DISPLAY");
         lock (Gate)
         {
-            if (_opened) return _display;
+            if (_opened && name == _displayName) return _display;
             _opened = true;
-            var name = Environment.GetEnvironmentVariable("DISPLAY");
+            _displayName = name;
             try
             {
                 _display = string.IsNullOrEmpty(name) ? 0 : XOpenDisplay(name);

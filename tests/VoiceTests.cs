@@ -1,0 +1,155 @@
+using System.Diagnostics;
+using System.Runtime.InteropServices;
+using Evolution.Shared.Auth;
+using IsleCompanion.Services;
+
+namespace IsleCompanion.Tests;
+
+[CollectionDefinition(nameof(VoiceTests), DisableParallelization = true)]
+public sealed class VoiceTestsCollection;
+
+/// <summary>
+/// Voice and hotkeys. Keys are pressed on an X display through XTest, as a keyboard would (an
+/// Xvfb is started when DISPLAY is unset); the voice engine is the stand-in in stubs/mumble. These
+/// tests change PATH and so run alone.
+/// </summary>
+[Collection(nameof(VoiceTests))]
+public sealed class VoiceTests
+{
+    [Fact]
+    public async Task ConnectPushToTalkDeafenAndDisconnectReachTheVoiceEngine()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        using var engine = new StandInEngine();
+        var settings = NewSettings();
+        settings.Settings.VoiceSettingsEnabled = true;
+        settings.Settings.VoicePushToTalkVirtualKey = 0x78; // F9
+        using var voice = new VoiceControlService(settings);
+        voice.Start();
+        using var publisher = NewPublisher(backend.CreateClient(), settings);
+        Assert.Equal("Disconnected", publisher.Status);
+
+        await publisher.ConnectVoiceAsync();
+        Assert.True(publisher.IsConnected);
+        Assert.Equal("Connected", publisher.Status);
+        await Keyboard.PressAsync(0xFFC6); // F9
+        voice.ToggleDeafen();
+        await Until(() => engine.Calls.Contains("rpc deaf"));
+        await publisher.DisconnectVoiceAsync();
+
+        Assert.True(publisher.IsDisconnected);
+        Assert.Equal("Disconnected", publisher.Status);
+        Assert.Matches(@"^connect mumble://[^@]+@127\.0\.0\.1:64738/", engine.Calls[0]);
+        Assert.Equal(["rpc starttalking", "rpc stoptalking", "rpc deaf", "close"], engine.Calls.Skip(1));
+    }
+
+    [Fact]
+    public async Task WithoutAVoiceEngineVoiceSaysNotInstalledAndNothingThrows()
+    {
+        var settings = NewSettings();
+        using var publisher = NewPublisher(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }, settings);
+        using var voice = new VoiceControlService(settings);
+        voice.Start();
+
+        await publisher.ConnectVoiceAsync();
+        voice.ToggleDeafen();
+
+        Assert.Equal("Not installed", publisher.Status);
+        Assert.Equal("Voice engine not installed", publisher.Title);
+        Assert.False(publisher.IsConnected);
+    }
+
+    private static SettingsService NewSettings()
+    {
+        var settings = new SettingsService(Path.Combine(Path.GetTempPath(), "voice-tests-" + Guid.NewGuid().ToString("N"), "settings.json"));
+        settings.Load();
+        return settings;
+    }
+
+    private static MumblePositionPublisher NewPublisher(HttpClient client, SettingsService settings)
+    {
+        var session = new AuthSession();
+        var api = new EvolutionApiService(client, session, new SessionStorageService(Path.GetTempPath()));
+        return new MumblePositionPublisher(api, new CurrentPlayerPositionCoordinator(api), session, settings);
+    }
+
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var waited = 0; !condition() && waited < 5000; waited += 20) await Task.Delay(20);
+        Assert.True(condition());
+    }
+
+    /// <summary>
+    /// Puts stubs/mumble first on the PATH with its own record, and takes it off again.
+    /// </summary>
+    private sealed class StandInEngine : IDisposable
+    {
+        private readonly string? _path = Environment.GetEnvironmentVariable("PATH");
+        private readonly string _directory = Path.Combine(Path.GetTempPath(), "mumble-standin-" + Guid.NewGuid().ToString("N"));
+
+        public StandInEngine()
+        {
+            var root = AppContext.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "stubs", "mumble"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
+            Environment.SetEnvironmentVariable("PATH", Path.Combine(root, "stubs", "mumble") + Path.PathSeparator + _path);
+            Environment.SetEnvironmentVariable("MUMBLE_STANDIN_DIR", _directory);
+        }
+
+        public string[] Calls => File.Exists(Path.Combine(_directory, "calls.log")) ? File.ReadAllLines(Path.Combine(_directory, "calls.log")) : [];
+
+        public void Dispose()
+        {
+            Environment.SetEnvironmentVariable("PATH", _path);
+            Environment.SetEnvironmentVariable("MUMBLE_STANDIN_DIR", null);
+        }
+    }
+
+    /// <summary>
+    /// Presses keys on the X display that the app's key state reads.
+    /// </summary>
+    private static class Keyboard
+    {
+        private static readonly nint Display = Open();
+
+        [DllImport("libX11.so.6")]
+        private static extern nint XOpenDisplay(string name);
+
+        [DllImport("libX11.so.6")]
+        private static extern byte XKeysymToKeycode(nint display, nuint keysym);
+
+        [DllImport("libX11.so.6")]
+        private static extern int XFlush(nint display);
+
+        [DllImport("libXtst.so.6")]
+        private static extern int XTestFakeKeyEvent(nint display, uint keycode, bool press, nuint delay);
+
+        /// <summary>
+        /// Holds the keys (X keysyms) down together, then lets them go.
+        /// </summary>
+        public static async Task PressAsync(params nuint[] keysyms)
+        {
+            foreach (var keysym in keysyms) XTestFakeKeyEvent(Display, XKeysymToKeycode(Display, keysym), true, 0);
+            XFlush(Display);
+            await Task.Delay(300);
+            foreach (var keysym in keysyms.Reverse()) XTestFakeKeyEvent(Display, XKeysymToKeycode(Display, keysym), false, 0);
+            XFlush(Display);
+            await Task.Delay(300);
+        }
+
+        private static nint Open()
+        {
+            if (string.IsNullOrEmpty(Environment.GetEnvironmentVariable("DISPLAY")))
+            {
+                var number = 90;
+                while (File.Exists($"/tmp/.X11-unix/X{number}")) number++;
+                // -terminate: the server quits when this test process, its last client, exits.
+                Process.Start(new ProcessStartInfo("Xvfb", $":{number} -nolisten tcp -terminate") { UseShellExecute = false, RedirectStandardError = true });
+                for (var waited = 0; !File.Exists($"/tmp/.X11-unix/X{number}") && waited < 10000; waited += 50) Thread.Sleep(50);
+                Environment.SetEnvironmentVariable("DISPLAY", $":{number}");
+            }
+            var display = XOpenDisplay(Environment.GetEnvironmentVariable("DISPLAY")!);
+            Assert.NotEqual(0, display);
+            return display;
+        }
+    }
+}
