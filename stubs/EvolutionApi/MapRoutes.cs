@@ -88,7 +88,8 @@ public static class MapRoutes
 
         app.MapPost("api/map-icons/purchase", (MapIconPurchase request, HttpContext http, StandInState state) =>
         {
-            string steamId = http.Caller().SteamId;
+            var caller = http.Caller();
+            string steamId = caller.SteamId;
             if (!MapIconCatalog.IsKnown(request.IconId))
             {
                 return StandInJson.Refuse(StatusCodes.Status404NotFound, "Unknown map icon.");
@@ -103,13 +104,14 @@ public static class MapRoutes
                 var owned = state.MapIcons.TryGetValue(steamId, out var icons) ? icons : state.MapIcons[steamId] = [];
                 if (request.IconId != "dot" && !owned.Contains(request.IconId))
                 {
-                    int balance = state.Wallets.GetValueOrDefault(steamId);
+                    int balance = state.Balance(caller);
                     if (balance < price)
                     {
                         return StandInJson.Refuse(StatusCodes.Status400BadRequest, $"Not enough Evo Coins: {balance:N0} of {price:N0}.");
                     }
-                    state.Wallets[steamId] = balance - price;
+                    balance = state.Credit(caller, -price);
                     owned.Add(request.IconId);
+                    state.Audit(caller, "Evo Coins", "PurchaseMapIcon", caller, "Map icon " + request.IconId, request.IconId, -price, balance);
                 }
                 return Results.Ok(IconProfile(state, steamId));
             }
