@@ -1,7 +1,11 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using Evolution.Shared.Auth;
+using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
+using Avalonia.Interactivity;
 using IsleCompanion.Services;
+using IsleCompanion.ViewModels;
+using IsleCompanion.Views;
 
 namespace IsleCompanion.Tests;
 
@@ -16,6 +20,63 @@ public sealed class VoiceTestsCollection;
 [Collection(nameof(VoiceTests))]
 public sealed class VoiceTests
 {
+    private const nuint Ctrl = 0xFFE3, Alt = 0xFFE9;
+
+    [AvaloniaFact]
+    public async Task HotkeyPressesToggleTheLiveMapOverlayAndDeafen()
+    {
+        var settings = NewSettings();
+        using var voice = new VoiceControlService(settings);
+        using var hotkeys = NewHotkeys(settings, voice);
+        var open = 0;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<MapOverlayWindow>((_, _) => open++);
+        using var closed = Window.WindowClosedEvent.AddClassHandler<MapOverlayWindow>((_, _) => open--);
+
+        Assert.StartsWith("Hotkeys ready", hotkeys.Apply(settings.Settings));
+        await Keyboard.PressAsync(Ctrl, Alt, 'm');
+        await Until(() => open == 1);
+        await Keyboard.PressAsync(Ctrl, Alt, 'm');
+        await Until(() => open == 0);
+        await Keyboard.PressAsync(Ctrl, Alt, 'd');
+        await Until(() => voice.IsDeafened);
+        await Keyboard.PressAsync(Ctrl, Alt, 'd');
+        await Until(() => !voice.IsDeafened);
+    }
+
+    [AvaloniaFact]
+    public async Task AHotkeyOnAKeyAlreadyInUseIsRefused()
+    {
+        var settings = NewSettings();
+        settings.Settings.VoicePushToTalkVirtualKey = settings.Settings.VoiceDeafenHotkeyVirtualKey;
+        settings.Settings.VoicePushToTalkModifiers = settings.Settings.VoiceDeafenHotkeyModifiers;
+        using var voice = new VoiceControlService(settings);
+        using var hotkeys = NewHotkeys(settings, voice);
+
+        Assert.EndsWith("Refused because its key is already in use: Toggle Deafen.", hotkeys.Apply(settings.Settings));
+        await Keyboard.PressAsync(Ctrl, Alt, 'd');
+        Assert.False(voice.IsDeafened);
+    }
+
+    [AvaloniaFact]
+    public async Task TheDeafenBadgeFollowsTheSettingAndTheDeafenState()
+    {
+        var settings = NewSettings();
+        using var voice = new VoiceControlService(settings);
+        DeafenOverlayWindow? badge = null;
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<DeafenOverlayWindow>((window, _) => badge = window);
+        using var closed = Window.WindowClosedEvent.AddClassHandler<DeafenOverlayWindow>((_, _) => badge = null);
+        using var overlay = new DeafenOverlayService(voice, settings);
+        string? Text() => ((badge?.Content as Border)?.Child as TextBlock)?.Text;
+
+        Assert.Contains("DEAFEN OFF", Text());
+        voice.ToggleDeafen();
+        await Until(() => Text()?.Contains("DEAFENED") == true);
+        settings.Settings.ShowDeafenOverlay = false;
+        await Until(() => badge is null);
+        settings.Settings.ShowDeafenOverlay = true;
+        await Until(() => Text()?.Contains("DEAFENED") == true);
+    }
+
     [Fact]
     public async Task ConnectPushToTalkDeafenAndDisconnectReachTheVoiceEngine()
     {
@@ -64,6 +125,13 @@ public sealed class VoiceTests
         var settings = new SettingsService(Path.Combine(Path.GetTempPath(), "voice-tests-" + Guid.NewGuid().ToString("N"), "settings.json"));
         settings.Load();
         return settings;
+    }
+
+    private static OverlayHotkeyService NewHotkeys(SettingsService settings, VoiceControlService voice)
+    {
+        var session = new AuthSession();
+        var api = new EvolutionApiService(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }, session, new SessionStorageService(Path.GetTempPath()));
+        return new OverlayHotkeyService(new MapViewModel(api, new CurrentPlayerPositionCoordinator(api), settings, false), voice);
     }
 
     private static MumblePositionPublisher NewPublisher(HttpClient client, SettingsService settings)

@@ -1,0 +1,15 @@
+// Test helper: the Avalonia application that [AvaloniaFact] tests run in, headless. Until App is in the build it is a
+// plain application with the Fluent theme; then it becomes AppBuilder.Configure<App>().
+using Avalonia;
+using Avalonia.Headless;
+
+[assembly: AvaloniaTestApplication(typeof(IsleCompanion.Tests.HeadlessTestApp))]
+
+namespace IsleCompanion.Tests;
+
+public sealed class HeadlessTestApp : Application
+{
+    public override void Initialize() => Styles.Add(new Avalonia.Themes.Fluent.FluentTheme());
+
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<HeadlessTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+}
