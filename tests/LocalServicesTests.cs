@@ -1,6 +1,7 @@
 using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Media;
+using EvolutionApi;
 using IsleCompanion.Services;
 
 namespace IsleCompanion.Tests;
@@ -57,5 +58,40 @@ public class LocalServicesTests
 
         File.WriteAllText(path, "0.0.1");
         Assert.True(new PatchNotesService(path).ShouldShow());
+    }
+
+    [Fact]
+    public async Task CallersAskingAtTheSameTimeShareOnePositionRequest()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var counter = new PositionRequestCounter { InnerHandler = new HttpClientHandler() };
+        var http = new HttpClient(counter) { BaseAddress = backend.BaseAddress };
+        var session = new AuthSession();
+        var storage = new SessionStorageService(Path.GetDirectoryName(TempFile("session.json")));
+        Assert.True((await new AuthenticationService(http, session, storage).LoginAsync("braterix", "admin-pass")).Succeeded);
+        lock (backend.State.Sync)
+        {
+            backend.State.GameState[session.SteamId] = new PlayerGameState { Online = true, DinosaurSpecies = "Utahraptor", GameX = 10, GameY = 20 };
+        }
+
+        var coordinator = new CurrentPlayerPositionCoordinator(new EvolutionApiService(http, session, storage));
+        var positions = await Task.WhenAll(coordinator.GetForDisplayAsync(default), coordinator.GetForDisplayAsync(default));
+
+        Assert.Equal(1, counter.Count);
+        Assert.Same(positions[0], positions[1]);
+        Assert.Equal(("Utahraptor", 20d), (positions[0]!.DinosaurSpecies, positions[0]!.GameY));
+        await coordinator.GetForDisplayAsync(default);
+        Assert.Equal(2, counter.Count);
+    }
+
+    private sealed class PositionRequestCounter : DelegatingHandler
+    {
+        public int Count;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (request.RequestUri!.AbsolutePath.EndsWith("api/map/me")) Interlocked.Increment(ref Count);
+            return base.SendAsync(request, cancellationToken);
+        }
     }
 }
