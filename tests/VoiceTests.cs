@@ -22,6 +22,8 @@ public sealed class VoiceTests
 {
     private const nuint Ctrl = 0xFFE3, Alt = 0xFFE9;
 
+    public VoiceTests() => Assert.NotEqual(0, Keyboard.Display);
+
     [AvaloniaFact]
     public async Task HotkeyPressesToggleTheLiveMapOverlayAndDeafen()
     {
@@ -84,7 +86,7 @@ public sealed class VoiceTests
         using var engine = new StandInEngine();
         var settings = NewSettings();
         settings.Settings.VoiceSettingsEnabled = true;
-        settings.Settings.VoicePushToTalkVirtualKey = 0x78; // F9
+        settings.Settings.VoicePushToTalkVirtualKey = 0x05; // Mouse 4
         using var voice = new VoiceControlService(settings);
         voice.Start();
         using var publisher = NewPublisher(backend.CreateClient(), settings);
@@ -93,7 +95,7 @@ public sealed class VoiceTests
         await publisher.ConnectVoiceAsync();
         Assert.True(publisher.IsConnected);
         Assert.Equal("Connected", publisher.Status);
-        await Keyboard.PressAsync(0xFFC6); // F9
+        await Keyboard.ClickAsync(8); // Mouse 4
         voice.ToggleDeafen();
         await Until(() => engine.Calls.Contains("rpc deaf"));
         await publisher.DisconnectVoiceAsync();
@@ -173,11 +175,14 @@ public sealed class VoiceTests
     }
 
     /// <summary>
-    /// Presses keys on the X display that the app's key state reads.
+    /// Presses keys and mouse buttons on the X display that the app's key state reads.
     /// </summary>
     private static class Keyboard
     {
-        private static readonly nint Display = Open();
+        /// <summary>
+        /// Opened first, so DISPLAY names the display before the app's classes look for one.
+        /// </summary>
+        public static readonly nint Display = Open();
 
         [DllImport("libX11.so.6")]
         private static extern nint XOpenDisplay(string name);
@@ -191,11 +196,27 @@ public sealed class VoiceTests
         [DllImport("libXtst.so.6")]
         private static extern int XTestFakeKeyEvent(nint display, uint keycode, bool press, nuint delay);
 
+        [DllImport("libXtst.so.6")]
+        private static extern int XTestFakeButtonEvent(nint display, uint button, bool press, nuint delay);
+
+        public static async Task ClickAsync(uint button)
+        {
+            await Task.Delay(100);
+            XTestFakeButtonEvent(Display, button, true, 0);
+            XFlush(Display);
+            await Task.Delay(300);
+            XTestFakeButtonEvent(Display, button, false, 0);
+            XFlush(Display);
+            await Task.Delay(300);
+        }
+
         /// <summary>
-        /// Holds the keys (X keysyms) down together, then lets them go.
+        /// Holds the keys (X keysyms) down together, then lets them go. The app first sees them up:
+        /// keys already held when hotkeys are applied do not fire.
         /// </summary>
         public static async Task PressAsync(params nuint[] keysyms)
         {
+            await Task.Delay(100);
             foreach (var keysym in keysyms) XTestFakeKeyEvent(Display, XKeysymToKeycode(Display, keysym), true, 0);
             XFlush(Display);
             await Task.Delay(300);

@@ -14,6 +14,7 @@ internal static class KeyboardState
     private static nint _display;
     private static string? _displayName;
     private static bool _opened;
+    private static bool _xinput;
 
     [DllImport("user32.dll")]
     private static extern short GetAsyncKeyState(int virtualKey);
@@ -31,8 +32,28 @@ internal static class KeyboardState
     private static extern nint XDefaultRootWindow(nint display);
 
     [DllImport("libX11.so.6")]
-    private static extern int XQueryPointer(nint display, nint window, out nint root, out nint child,
-        out int rootX, out int rootY, out int x, out int y, out uint mask);
+    private static extern int XQueryExtension(nint display, string name, out int opcode, out int firstEvent, out int firstError);
+
+    [DllImport("libX11.so.6")]
+    private static extern int XFree(nint data);
+
+    [DllImport("libXi.so.6")]
+    private static extern int XIQueryVersion(nint display, ref int major, ref int minor);
+
+    [DllImport("libXi.so.6")]
+    private static extern int XIQueryPointer(nint display, int deviceId, nint window, out nint root, out nint child,
+        out double rootX, out double rootY, out double x, out double y, out ButtonState buttons, out ModifierState modifiers, out ModifierState group);
+
+    private struct ButtonState
+    {
+        public int MaskLength;
+        public nint Mask;
+    }
+
+    private struct ModifierState
+    {
+        public int Base, Latched, Locked, Effective;
+    }
 
     /// <summary>
     /// Null when keys can be read; otherwise why not, for the services' status lines.
@@ -71,12 +92,9 @@ internal static class KeyboardState
         {
             var display = Display();
             if (display == 0) return false;
-            // Middle mouse is in the core pointer mask; Mouse 4/5 are not, so they never read as
-            // held on X11.
+            // Middle, Mouse 4 and Mouse 5 are X buttons 2, 8 and 9.
             if (virtualKey is 0x04 or 0x05 or 0x06)
-                return virtualKey == 0x04 &&
-                    XQueryPointer(display, XDefaultRootWindow(display), out _, out _, out _, out _, out _, out _, out var mask) != 0 &&
-                    (mask & (1u << 9)) != 0;
+                return IsButtonDown(display, virtualKey == 0x04 ? 2 : virtualKey + 3);
 
             var keys = new byte[32];
             XQueryKeymap(display, keys);
@@ -86,6 +104,25 @@ internal static class KeyboardState
                 if (code != 0 && (keys[code >> 3] & (1 << (code & 7))) != 0) return true;
             }
             return false;
+        }
+    }
+
+    /// <summary>
+    /// Mouse 4 and 5 are only in the XInput 2 button state, not in the core pointer mask. Device 2 is
+    /// the virtual core pointer, which every pointer's buttons reach.
+    /// </summary>
+    private static bool IsButtonDown(nint display, int button)
+    {
+        if (!_xinput ||
+            XIQueryPointer(display, 2, XDefaultRootWindow(display), out _, out _, out _, out _, out _, out _, out var buttons, out _, out _) == 0)
+            return false;
+        try
+        {
+            return button >> 3 < buttons.MaskLength && (Marshal.ReadByte(buttons.Mask, button >> 3) & (1 << (button & 7))) != 0;
+        }
+        finally
+        {
+            XFree(buttons.Mask);
         }
     }
 
@@ -100,15 +137,27 @@ internal static class KeyboardState
             if (_opened && name == _displayName) return _display;
             _opened = true;
             _displayName = name;
-            try
-            {
-                _display = string.IsNullOrEmpty(name) ? 0 : XOpenDisplay(name);
-            }
-            catch (Exception exception) when (exception is DllNotFoundException or EntryPointNotFoundException)
-            {
-                _display = 0;
-            }
+            _display = Open(() => string.IsNullOrEmpty(name) ? 0 : XOpenDisplay(name));
+            // XInput 2 requests are only made after the server has agreed to version 2.0.
+            int major = 2, minor = 0;
+            _xinput = _display != 0 && XQueryExtension(_display, "XInputExtension", out _, out _, out _) != 0 &&
+                Open(() => XIQueryVersion(_display, ref major, ref minor) == 0 ? 1 : 0) == 1;
             return _display;
+        }
+    }
+
+    /// <summary>
+    /// Zero when the X library (libX11, or libXi for the mouse buttons) is not installed.
+    /// </summary>
+    private static nint Open(Func<nint> call)
+    {
+        try
+        {
+            return call();
+        }
+        catch (Exception exception) when (exception is DllNotFoundException or EntryPointNotFoundException)
+        {
+            return 0;
         }
     }
 
