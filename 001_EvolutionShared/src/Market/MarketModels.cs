@@ -125,6 +125,14 @@ public sealed class AuctionCard
     public string Result => Winner.Length > 0 ? $"Winner: {Winner} — {HighestBid:N0} Evo Coins" : $"Seller: {Seller}";
     public int MinimumBid { get; set; }
     public int HighestBid { get; set; }
+    public int BidCount { get; set; }
+    public string BidCountText => BidCount == 1 ? "1 bid" : $"{BidCount:N0} bids";
+    /// <summary>
+    /// Counts down to EndsUtc while the auction is open; other statuses show the closing text.
+    /// </summary>
+    public string TimeLeftText => Status != "Open" ? ClosingText
+        : EndsUtc <= DateTimeOffset.UtcNow ? "Bidding closed"
+        : $"{(int)(EndsUtc - DateTimeOffset.UtcNow).TotalHours}h {(EndsUtc - DateTimeOffset.UtcNow).Minutes}m left";
     public DateTimeOffset EndsUtc { get; set; }
     public DateTimeOffset? CompletedUtc { get; set; }
     public bool IsSold => Status == "Sold";

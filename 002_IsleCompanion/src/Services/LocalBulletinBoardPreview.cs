@@ -481,7 +481,7 @@ public sealed class LocalBulletinBoardPreview
     }
     public Task InterestAsync(BulletinFlyer flyer, string note = "I'd like to arrange this job.")
         => ExecuteAsync(Command("Interest", flyer, null, note, ""),
-            () => Interest(flyer, note: note));
+            () => Interest(flyer, message: note));
     public Task CancelAsync(BulletinAgreement job, bool poster)
         => JobActionAsync(job.PosterCancelled || job.RespondentCancelled ? "ConfirmCancel" : "Cancel", job,
             () => Cancel(job, poster), reason: "Participant requested cancellation");
@@ -616,9 +616,9 @@ public sealed class LocalBulletinBoardPreview
         var jobs = new List<BulletinAgreement>();
         foreach (var j in state.Jobs)
         {
-            // Single throws if a job points at a post missing from the flyer list, such as a
-            // newspaper or event post. The whole snapshot is then rejected.
-            var flyer = flyers.Single(x => x.Id == j.PostId);
+            // A job whose post is missing from the flyer list, such as a newspaper or event post,
+            // is skipped so it cannot reject the whole snapshot.
+            if (flyers.FirstOrDefault(x => x.Id == j.PostId) is not { } flyer) continue;
             var job = Jobs.FirstOrDefault(x => x.ServerId == j.Id) ?? new BulletinAgreement(flyer, Resolve(j.RespondentId, j.Respondent), j.Message) { ServerId = j.Id };
             // The server's stage names are mapped onto local stages. "CancellationRequested" shows
             // as InProgress with the cancel flags set below. Any unrecognised name becomes
@@ -627,7 +627,7 @@ public sealed class LocalBulletinBoardPreview
                 _ => Enum.TryParse<BulletinStage>(j.Stage, out var stage) ? stage : BulletinStage.Expired };
             // At most one side is marked as having requested cancellation, because the server
             // reports a single CancellationBy id.
-            job.PosterCancelled = j.CancellationBy == state.Posts.Single(p => p.Id == j.PostId).AuthorId;
+            job.PosterCancelled = j.CancellationBy == state.Posts.First(p => p.Id == j.PostId).AuthorId;
             job.RespondentCancelled = j.CancellationBy == j.RespondentId;
             job.CancellationRequestedUtc = j.CancellationUtc;
             job.CompletionNote = j.CompletionNote; job.RejectionReason = j.Reason;
@@ -640,8 +640,12 @@ public sealed class LocalBulletinBoardPreview
         Jobs.Clear(); Jobs.AddRange(jobs);
         Announcements.Clear(); Announcements.AddRange(announcements);
         ModerationHistory.Clear();
+        // The record names the player who was paid or refunded, found among the snapshot's
+        // respondents and authors.
+        string Recipient(Guid? id) => id is not { } player ? "" : Resolve(player, state.Jobs.FirstOrDefault(j => j.RespondentId == player)?.Respondent
+            ?? state.Posts.FirstOrDefault(p => p.AuthorId == player)?.Author ?? "");
         ModerationHistory.AddRange(state.Decisions.Select(d => new BulletinModerationRecord(d.PostId,
-            state.Posts.FirstOrDefault(p => p.Id == d.PostId)?.Title ?? "Flyer", d.Action, d.Reason, d.Actor, d.Coins, d.At)));
+            state.Posts.FirstOrDefault(p => p.Id == d.PostId)?.Title ?? "Flyer", d.Action, d.Reason, Recipient(d.RecipientId), d.Coins, d.At)));
         ServerNewspaper = newspaper;
         ServerNewspaperPages = newspaperPages.ToArray();
         // Live admin rights come only from the server's CanModerate flag. A failed refresh clears

@@ -33,7 +33,7 @@ internal sealed class LocalMarketDemo
                 Gender = "Male", IsPrime = true, Details = $"Tyrannosaurus · Male · {growth}% · Prime",
                 SellerDescription = "Sample listing for reviewing the market. Photo and dinosaur attributes are examples.",
                 PhotoBase64 = photo,
-                MinimumBid = minimum, HighestBid = highest, LeadBidder = leader, EndsUtc = DateTimeOffset.UtcNow.AddHours(hours),
+                MinimumBid = minimum, HighestBid = highest, BidCount = highest > 0 ? 1 : 0, LeadBidder = leader, EndsUtc = DateTimeOffset.UtcNow.AddHours(hours),
                 Status = "Open", MutationSlots = "1=Reinforced Tendons,2=Reniculate Kidneys,3=None,4=Efficient Digestion",
                 ParentMutationSlots = "1=Efficient Digestion,2=None,3=None,4=None", ElderMutationSlotsA = "1=None,2=None,3=None,4=None",
                 ElderMutationSlotsB = "1=None,2=None,3=None,4=None"
@@ -90,7 +90,7 @@ internal sealed class LocalMarketDemo
         // 50.
         int charge = amount - (auction.IsLeading ? auction.HighestBid : 0);
         if (charge > board.Balance) return "Not enough demo coins. Reset the demo to start again.";
-        board.Balance -= charge; auction.HighestBid = amount; auction.LeadBidder = "You (demo)"; auction.IsLeading = true; auction.HasBid = true;
+        board.Balance -= charge; auction.HighestBid = amount; auction.BidCount++; auction.LeadBidder = "You (demo)"; auction.IsLeading = true; auction.HasBid = true;
         board.Notifications.Insert(0, $"Demo: you lead {auction.Dinosaur} at {amount:N0} coins.");
         return "";
     }

@@ -310,7 +310,7 @@ public sealed class BulletinFlyerDetailsWindow : Window
         }
         // The cancel flags are switched into the viewer's perspective: posterCancelled means the
         // viewer asked to cancel, and respondentCancelled means the other side did.
-        var ownPost = job.Flyer.Author == "You", posterCancelled = ownPost ? job.PosterCancelled : job.RespondentCancelled, respondentCancelled = ownPost ? job.RespondentCancelled : job.PosterCancelled;
+        bool ownPost = job.Flyer.Author == "You", posterCancelled = ownPost ? job.PosterCancelled : job.RespondentCancelled, respondentCancelled = ownPost ? job.RespondentCancelled : job.PosterCancelled;
         var other = Name(ownPost ? job.Respondent : job.Flyer.Author);
         var stage = job.Stage switch
         {

@@ -7,6 +7,7 @@ using Avalonia.Interactivity;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Media.Imaging;
+using Avalonia.Platform;
 using Avalonia.Platform.Storage;
 using Evolution.Shared.Bulletin;
 using IsleCompanion.Services;
@@ -15,20 +16,20 @@ namespace IsleCompanion.Views;
 
 public sealed partial class BulletinStreamDetailsWindow : Window
 {
-    public BulletinStreamDetailsWindow(LocalBulletinBoardPreview board, BulletinAnnouncement item)
+    public BulletinStreamDetailsWindow(LocalBulletinBoardPreview board, BulletinAnnouncement item, bool moderationMode)
     {
-        // This is computed once, from the link as it was at open; it picks the button label and
-        // the expand-resize behaviour.
-        var stream = IsBulletinStreamUrl(item.QuickLinks.Url);
+        // This is computed once, from the kind at open; it picks the button label and the
+        // expand-resize behaviour.
+        var stream = item.Kind == "Stream";
         Width = 560;
         Height = 330;
         MinWidth = 500;
         MinHeight = 330;
         MaxHeight = 440;
         SizeToContent = SizeToContent.Manual;
-        Icon = App.GetWindowIcon();
+        Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://IsleCompanion/Assets/EvolutionCompanion.ico")));
         Title = item.Title;
-        Background = (IBrush?)this.FindResource("WindowBackground") ?? Brushes.Black;
+        Background = (IBrush?)this.FindResource("WindowBackgroundBrush") ?? Brushes.Black;
         // Escape is marked handled before the window closes, so it does not reach other handlers.
         KeyDown += (_, e) =>
         {
@@ -42,7 +43,7 @@ public sealed partial class BulletinStreamDetailsWindow : Window
         var panel = new StackPanel { Spacing = 12 };
         panel.Children.Add(new TextBlock
         {
-            Text = item.Category + "  •  " + item.PostedBy,
+            Text = item.Kind,
             FontFamily = FontFamily.Parse("Consolas, Menlo, Calibri, Arial, sans-serif"),
             FontSize = 11,
             FontWeight = FontWeight.SemiBold,
@@ -59,20 +60,20 @@ public sealed partial class BulletinStreamDetailsWindow : Window
         });
         panel.Children.Add(new TextBlock
         {
-            Text = $"Posted {item.PostedUtc.ToLocalTime():g}",
+            Text = item.StartsUtc is { } starts ? $"{starts.ToLocalTime():g} – {item.ExpiresUtc.ToLocalTime():g}" : $"Until {item.ExpiresUtc.ToLocalTime():g}",
             FontFamily = FontFamily.Parse("Consolas, Menlo, Calibri, Arial, sans-serif"),
             FontSize = 11,
             Foreground = (IBrush?)this.FindResource("TextFaintBrush") ?? Brushes.Gray
         });
         panel.Children.Add(new TextBlock
         {
-            Text = item.Message,
+            Text = item.Description,
             FontFamily = FontFamily.Parse("Consolas, Menlo, Calibri, Arial, sans-serif"),
             FontSize = 13,
             Foreground = (IBrush?)this.FindResource("TextSoftBrush") ?? Brushes.Silver,
             TextWrapping = TextWrapping.Wrap
         });
-        var image = BulletinImageStore.GetBytes(AppPaths.RootDirectory, item);
+        var image = item.Image;
         // A null or empty byte array means there is no picture, and the image button is left out
         // entirely.
         if (image is { Length: > 0 })
@@ -98,9 +99,8 @@ public sealed partial class BulletinStreamDetailsWindow : Window
         }
         TextBlock? status = null;
         Uri? url = null;
-        // A link that is blank or fails normalization produces no button and no status line.
-        if (!string.IsNullOrWhiteSpace(item.QuickLinks.Url)
-            && BulletinUrlSecurity.TryNormalize(item.QuickLinks.Url, out var uri, out _, out _))
+        // An ad without a link produces no button and no status line.
+        if (item.StreamUrl is { } uri)
         {
             url = uri;
             var visit = new Button
@@ -145,9 +145,9 @@ public sealed partial class BulletinStreamDetailsWindow : Window
             panel.Children.Add(visit);
             panel.Children.Add(status);
         }
-        // The moderation tools stay hidden, along with their expander, unless officer access is
-        // configured locally.
-        var moderation = new StackPanel { Spacing = 10, IsVisible = LocalOfficerAccess.IsConfigured };
+        // The moderation tools stay hidden, along with their expander, unless a moderator opened
+        // the ad from the admin tab.
+        var moderation = new StackPanel { Spacing = 10, IsVisible = board.CanModerate && moderationMode };
         var reason = new TextBox
         {
             AcceptsReturn = true,
@@ -252,7 +252,7 @@ public sealed partial class BulletinStreamDetailsWindow : Window
         var footer = new Expander
         {
             Header = "Moderation",
-            IsVisible = LocalOfficerAccess.IsConfigured,
+            IsVisible = board.CanModerate && moderationMode,
             Content = moderation
         };
         footer.PropertyChanged += (_, e) =>
@@ -280,5 +280,14 @@ public sealed partial class BulletinStreamDetailsWindow : Window
         // applyHeight.
         panel.Width = Width - 48;
         Opened += applyHeight;
+    }
+}
+
+file static class ButtonClickExtensions
+{
+    public static Button OnClick(this Button button, Action action)
+    {
+        button.Click += (_, _) => action();
+        return button;
     }
 }
