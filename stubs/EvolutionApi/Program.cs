@@ -27,6 +27,8 @@ public static class Program
         app.MapGameStateRoutes();
         app.MapMapRoutes();
         app.MapAdminRoutes();
+        app.MapMarketRoutes();
+        app.MapBulletinRoutes();
         return app;
     }
 }
