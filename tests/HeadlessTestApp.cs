@@ -4,6 +4,8 @@ using Avalonia;
 using Avalonia.Headless;
 
 [assembly: AvaloniaTestApplication(typeof(IsleCompanion.Tests.HeadlessTestApp))]
+// The app keeps process-wide state (theme resources, settings and data folders), so tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace IsleCompanion.Tests;
 
