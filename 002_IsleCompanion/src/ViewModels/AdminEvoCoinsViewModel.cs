@@ -125,11 +125,12 @@ public sealed class AdminEvoCoinsViewModel : ViewModelBase
         StatusMessage = $"Granting {amount:N0} Evo Coins to {SelectedAccount.Username}...";
         var result = await _api.GrantAdminEvoCoinsAsync(new GrantEvoCoinsRequest { SteamId = SelectedAccount.SteamId, Amount = amount, Reason = Reason });
         if (!result.Succeeded || result.Value is null) { StatusMessage = result.Error; IsBusy = false; return; }
-        StatusMessage = $"Granted {result.Value.Amount:N0} Evo Coins to {result.Value.Username}. New balance: {result.Value.Balance:N0}.";
         // IsBusy is cleared before the reload because LoadAsync sets it again, and the reload
-        // brings in the new balance.
+        // brings in the new balance. The outcome is shown after it, so the reload's count does
+        // not replace it.
         IsBusy = false;
         await LoadAsync();
+        StatusMessage = $"Granted {result.Value.Amount:N0} Evo Coins to {result.Value.Username}. New balance: {result.Value.Balance:N0}.";
     }
 
     private async Task DeductAsync()
@@ -142,8 +143,8 @@ public sealed class AdminEvoCoinsViewModel : ViewModelBase
         StatusMessage = $"Subtracting {amount:N0} Evo Coins from {SelectedAccount.Username}...";
         var result = await _api.DeductAdminEvoCoinsAsync(new DeductEvoCoinsRequest { SteamId = SelectedAccount.SteamId, Amount = amount, Reason = Reason });
         if (!result.Succeeded || result.Value is null) { StatusMessage = result.Error; IsBusy = false; return; }
-        StatusMessage = $"Subtracted {result.Value.Amount:N0} Evo Coins from {result.Value.Username}. New balance: {result.Value.Balance:N0}.";
         IsBusy = false;
         await LoadAsync();
+        StatusMessage = $"Subtracted {result.Value.Amount:N0} Evo Coins from {result.Value.Username}. New balance: {result.Value.Balance:N0}.";
     }
 }
