@@ -10,6 +10,8 @@ using IsleCompanion.ViewModels;
 
 namespace IsleCompanion.Tests;
 
+// Runs apart from the voice tests, whose key presses are timed: these tests start backends and view models that load the machine.
+[Collection(nameof(VoiceTests))]
 public class AdminTests
 {
     private const string Owner = "76561190000000002", Admin = "76561190000000001", Player = "76561190000000003", Player2 = "76561190000000004";
