@@ -1,8 +1,11 @@
 using Avalonia;
 using Avalonia.Controls;
+using Avalonia.Headless.XUnit;
 using Avalonia.Media;
 using EvolutionApi;
 using IsleCompanion.Services;
+using IsleCompanion.ViewModels;
+using IsleCompanion.Views;
 
 namespace IsleCompanion.Tests;
 
@@ -95,3 +98,36 @@ public class LocalServicesTests
         }
     }
 }
+
+/// <summary>
+/// Runs with the voice tests, whose hotkeys open the same overlays.
+/// </summary>
+[Collection(nameof(VoiceTests))]
+public class OverlayWindowManagerTests
+{
+    [AvaloniaFact]
+    public void AtMostOneLiveMapOverlayAndOnePrimeTrackerAreOpen()
+    {
+        var settings = new SettingsService(Path.Combine(Directory.CreateTempSubdirectory("overlays-").FullName, "settings.json"));
+        settings.Load();
+        var api = new EvolutionApiService(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }, new AuthSession(), new SessionStorageService(Path.GetTempPath()));
+        var map = new MapViewModel(api, new CurrentPlayerPositionCoordinator(api), settings, false);
+        var open = new List<Window>();
+        using var opened = Window.WindowOpenedEvent.AddClassHandler<Window>((window, _) => open.Add(window));
+        using var closed = Window.WindowClosedEvent.AddClassHandler<Window>((window, _) => open.Remove(window));
+
+        OverlayWindowManager.ShowMapOverlay(map);
+        OverlayWindowManager.ShowMapOverlay(map);
+        OverlayWindowManager.ShowPrimeTracker(map);
+        OverlayWindowManager.TogglePrimeTracker(map);
+        OverlayWindowManager.TogglePrimeTracker(map);
+        Assert.Equal([typeof(MapOverlayWindow), typeof(PrimeTrackerOverlayWindow)], open.Select(window => window.GetType()));
+
+        OverlayWindowManager.CloseAll();
+        Assert.Empty(open);
+        OverlayWindowManager.ToggleMapOverlay(map);
+        Assert.IsType<MapOverlayWindow>(Assert.Single(open));
+        OverlayWindowManager.CloseAll();
+    }
+}
+
