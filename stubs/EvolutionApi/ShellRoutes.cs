@@ -30,7 +30,7 @@ public static class ShellRoutes
 
         app.MapGet("api/seasonal-decorations", (StandInState state) => Results.Ok(state.SeasonalDecorations));
 
-        app.MapPut("api/seasonal-decorations", (SetSeasonalDecorationsRequest request, StandInState state) =>
+        app.MapPut("api/seasonal-decorations", (SetSeasonalDecorationsRequest request, HttpContext http, StandInState state) =>
         {
             if (!DecorationSeasons.IsValid(request.Season))
             {
@@ -43,6 +43,7 @@ public static class ShellRoutes
                     return StandInJson.Refuse(StatusCodes.Status409Conflict, "The decorations were changed by someone else. Reload and try again.");
                 }
                 state.SeasonalDecorations = new SeasonalDecorationSettings(request.Season, state.SeasonalDecorations.Revision + 1);
+                state.Audit(http.Caller(), "Seasonal", "SetSeasonalDecorations", null, request.Season);
                 return Results.Ok(state.SeasonalDecorations);
             }
         }).RequireAuthorization(AuthorizationPolicies.AdminOnly);
