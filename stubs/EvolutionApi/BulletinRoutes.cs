@@ -73,7 +73,7 @@ public static class BulletinRoutes
             PlayerId = viewer.Id,
             Username = viewer.Username,
             CanModerate = moderator,
-            Balance = state.BalanceOf(viewer),
+            Balance = state.Balance(viewer),
             Held = state.BulletinJobs.Where(j => j.Held && j.PayerId == viewer.Id).Sum(j => Post(state, j).Price)
                 + state.BulletinPosts.Where(p => p.RewardHeld && p.AuthorId == viewer.Id).Sum(p => p.Price),
             Posts = [.. state.BulletinPosts],
@@ -118,7 +118,7 @@ public static class BulletinRoutes
         if (post.Kind != "Wanted") return;
         if (post.RewardHeld)
         {
-            state.AddCoins(post.AuthorId, post.Price);
+            state.Credit(post.AuthorId, post.Price);
             post.RewardHeld = false;
             Log(state, post, null, actor, "Bounty refunded", reason, post.AuthorId, post.Price);
         }
@@ -131,7 +131,7 @@ public static class BulletinRoutes
     /// </summary>
     private static void PayBounty(StandInState state, BulletinPost post, BulletinJob job, StandInAccount actor, string reason)
     {
-        state.AddCoins(job.RespondentId, post.Price);
+        state.Credit(job.RespondentId, post.Price);
         post.RewardHeld = false;
         post.Closed = true;
         foreach (var other in state.BulletinJobs.Where(j => j.PostId == post.Id && j != job && (j.Stage == "Hunting" || PendingClaim(post, j)))) other.Stage = "Cancelled";
@@ -208,7 +208,7 @@ public static class BulletinRoutes
                     {
                         if (each.Held)
                         {
-                            state.AddCoins(each.PayerId, post.Price);
+                            state.Credit(each.PayerId, post.Price);
                             each.Held = false;
                             each.Stage = "Cancelled";
                             Log(state, post, each, caller, "Cancelled and refunded", reason, each.PayerId, post.Price);
@@ -230,8 +230,8 @@ public static class BulletinRoutes
                 if (!author || job.Stage != "Interested") return "This action is no longer available.";
                 if (!IsOpen(post)) return "This flyer has expired. Existing jobs can still be finished.";
                 if (Active(state, post)) return "Finish or cancel the current job before accepting another person.";
-                if (state.FindAccount(job.PayerId) is not { } payer || state.BalanceOf(payer) < post.Price) return "Not enough coins. The job has not started and no coins were held.";
-                state.AddCoins(payer.Id, -post.Price);
+                if (state.FindAccount(job.PayerId) is not { } payer || state.Balance(payer) < post.Price) return "Not enough coins. The job has not started and no coins were held.";
+                state.Credit(payer.Id, -post.Price);
                 job.Held = true;
                 job.Stage = "InProgress";
                 return null;
@@ -243,7 +243,7 @@ public static class BulletinRoutes
             case "Pay":
                 if (job.PayerId != caller.Id || job.Stage != "AwaitingCompletion") return "This action is no longer available.";
                 if (job.CancellationBy is not null) return "Cancellation is pending. Completion and payment are paused.";
-                state.AddCoins(job.WorkerId, post.Price);
+                state.Credit(job.WorkerId, post.Price);
                 job.Held = false;
                 job.Stage = "Completed";
                 return null;
@@ -262,7 +262,7 @@ public static class BulletinRoutes
                     return null;
                 }
                 if (job.CancellationBy == caller.Id) return "You already asked to cancel. The other side has to agree.";
-                state.AddCoins(job.PayerId, post.Price);
+                state.Credit(job.PayerId, post.Price);
                 job.Held = false;
                 job.Stage = "Cancelled";
                 return null;
@@ -312,7 +312,7 @@ public static class BulletinRoutes
                 }
                 if (!job.Held) return "This job has no held coins to resolve.";
                 var recipient = pay ? job.WorkerId : job.PayerId;
-                state.AddCoins(recipient, post.Price);
+                state.Credit(recipient, post.Price);
                 job.Held = false;
                 job.Stage = pay ? "Completed" : "Cancelled";
                 Log(state, post, job, caller, pay ? "Paid worker" : "Cancelled and refunded", reason, recipient, post.Price);
@@ -343,13 +343,13 @@ public static class BulletinRoutes
                     return "This player already has an active or unresolved bounty.";
                 if (bounties.Any(p => p.ExpiresUtc > now)) return "This player cannot receive another bounty until 48 hours after their last bounty was posted.";
                 if (state.BulletinPosts.Count(p => p.Kind == "Wanted" && IsOpen(p)) >= 5) return "The board already has five active bounties.";
-                if (state.BalanceOf(caller) < c.Price) return "Not enough coins to hold the bounty reward.";
+                if (state.Balance(caller) < c.Price) return "Not enough coins to hold the bounty reward.";
             }
             var images = c.ImagesBase64.Select(image => Store(state, image)).ToList();
             if (images.Any(id => id is null)) return "Use a PNG or JPG image of 8 MB or less.";
             if (c.Kind == "Wanted")
             {
-                state.AddCoins(caller.Id, -c.Price);
+                state.Credit(caller.Id, -c.Price);
                 post.RewardHeld = true;
             }
             post.Terms = terms;

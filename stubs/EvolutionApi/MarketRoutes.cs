@@ -16,13 +16,11 @@ public sealed partial class StandInState
     public StandInAccount? FindAccount(Guid id) => Accounts.FirstOrDefault(account => account.Id == id);
 
     /// <summary>
-    /// Evo Coins available to spend (coins held in bids or jobs are already taken out).
+    /// Adds a (signed) amount to a player's wallet, found by account id. Call inside lock (Sync).
     /// </summary>
-    public int BalanceOf(StandInAccount account) => Wallets.GetValueOrDefault(account.SteamId);
-
-    public void AddCoins(Guid playerId, int coins)
+    public void Credit(Guid playerId, int amount)
     {
-        if (FindAccount(playerId) is { } account) Wallets[account.SteamId] = BalanceOf(account) + coins;
+        if (FindAccount(playerId) is { } account) Credit(account, amount);
     }
 
     /// <summary>
@@ -52,7 +50,7 @@ public sealed partial class StandInState
             }
             listing.Card.Status = "Sold";
             listing.Card.Winner = FindAccount(winnerId)?.Username ?? "";
-            AddCoins(listing.SellerId, listing.Card.HighestBid);
+            Credit(listing.SellerId, listing.Card.HighestBid);
             if (StoredDinos.FirstOrDefault(d => d.Id == listing.StoredDinoId) is { } dino)
             {
                 dino.PlayerId = winnerId;
@@ -158,7 +156,7 @@ public static class MarketRoutes
                         : listing!.SellerId == bidder.Id ? "You cannot bid on your own listing."
                         : request.Amount < Math.Max(card.MinimumBid, card.HighestBid + 1) || request.Amount > MaxCoins
                             ? $"Bid at least {Math.Max(card.MinimumBid, card.HighestBid + 1):N0} Evo Coins, up to 10,000,000."
-                        : charge > state.BalanceOf(bidder) ? "Not enough Evo Coins for this bid."
+                        : charge > state.Balance(bidder) ? "Not enough Evo Coins for this bid."
                         : slot == 0 ? "You need an empty storage slot to bid. Free or buy a slot first."
                         : null;
                     if (refusal is not null)
@@ -168,11 +166,11 @@ public static class MarketRoutes
                     }
                     if (!leading && listing!.LeaderId is { } outbidId)
                     {
-                        state.AddCoins(outbidId, card!.HighestBid);
+                        state.Credit(outbidId, card!.HighestBid);
                         state.FindAccount(outbidId)?.PendingBidSlotNumbers.Remove(listing.LeaderSlot);
                         state.Notify(outbidId, $"You were outbid on {card.DisplayTitle}. Your {card.HighestBid:N0} Evo Coins and slot are released.");
                     }
-                    state.AddCoins(bidder.Id, -charge);
+                    state.Credit(bidder.Id, -charge);
                     listing!.LeaderId = bidder.Id;
                     listing.LeaderSlot = slot;
                     bidder.PendingBidSlotNumbers.Add(slot);
@@ -204,7 +202,7 @@ public static class MarketRoutes
                     state.ReleaseSlots(listing);
                     if (listing.LeaderId is { } leaderId)
                     {
-                        state.AddCoins(leaderId, listing.Card.HighestBid);
+                        state.Credit(leaderId, listing.Card.HighestBid);
                         state.Notify(leaderId, $"{listing.Card.DisplayTitle} was cancelled by the seller. Your {listing.Card.HighestBid:N0} Evo Coins and slot are released.");
                     }
                 }
@@ -256,7 +254,7 @@ public static class MarketRoutes
                 Id = d.Id, SlotNumber = d.SlotNumber,
                 Description = $"{d.DisplayName} · {d.DinosaurType} · {d.GrowthPercent:0.#}% · {(d.IsPrimeElder ? "Prime" : "Not Prime")}"
             })],
-            Balance = state.BalanceOf(viewer),
+            Balance = state.Balance(viewer),
             HeldCoins = state.MarketListings.Where(l => l.Card.Status == "Open" && l.LeaderId == viewer.Id).Sum(l => (long)l.Card.HighestBid),
             Notifications = [.. state.MarketNotifications.GetValueOrDefault(viewer.Id, []).Take(20)]
         };

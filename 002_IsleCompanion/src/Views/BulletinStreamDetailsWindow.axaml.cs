@@ -29,7 +29,7 @@ public sealed partial class BulletinStreamDetailsWindow : Window
         SizeToContent = SizeToContent.Manual;
         Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://IsleCompanion/Assets/EvolutionCompanion.ico")));
         Title = item.Title;
-        Background = (IBrush?)this.FindResource("WindowBackgroundBrush") ?? Brushes.Black;
+        Background = this.FindResource("WindowBackgroundBrush") as IBrush ?? Brushes.Black;
         // Escape is marked handled before the window closes, so it does not reach other handlers.
         KeyDown += (_, e) =>
         {
@@ -47,7 +47,7 @@ public sealed partial class BulletinStreamDetailsWindow : Window
             FontFamily = FontFamily.Parse("Consolas, Menlo, Calibri, Arial, sans-serif"),
             FontSize = 11,
             FontWeight = FontWeight.SemiBold,
-            Foreground = (IBrush?)this.FindResource("TextFaintBrush") ?? Brushes.Gray
+            Foreground = this.FindResource("SecondaryTextBrush") as IBrush ?? Brushes.Gray
         });
         panel.Children.Add(new TextBlock
         {
@@ -55,7 +55,7 @@ public sealed partial class BulletinStreamDetailsWindow : Window
             FontFamily = FontFamily.Parse("Consolas, Menlo, Calibri, Arial, sans-serif"),
             FontSize = 19,
             FontWeight = FontWeight.Bold,
-            Foreground = (IBrush?)this.FindResource("HeroTextBrush") ?? Brushes.White,
+            Foreground = this.FindResource("PrimaryTextBrush") as IBrush ?? Brushes.White,
             TextWrapping = TextWrapping.Wrap
         });
         panel.Children.Add(new TextBlock
@@ -63,14 +63,14 @@ public sealed partial class BulletinStreamDetailsWindow : Window
             Text = item.StartsUtc is { } starts ? $"{starts.ToLocalTime():g} – {item.ExpiresUtc.ToLocalTime():g}" : $"Until {item.ExpiresUtc.ToLocalTime():g}",
             FontFamily = FontFamily.Parse("Consolas, Menlo, Calibri, Arial, sans-serif"),
             FontSize = 11,
-            Foreground = (IBrush?)this.FindResource("TextFaintBrush") ?? Brushes.Gray
+            Foreground = this.FindResource("SecondaryTextBrush") as IBrush ?? Brushes.Gray
         });
         panel.Children.Add(new TextBlock
         {
             Text = item.Description,
             FontFamily = FontFamily.Parse("Consolas, Menlo, Calibri, Arial, sans-serif"),
             FontSize = 13,
-            Foreground = (IBrush?)this.FindResource("TextSoftBrush") ?? Brushes.Silver,
+            Foreground = this.FindResource("SecondaryTextBrush") as IBrush ?? Brushes.Silver,
             TextWrapping = TextWrapping.Wrap
         });
         var image = item.Image;
@@ -165,7 +165,7 @@ public sealed partial class BulletinStreamDetailsWindow : Window
             Text = "This provides an early review tool only. It is not a user information database, and it does not mean a bad ticket, banned player, or account status.",
             FontFamily = FontFamily.Parse("Consolas, Menlo, Calibri, Arial, sans-serif"),
             FontSize = 11,
-            Foreground = (IBrush?)this.FindResource("TextFaintBrush") ?? Brushes.Gray,
+            Foreground = this.FindResource("SecondaryTextBrush") as IBrush ?? Brushes.Gray,
             TextWrapping = TextWrapping.Wrap
         });
         moderation.Children.Add(reason);
@@ -179,7 +179,7 @@ public sealed partial class BulletinStreamDetailsWindow : Window
             Text = "Close this advertisement for all official companion users?",
             FontFamily = FontFamily.Parse("Consolas, Menlo, Calibri, Arial, sans-serif"),
             FontSize = 12,
-            Foreground = (IBrush?)this.FindResource("TextStrongBrush") ?? Brushes.White,
+            Foreground = this.FindResource("PrimaryTextBrush") as IBrush ?? Brushes.White,
             TextWrapping = TextWrapping.Wrap
         });
         var options = new StackPanel
@@ -219,7 +219,7 @@ public sealed partial class BulletinStreamDetailsWindow : Window
         {
             FontFamily = FontFamily.Parse("Consolas, Menlo, Calibri, Arial, sans-serif"),
             FontSize = 11,
-            Foreground = (IBrush?)this.FindResource("Gold") ?? Brushes.Gold,
+            Foreground = this.FindResource("AccentBrush") as IBrush ?? Brushes.Gold,
             IsVisible = false,
             TextWrapping = TextWrapping.Wrap
         };
