@@ -201,7 +201,7 @@ public sealed class VoiceTests
 
         public static async Task ClickAsync(uint button)
         {
-            await Task.Delay(100);
+            await Task.Delay(200);
             XTestFakeButtonEvent(Display, button, true, 0);
             XFlush(Display);
             await Task.Delay(300);
@@ -216,7 +216,7 @@ public sealed class VoiceTests
         /// </summary>
         public static async Task PressAsync(params nuint[] keysyms)
         {
-            await Task.Delay(100);
+            await Task.Delay(200);
             foreach (var keysym in keysyms) XTestFakeKeyEvent(Display, XKeysymToKeycode(Display, keysym), true, 0);
             XFlush(Display);
             await Task.Delay(300);
