@@ -71,6 +71,8 @@ public partial class MapOverlayWindow : Window
         // to 21 resize moves it 3 left and 3 up.
         PlayerMarker.SizeChanged += (_, e) =>
         {
+            // The first layout of a marker placed while hidden only gives it the size it was placed with.
+            if (e.PreviousSize.Width <= 0 || e.PreviousSize.Height <= 0) return;
             var left = Canvas.GetLeft(PlayerMarker);
             var top = Canvas.GetTop(PlayerMarker);
             if (double.IsFinite(left)) Canvas.SetLeft(PlayerMarker, left + (e.PreviousSize.Width - e.NewSize.Width) / 2);

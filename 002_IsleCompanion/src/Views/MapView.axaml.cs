@@ -90,6 +90,8 @@ public partial class MapView : UserControl
         // left by −3.
         PlayerMarker.SizeChanged += (_, e) =>
         {
+            // The first layout of a marker placed while hidden only gives it the size it was placed with.
+            if (e.PreviousSize.Width <= 0 || e.PreviousSize.Height <= 0) return;
             var left = Canvas.GetLeft(PlayerMarker); var top = Canvas.GetTop(PlayerMarker);
             if (double.IsFinite(left)) Canvas.SetLeft(PlayerMarker, left + (e.PreviousSize.Width - e.NewSize.Width) / 2);
             if (double.IsFinite(top)) Canvas.SetTop(PlayerMarker, top + (e.PreviousSize.Height - e.NewSize.Height) / 2);
