@@ -344,6 +344,7 @@ public partial class SettingsViewModel : ViewModelBase
     {
         MapCaptureButtonText = "Listening...";
         PrimeCaptureButtonText = "Set Hotkey";
+        VoiceDeafenCaptureButtonText = "Set Hotkey";
         HotkeyStatus = "Listening for the Live Map hotkey. Press Esc to cancel.";
     }
 
@@ -351,6 +352,7 @@ public partial class SettingsViewModel : ViewModelBase
     {
         PrimeCaptureButtonText = "Listening...";
         MapCaptureButtonText = "Set Hotkey";
+        VoiceDeafenCaptureButtonText = "Set Hotkey";
         HotkeyStatus = "Listening for the Prime Tracker hotkey. Press Esc to cancel.";
     }
 
