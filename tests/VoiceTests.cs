@@ -20,7 +20,7 @@ public sealed class VoiceTestsCollection;
 [Collection(nameof(VoiceTests))]
 public sealed class VoiceTests
 {
-    private const nuint Ctrl = 0xFFE3, Alt = 0xFFE9;
+    private const nuint Ctrl = 0xFFE3, Alt = 0xFFE9, Shift = 0xFFE1;
 
     public VoiceTests() => Assert.NotEqual(0, Keyboard.Display);
 
@@ -28,6 +28,8 @@ public sealed class VoiceTests
     public async Task HotkeyPressesToggleTheLiveMapOverlayAndDeafen()
     {
         var settings = NewSettings();
+        // Ctrl + Shift + F8 for the map, apart from the default keys that other tests' main windows may still hold.
+        (settings.Settings.MapOverlayHotkeyVirtualKey, settings.Settings.MapOverlayHotkeyModifiers) = (0x77, 0x6);
         using var voice = new VoiceControlService(settings);
         using var hotkeys = NewHotkeys(settings, voice);
         var open = 0;
@@ -35,9 +37,9 @@ public sealed class VoiceTests
         using var closed = Window.WindowClosedEvent.AddClassHandler<MapOverlayWindow>((_, _) => open--);
 
         Assert.StartsWith("Hotkeys ready", hotkeys.Apply(settings.Settings));
-        await Keyboard.PressAsync(Ctrl, Alt, 'm');
+        await Keyboard.PressAsync(Ctrl, Shift, 0xFFC5);
         await Until(() => open == 1);
-        await Keyboard.PressAsync(Ctrl, Alt, 'm');
+        await Keyboard.PressAsync(Ctrl, Shift, 0xFFC5);
         await Until(() => open == 0);
         await Keyboard.PressAsync(Ctrl, Alt, 'd');
         await Until(() => voice.IsDeafened);
@@ -66,7 +68,7 @@ public sealed class VoiceTests
         using var voice = new VoiceControlService(settings);
         DeafenOverlayWindow? badge = null;
         using var opened = Window.WindowOpenedEvent.AddClassHandler<DeafenOverlayWindow>((window, _) => badge = window);
-        using var closed = Window.WindowClosedEvent.AddClassHandler<DeafenOverlayWindow>((_, _) => badge = null);
+        using var closed = Window.WindowClosedEvent.AddClassHandler<DeafenOverlayWindow>((window, _) => badge = window == badge ? null : badge);
         using var overlay = new DeafenOverlayService(voice, settings);
         string? Text() => ((badge?.Content as Border)?.Child as TextBlock)?.Text;
 
