@@ -1,5 +1,9 @@
 using System.Net.Http.Headers;
+using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
+using Avalonia.Logging;
+using Avalonia.LogicalTree;
+using Avalonia.Threading;
 using Evolution.Shared.Auth;
 using Evolution.Shared.Models;
 using Evolution.Shared.Rewards;
@@ -7,11 +11,10 @@ using Evolution.Shared.Seasons;
 using EvolutionApi;
 using IsleCompanion.Services;
 using IsleCompanion.ViewModels;
+using IsleCompanion.Views;
 
 namespace IsleCompanion.Tests;
 
-// Runs apart from the voice tests, whose key presses are timed: these tests start backends and view models that load the machine.
-[Collection(nameof(VoiceTests))]
 public class AdminTests
 {
     private const string Owner = "76561190000000002", Admin = "76561190000000001", Player = "76561190000000003", Player2 = "76561190000000004";
@@ -319,5 +322,70 @@ public class AdminTests
         Assert.Equal((wheel.Receipt.Id, 1100), (retried.Value!.Receipt!.Id, retried.Value.Balance));
         // A player the game has never seen cannot spin yet.
         Assert.False((await SignIn(backend, Player2).Api.GetDailyWheelAsync(Ct)).Value!.CanSpin);
+    }
+
+    private sealed class BindingErrors : ILogSink
+    {
+        public readonly List<string> Messages = [];
+        public bool IsEnabled(LogEventLevel level, string area) => level >= LogEventLevel.Warning && area == LogArea.Binding;
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate) => Log(level, area, source, messageTemplate, []);
+        public void Log(LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
+        {
+            // The skin admin pages these hubs host are the skin area's, with their own test.
+            if (source is ILogical control && control.GetSelfAndLogicalAncestors().Any(c => c is AdminSkinGrantView or SkinManagementView or SkinCatalogEditorView or SkinVaultView or SkinAssignmentsView))
+                return;
+            if (IsEnabled(level, area)) Messages.Add($"{source}: {messageTemplate} {string.Join(" | ", propertyValues)}");
+        }
+    }
+
+    [AvaloniaFact]
+    public async Task EveryAdminOwnerStorageAndSpinPageOpensWithoutABindingError()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var (owner, ownerSession) = SignIn(backend, Owner);
+        var (player, playerSession) = SignIn(backend, Player);
+        Assert.True((await owner.GrantAdminEvoCoinsAsync(new() { SteamId = Player, Amount = 5, Reason = "Welcome" }, Ct)).Succeeded);
+        var errors = new BindingErrors();
+        var previous = Logger.Sink;
+        Logger.Sink = errors;
+        try
+        {
+            Control[] pages =
+            [
+                new AdminControlView { DataContext = new AdminControlViewModel(owner) },
+                new OwnerManagementView { DataContext = new OwnerManagementViewModel(owner, ownerSession) },
+                new MyDinosaursView { DataContext = new MyDinosaursViewModel(player, playerSession) },
+                new DailySpinOverlay(new DailySpinViewModel(player))
+            ];
+            foreach (var page in pages)
+            {
+                var window = new Window { Content = page, Width = 1400, Height = 1000 };
+                window.Show();
+                await Settle();
+                // Every tab the account sees, so each nested page and its loaded rows are realized.
+                foreach (var tabs in page.GetLogicalDescendants().OfType<TabControl>().ToList())
+                    foreach (var tab in tabs.Items.OfType<TabItem>().Where(tab => tab.IsVisible).ToList())
+                    {
+                        tabs.SelectedItem = tab;
+                        await Settle();
+                    }
+                window.Close();
+                (page.DataContext as IDisposable)?.Dispose();
+            }
+        }
+        finally
+        {
+            Logger.Sink = previous;
+        }
+        Assert.Empty(errors.Messages);
+
+        static async Task Settle()
+        {
+            for (var i = 0; i < 10; i++)
+            {
+                await Task.Delay(40, Ct);
+                Dispatcher.UIThread.RunJobs();
+            }
+        }
     }
 }
