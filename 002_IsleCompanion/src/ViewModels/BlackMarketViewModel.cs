@@ -140,11 +140,12 @@ public async Task CancelAsync(Guid auction){if(disposed||IsBusy||!MarketAvailabl
 /// </summary>
 partial void OnIsBusyChanged(bool value){OnPageChanged(Page);OnPropertyChanged(nameof(CanCancel));OnPropertyChanged(nameof(CanBid));OnPropertyChanged(nameof(CanPost));}
 /// <summary>
-/// Any error text containing "404" is treated as the market being absent on this server. Dispose
+/// An error carrying HTTP status 404 is treated as the market being absent on this server (an amount
+/// such as "1,404" in a refusal is not). Dispose
 /// sets the flag before cancelling, so pending calls see it and skip touching state in their
 /// finally blocks.
 /// </summary>
-private static string FriendlyError(string error)=>error.Contains("404",StringComparison.OrdinalIgnoreCase)?"Black Market is not available on this server yet. Posting and bidding will open when the server update is ready.":error;public void Dispose(){disposed=true;timer.Stop();timer.Tick-=Tick;lifetime.Cancel();lifetime.Dispose();}
+private static string FriendlyError(string error)=>error.Contains("HTTP 404",StringComparison.OrdinalIgnoreCase)?"Black Market is not available on this server yet. Posting and bidding will open when the server update is ready.":error;public void Dispose(){disposed=true;timer.Stop();timer.Tick-=Tick;lifetime.Cancel();lifetime.Dispose();}
 partial void OnBalanceChanged(int value) =>OnPropertyChanged(nameof(BalanceText));
 partial void OnHeldCoinsChanged(long value) =>OnPropertyChanged(nameof(HeldCoinsText));
 partial void OnSellerDescriptionChanged(string value) {OnPropertyChanged(nameof(DescriptionCount));OnPropertyChanged(nameof(CanPost));}
