@@ -1,5 +1,4 @@
-// Test helper: the Avalonia application that [AvaloniaFact] tests run in, headless. Until App is in the build it is a
-// plain application with the Fluent theme; then it becomes AppBuilder.Configure<App>().
+// Test helper: the application that [AvaloniaFact] tests run in, headless: the real App.
 using Avalonia;
 using Avalonia.Headless;
 
@@ -9,9 +8,7 @@ using Avalonia.Headless;
 
 namespace IsleCompanion.Tests;
 
-public sealed class HeadlessTestApp : Application
+public static class HeadlessTestApp
 {
-    public override void Initialize() => Styles.Add(new Avalonia.Themes.Fluent.FluentTheme());
-
-    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<HeadlessTestApp>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
+    public static AppBuilder BuildAvaloniaApp() => AppBuilder.Configure<App>().UseHeadless(new AvaloniaHeadlessPlatformOptions());
 }

@@ -27,7 +27,7 @@ public class LocalServicesTests
         Assert.False(service.Settings.ShowDeafenOverlay);
     }
 
-    [Fact]
+    [AvaloniaFact]
     public void ApplyingAThemeRecoloursTheResourcesTheViewsBindTo()
     {
         var app = new Application();
