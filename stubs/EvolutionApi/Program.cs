@@ -29,6 +29,7 @@ public static class Program
         app.MapAdminRoutes();
         app.MapMarketRoutes();
         app.MapBulletinRoutes();
+        app.MapSkinRoutes();
         return app;
     }
 }
