@@ -1,0 +1,250 @@
+using System.Net.Http.Headers;
+using Evolution.Shared.Skins;
+using IsleCompanion.Services;
+using IsleCompanion.ViewModels;
+
+namespace IsleCompanion.Tests;
+
+public class SkinsTests
+{
+    private const string Owner = "76561190000000002", Admin = "76561190000000001", Player = "76561190000000003", Player2 = "76561190000000004";
+
+    private static CancellationToken Ct => TestContext.Current.CancellationToken;
+
+    /// <summary>
+    /// The app's client, signed in as the seeded account through a session the stand-in issued.
+    /// </summary>
+    private static (EvolutionApiService Api, AuthSession Session) SignIn(StandInBackend backend, string steamId)
+    {
+        var http = backend.CreateClient();
+        var session = new AuthSession();
+        var login = backend.State.IssueSession(backend.State.FindAccount(steamId)!);
+        session.SetSession(login);
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.AccessToken);
+        return (new EvolutionApiService(http, session, new SessionStorageService(Directory.CreateTempSubdirectory().FullName)), session);
+    }
+
+    /// <summary>
+    /// View models load in the background from their constructors; this waits for what the page would show.
+    /// </summary>
+    private static async Task Until(Func<bool> condition)
+    {
+        for (var waited = 0; !condition(); waited += 20)
+        {
+            Assert.True(waited < 10_000, "The view model did not reach the expected state.");
+            await Task.Delay(20, Ct);
+        }
+    }
+
+    private static async Task<SkinCommerceProfile> Profile(EvolutionApiService api) => (await api.GetSkinProfileAsync(Ct)).Value!;
+
+    [Fact]
+    public async Task APlayerBuysASkinWithCoinsAndCannotBuyWhatTheyCannotAfford()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var (api, _) = SignIn(backend, Player);
+        var store = new StoreViewModel(api);
+        await Until(() => store.Skins.Count > 0);
+
+        var ember = store.Skins.Single(item => item.CatalogEntry.ItemId == "ember-wyrm");
+        await ember.PurchaseCommand.ExecuteAsync(null);
+
+        Assert.True(ember.IsOwned);
+        Assert.Equal(500, store.Balance);
+        var collection = new CollectionViewModel(api);
+        await Until(() => collection.Skins.Any(skin => skin.ItemId == "ember-wyrm"));
+
+        var frost = store.Skins.Single(item => item.CatalogEntry.ItemId == "frost-fang");
+        await frost.PurchaseCommand.ExecuteAsync(null);
+        Assert.False(frost.IsOwned);
+        Assert.Contains("Not enough Evo Coins", store.StatusMessage);
+        Assert.Equal(500, (await Profile(api)).Balance);
+    }
+
+    [Fact]
+    public async Task APlayerEquipsAnOwnedSkin()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var (api, _) = SignIn(backend, Player);
+        var collection = new CollectionViewModel(api);
+        await Until(() => collection.Skins.Count > 0);
+
+        await collection.ApplySkinAsync(collection.Skins.Single(skin => skin.ItemId == "moss-back"));
+
+        Assert.Equal("Moss Back is equipped on your dinosaur.", collection.StatusMessage);
+        Assert.Equal("moss-back", (await Profile(api)).EquippedSkinId);
+    }
+
+    [Fact]
+    public async Task ACodeGivesItsSkinOnceAndAnUnknownOrUsedCodeIsRefused()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var (api, _) = SignIn(backend, Player);
+        var redeem = new RedeemViewModel(api);
+        var redeemed = 0;
+        redeem.Redeemed += (_, _) => redeemed++;
+
+        redeem.Code = "evo-pump-king";
+        await redeem.RedeemCommand.ExecuteAsync(null);
+        Assert.Equal(1, redeemed);
+        Assert.Contains("pumpkin-king", (await Profile(api)).OwnedSkinIds);
+
+        var (otherApi, _) = SignIn(backend, Player2);
+        Assert.Contains("already been used", (await otherApi.RedeemSkinCodeAsync("EVO-PUMP-KING", Ct)).Error);
+        Assert.Contains("not valid", (await otherApi.RedeemSkinCodeAsync("EVO-NOPE-0000", Ct)).Error);
+        Assert.DoesNotContain("pumpkin-king", (await Profile(otherApi)).OwnedSkinIds);
+    }
+
+    [Fact]
+    public async Task ARecentPurchaseIsRefundedUnlessItIsEquipped()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var (api, _) = SignIn(backend, Player);
+        Assert.True((await api.PurchaseSkinAsync("ocean-tide", Ct)).Succeeded);
+        await api.EquipSkinAsync("ocean-tide", Ct);
+        var reloads = 0;
+        var refunds = new SkinRefundsViewModel(api, () => reloads++, demoMode: false);
+        await Until(() => refunds.Purchases.Count == 1);
+        Assert.False(refunds.CanRefund);
+        Assert.Contains("Currently equipped", refunds.Purchases[0].BlockedReason);
+
+        await api.EquipSkinAsync("moss-back", Ct);
+        await refunds.RefreshAsync();
+        await refunds.RefundAsync(refunds.Purchases[0].PurchaseId);
+
+        Assert.Empty(refunds.Purchases);
+        Assert.Equal(1, reloads);
+        var profile = await Profile(api);
+        Assert.Equal(1000, profile.Balance);
+        Assert.DoesNotContain("ocean-tide", profile.OwnedSkinIds);
+    }
+
+    [Fact]
+    public async Task AccentsUnlockOnceForTheirPriceThenPresetsApplyTogether()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var (api, _) = SignIn(backend, Owner);
+        var locked = await api.SaveAccentAsync("teeth", 1, "Bone", "#EEE8D5", Ct);
+        Assert.False(locked.Succeeded);
+
+        var unlocked = await api.PurchaseAccentsAsync(2000, Ct);
+        Assert.True(unlocked.Value!.Unlocked);
+        Assert.Equal(8000, unlocked.Value.Balance);
+        Assert.False((await api.PurchaseAccentsAsync(2000, Ct)).Succeeded);
+
+        foreach (var channel in new[] { "teeth", "claws", "mouth" })
+            await api.SaveAccentAsync(channel, 2, "Ember", "#D96616", Ct);
+        var applied = await api.ApplyAccentCombinationAsync(2, 2, 2, Ct);
+        Assert.True(applied.Value!.Succeeded);
+        Assert.False((await api.ApplyAccentCombinationAsync(2, 2, 3, Ct)).Succeeded);
+    }
+
+    [Fact]
+    public async Task APlayerBuysAnAppThemeAfterConfirming()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var (api, session) = SignIn(backend, Player);
+        var preferences = Path.Combine(Directory.CreateTempSubdirectory().FullName, "app-themes.json");
+        var themes = new AppThemesViewModel(api, session, new AppThemePreferences(preferences));
+        await themes.ReloadAsync();
+
+        await themes.ChooseAsync("ice-blue");
+        Assert.Equal("ice-blue", themes.Confirming);
+        await themes.ChooseAsync("ice-blue");
+
+        Assert.True(themes.Themes.Single(theme => theme.Id == "ice-blue").Owned);
+        Assert.Equal("500 Evo Coins", themes.BalanceText);
+        Assert.Equal("ice-blue", new AppThemePreferences(preferences).Load(Player));
+    }
+
+    [Fact]
+    public async Task AnAdminCreatesACatalogSkinThatTheStoreThenSells()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var (api, _) = SignIn(backend, Admin);
+        var editor = new SkinCatalogEditorViewModel(api);
+        await Until(() => editor.Skins.Count > 0);
+
+        editor.NewSkinCommand.Execute(null);
+        editor.Name = "Dune Runner";
+        editor.Rarity = "Rare";
+        editor.ReleaseStatus = "Live";
+        editor.Colors = "#3B2A14, #5C4321, #8A6A3A, #B8925A, #DDBB85, #F5E1B8";
+        await editor.SaveCommand.ExecuteAsync(null);
+
+        Assert.Equal("dune-runner", editor.SelectedSkin?.Entry.Skin.ItemId);
+        var (playerApi, _) = SignIn(backend, Player);
+        var sold = (await playerApi.GetSkinCatalogAsync(Ct)).Value!.Single(skin => skin.ItemId == "dune-runner");
+        Assert.Equal((500, true), (sold.Price, sold.IsPurchasable));
+    }
+
+    [Fact]
+    public async Task AnAdminGrantsASkinAndRemovesItAfterConfirming()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var (api, _) = SignIn(backend, Admin);
+        var (playerApi, _) = SignIn(backend, Player);
+        var grant = new AdminSkinGrantViewModel(api);
+        await Until(() => grant.Skins.Count > 0 && grant.Recipients.Count > 0);
+        grant.SelectedSkin = grant.Skins.Single(skin => skin.ItemId == "founders-flame");
+        grant.SelectedRecipient = grant.Recipients.Single(account => account.SteamId == Player);
+
+        await grant.GrantCommand.ExecuteAsync(null);
+        Assert.Contains("founders-flame", (await Profile(playerApi)).OwnedSkinIds);
+
+        await grant.RemoveGrantCommand.ExecuteAsync(null);
+        Assert.Contains("founders-flame", (await Profile(playerApi)).OwnedSkinIds);
+        await grant.RemoveGrantCommand.ExecuteAsync(null);
+        Assert.DoesNotContain("founders-flame", (await Profile(playerApi)).OwnedSkinIds);
+    }
+
+    [Fact]
+    public async Task TheCodeGeneratorMakesTheChosenNumberOfCodesThatPlayersRedeem()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var (api, _) = SignIn(backend, Admin);
+        var generator = new SkinManagementViewModel(api);
+        await Until(() => generator.VisibleSkins.Count > 0);
+        generator.SelectedSkin = generator.VisibleSkins.Single(skin => skin.CatalogEntry.ItemId == "ember-wyrm");
+        generator.CodeQuantity = 3;
+
+        await generator.GenerateCodeCommand.ExecuteAsync(null);
+
+        var codes = generator.GeneratedCode.Split(Environment.NewLine);
+        Assert.Equal(3, codes.Distinct().Count());
+        var (playerApi, _) = SignIn(backend, Player);
+        Assert.True((await playerApi.RedeemSkinCodeAsync(codes[1], Ct)).Succeeded);
+        Assert.Contains("ember-wyrm", (await Profile(playerApi)).OwnedSkinIds);
+    }
+
+    [Fact]
+    public async Task TheOwnerAssignsAnAdminSkinToAnAdmin()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var (api, _) = SignIn(backend, Owner);
+        var assignments = new SkinAssignmentsViewModel(api);
+        await assignments.LoadAsync();
+        assignments.SelectedSkin = assignments.Skins.Single(record => record.Skin.ItemId == "braterix-forge");
+        await assignments.ClearCommand.ExecuteAsync(null);
+        Assert.Equal("", assignments.Skins.Single(record => record.Skin.ItemId == "braterix-forge").AssignedAdminSteamId);
+
+        assignments.SelectedSkin = assignments.Skins.Single(record => record.Skin.ItemId == "braterix-forge");
+        assignments.SelectedAdmin = assignments.Admins.Single(admin => admin.SteamId == Admin);
+        await assignments.AssignCommand.ExecuteAsync(null);
+
+        Assert.Equal("Forge Warden assigned to braterix.", assignments.Status);
+        Assert.Equal(Admin, assignments.Skins.Single(record => record.Skin.ItemId == "braterix-forge").AssignedAdminSteamId);
+    }
+
+    [Fact]
+    public async Task APlayerIsRefusedOnTheStaffAndOwnerSkinRoutes()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var (api, _) = SignIn(backend, Player);
+
+        Assert.Contains("403", (await api.GetAdminSkinCatalogAsync(Ct)).Error);
+        Assert.Contains("403", (await api.GrantSkinToPlayerAsync("frost-fang", Player, Ct)).Error);
+        Assert.Contains("403", (await api.GetOwnerAdminSkinsAsync(Ct)).Error);
+        Assert.DoesNotContain("frost-fang", (await Profile(api)).OwnedSkinIds);
+    }
+}
