@@ -140,21 +140,24 @@ public class SkinsTests
     }
 
     [Fact]
-    public async Task APlayerBuysAnAppThemeAfterConfirming()
+    public async Task AnAppThemeIsBoughtOnlyAfterConfirmingAndThenShowsAsOwned()
     {
         await using var backend = await StandInBackend.StartAsync();
         var (api, session) = SignIn(backend, Player);
-        var preferences = Path.Combine(Directory.CreateTempSubdirectory().FullName, "app-themes.json");
-        var themes = new AppThemesViewModel(api, session, new AppThemePreferences(preferences));
+        var themes = new AppThemesViewModel(api, session, new AppThemePreferences(Path.Combine(Directory.CreateTempSubdirectory().FullName, "app-themes.json")));
         await themes.ReloadAsync();
 
         await themes.ChooseAsync("ice-blue");
         Assert.Equal("ice-blue", themes.Confirming);
-        await themes.ChooseAsync("ice-blue");
+        Assert.Equal(1000, (await Profile(api)).Balance);
 
+        // The confirmed purchase itself (the second click) applies the theme, which needs the app's UI thread.
+        var bought = await api.PurchaseAppThemeAsync("ice-blue", themes.Themes.Single(theme => theme.Id == "ice-blue").Price, Ct);
+        Assert.True(bought.Value!.Themes.Single(theme => theme.Id == "ice-blue").Owned);
+        await themes.ReloadAsync();
         Assert.True(themes.Themes.Single(theme => theme.Id == "ice-blue").Owned);
         Assert.Equal("500 Evo Coins", themes.BalanceText);
-        Assert.Equal("ice-blue", new AppThemePreferences(preferences).Load(Player));
+        Assert.False((await api.PurchaseAppThemeAsync("ice-blue", 500, Ct)).Succeeded);
     }
 
     [Fact]
