@@ -251,3 +251,87 @@ public class SkinsTests
         Assert.DoesNotContain("frost-fang", (await Profile(api)).OwnedSkinIds);
     }
 }
+
+public class SkinPagesTests
+{
+    private const string Owner = "76561190000000002";
+
+    /// <summary>
+    /// Collects what Avalonia logs about bindings while a page is open.
+    /// </summary>
+    private sealed class BindingLog : Avalonia.Logging.ILogSink
+    {
+        public List<string> Errors { get; } = [];
+        public bool IsEnabled(Avalonia.Logging.LogEventLevel level, string area) =>
+            level >= Avalonia.Logging.LogEventLevel.Warning && area == Avalonia.Logging.LogArea.Binding;
+        public void Log(Avalonia.Logging.LogEventLevel level, string area, object? source, string messageTemplate) =>
+            Log(level, area, source, messageTemplate, []);
+        public void Log(Avalonia.Logging.LogEventLevel level, string area, object? source, string messageTemplate, params object?[] propertyValues)
+        {
+            // A path that meets a null on its way (nothing selected yet) is a state, not an error.
+            if (IsEnabled(level, area) && propertyValues.LastOrDefault() is not "Value is null.")
+                lock (Errors) Errors.Add($"{source}: {messageTemplate} [{string.Join(", ", propertyValues)}]");
+        }
+    }
+
+    [Avalonia.Headless.XUnit.AvaloniaFact]
+    public async Task EachSkinPageOpensWithItsViewModelWithoutBindingErrors()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var http = backend.CreateClient();
+        var session = new AuthSession();
+        var login = backend.State.IssueSession(backend.State.FindAccount(Owner)!);
+        session.SetSession(login);
+        http.DefaultRequestHeaders.Authorization = new System.Net.Http.Headers.AuthenticationHeaderValue("Bearer", login.AccessToken);
+        var api = new EvolutionApiService(http, session, new SessionStorageService(Directory.CreateTempSubdirectory().FullName));
+        var editing = new SkinCatalogEditorViewModel(api);
+        var assignments = new SkinAssignmentsViewModel(api);
+        var pages = new (Avalonia.Controls.Control View, object ViewModel)[]
+        {
+            (new Views.StoreView(), new StoreViewModel(api)),
+            (new Views.CollectionView(), new CollectionViewModel(api)),
+            (new Views.AdminSkinGrantView(), new AdminSkinGrantViewModel(api)),
+            (new Views.SkinAssignmentsView(), assignments),
+            (new Views.SkinManagementView(), new SkinManagementViewModel(api)),
+            (new Views.SkinManagementView(), new SkinManagementViewModel(api, ownerPrismaticOnly: true)),
+            (new Views.SkinCatalogEditorView(), new SkinCatalogEditorViewModel(api)),
+            (new Views.SkinCatalogEditorView(), editing),
+            (new Views.SkinVaultView(), new SkinVaultViewModel(api)),
+            (new Views.AppThemeShopView(), new AppThemesViewModel(api, session, new AppThemePreferences(Path.Combine(Directory.CreateTempSubdirectory().FullName, "themes.json"))))
+        };
+        await assignments.LoadAsync();
+        await Task.Delay(1500, TestContext.Current.CancellationToken);
+        editing.SelectedSkin = editing.Skins.First();
+        editing.EditSelectedCommand.Execute(null);
+
+        var log = new BindingLog();
+        var previous = Avalonia.Logging.Logger.Sink;
+        Avalonia.Logging.Logger.Sink = log;
+        try
+        {
+            foreach (var (view, viewModel) in pages)
+            {
+                var window = new Avalonia.Controls.Window { Width = 1400, Height = 1000, Content = view, DataContext = viewModel };
+                window.Show();
+                await Task.Delay(200, TestContext.Current.CancellationToken);
+                // Every tab of the page gets shown once (the collection's accents and refunds).
+                foreach (var tabs in Avalonia.VisualTree.VisualExtensions.GetVisualDescendants(window).OfType<Avalonia.Controls.TabControl>().ToList())
+                {
+                    for (var tab = 0; tab < tabs.ItemCount; tab++)
+                    {
+                        tabs.SelectedIndex = tab;
+                        await Task.Delay(200, TestContext.Current.CancellationToken);
+                    }
+                }
+                Avalonia.Threading.Dispatcher.UIThread.RunJobs();
+                window.Close();
+            }
+        }
+        finally
+        {
+            Avalonia.Logging.Logger.Sink = previous;
+        }
+
+        Assert.True(log.Errors.Count == 0, string.Join(Environment.NewLine, log.Errors.Distinct()));
+    }
+}
