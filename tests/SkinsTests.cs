@@ -252,11 +252,6 @@ public class SkinsTests
     }
 }
 
-/// <summary>
-/// Runs alone: the pages live in the shared headless application, which tests that make their own would disturb.
-/// </summary>
-[CollectionDefinition(nameof(SkinPagesTests), DisableParallelization = true)]
-[Collection(nameof(SkinPagesTests))]
 public class SkinPagesTests
 {
     private const string Owner = "76561190000000002";
