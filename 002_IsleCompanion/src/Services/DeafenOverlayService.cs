@@ -40,7 +40,7 @@ public sealed class DeafenOverlayService : IDisposable
         {
             _window = new DeafenOverlayWindow();
             // Top centre of the primary screen, clear of the game's own top-left HUD.
-            var screen = _window.Screens.Primary?.WorkingArea;
+            var screen = (_window.Screens.Primary ?? _window.Screens.All.FirstOrDefault())?.WorkingArea;
             if (screen is { } area)
                 _window.Position = new PixelPoint(area.X + (area.Width - (int)(_window.Width * _window.DesktopScaling)) / 2, area.Y + 12);
             _window.Show();

@@ -156,9 +156,14 @@ public sealed partial class MumblePositionPublisher : ObservableObject, IDisposa
 
     private static string FirstNonEmpty(params string[] values) => values.First(value => !string.IsNullOrWhiteSpace(value));
 
+    /// <summary>
+    /// Proximity voice without positions is no proximity voice, so the engine this app started
+    /// closes with it.
+    /// </summary>
     public void Dispose()
     {
         _stop.Cancel();
         _link.Dispose();
+        MumbleVoiceEngine.Close();
     }
 }
