@@ -108,6 +108,29 @@ public sealed class VoiceTests
         Assert.Equal(["rpc starttalking", "rpc stoptalking", "rpc deaf", "close"], engine.Calls.Skip(1));
     }
 
+    [AvaloniaFact]
+    public async Task ChosenAudioDevicesAreSavedAndTheEngineRestartsWithThem()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        using var engine = new StandInEngine();
+        var settings = NewSettings();
+        using var voice = new VoiceControlService(settings);
+        using var publisher = NewPublisher(backend.CreateClient(), settings);
+        var page = new SettingsViewModel(settings, NewHotkeys(settings, voice), voice, publisher)
+        {
+            SelectedInputDevice = new AudioDeviceOption("usb-mic", "USB Microphone", false),
+            SelectedOutputDevice = new AudioDeviceOption("headset", "Headset", false)
+        };
+
+        await page.ApplyAudioDevicesAsync();
+
+        Assert.Equal("Voice reconnected with microphone: USB Microphone; speakers: Headset.", page.VoiceStatus);
+        Assert.Equal(("usb-mic", "headset"), (settings.Settings.VoiceInputDeviceId, settings.Settings.VoiceOutputDeviceId));
+        Assert.EndsWith("input=usb-mic output=headset", engine.Calls.Last());
+        await publisher.DisconnectVoiceAsync();
+        MumbleAudioDeviceService.PrepareManagedVoiceForAppLaunch(NewSettings());
+    }
+
     [Fact]
     public async Task WithoutAVoiceEngineVoiceSaysNotInstalledAndNothingThrows()
     {
