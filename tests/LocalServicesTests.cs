@@ -2,6 +2,7 @@ using Avalonia;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Media;
+using Evolution.Shared.Skins;
 using EvolutionApi;
 using IsleCompanion.Services;
 using IsleCompanion.ViewModels;
@@ -51,6 +52,33 @@ public class LocalServicesTests
         Assert.Equal(Color.Parse("#D96616"), ((ISolidColorBrush)border.Background!).Color);
     }
 
+    [AvaloniaFact]
+    public async Task TheSavedThemeIsRestoredOnlyWhileTheAccountOwnsIt()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var http = backend.CreateClient();
+        var session = new AuthSession();
+        var storage = new SessionStorageService(Path.GetDirectoryName(TempFile("session.json")));
+        Assert.True((await new AuthenticationService(http, session, storage).LoginAsync("braterix", "admin-pass")).Succeeded);
+        var api = new EvolutionApiService(http, session, storage);
+        var preferences = new AppThemePreferences(TempFile("app-themes.json"));
+        preferences.Save(session.SteamId, "ice-blue");
+
+        try
+        {
+            await AppThemeSelection.RestoreAsync(api, session, preferences);
+            Assert.Equal("orange", AppAccentPreview.SelectedThemeId);
+
+            Assert.True((await api.PurchaseAppThemeAsync("ice-blue", AppThemeCatalog.PresetPrice)).Succeeded);
+            await AppThemeSelection.RestoreAsync(api, session, preferences);
+            Assert.Equal("ice-blue", AppAccentPreview.SelectedThemeId);
+        }
+        finally
+        {
+            AppAccentPreview.Apply("orange");
+        }
+    }
+
     [Fact]
     public void PatchNotesShowOncePerVersion()
     {
@@ -87,28 +115,10 @@ public class LocalServicesTests
         Assert.Equal(2, counter.Count);
     }
 
-    private sealed class PositionRequestCounter : DelegatingHandler
-    {
-        public int Count;
-
-        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
-        {
-            if (request.RequestUri!.AbsolutePath.EndsWith("api/map/me")) Interlocked.Increment(ref Count);
-            return base.SendAsync(request, cancellationToken);
-        }
-    }
-}
-
-/// <summary>
-/// Runs with the voice tests, whose hotkeys open the same overlays.
-/// </summary>
-[Collection(nameof(VoiceTests))]
-public class OverlayWindowManagerTests
-{
     [AvaloniaFact]
     public void AtMostOneLiveMapOverlayAndOnePrimeTrackerAreOpen()
     {
-        var settings = new SettingsService(Path.Combine(Directory.CreateTempSubdirectory("overlays-").FullName, "settings.json"));
+        var settings = new SettingsService(TempFile("settings.json"));
         settings.Load();
         var api = new EvolutionApiService(new HttpClient { BaseAddress = new Uri("http://127.0.0.1:9/") }, new AuthSession(), new SessionStorageService(Path.GetTempPath()));
         var map = new MapViewModel(api, new CurrentPlayerPositionCoordinator(api), settings, false);
@@ -129,5 +139,15 @@ public class OverlayWindowManagerTests
         Assert.IsType<MapOverlayWindow>(Assert.Single(open));
         OverlayWindowManager.CloseAll();
     }
-}
 
+    private sealed class PositionRequestCounter : DelegatingHandler
+    {
+        public int Count;
+
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken cancellationToken)
+        {
+            if (request.RequestUri!.AbsolutePath.EndsWith("api/map/me")) Interlocked.Increment(ref Count);
+            return base.SendAsync(request, cancellationToken);
+        }
+    }
+}
