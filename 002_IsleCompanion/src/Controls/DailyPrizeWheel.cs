@@ -71,9 +71,10 @@ public sealed class DailyPrizeWheel : Control
                 context.DrawGeometry(brush, SlicePen, geometry);
             }
 
-            // The label stands upright along the slice's middle, near the rim.
+            // The label stands upright along the slice's middle, near the rim, small enough to fit a narrow slice.
+            var size = Math.Max(8, Math.Min(radius * 0.86 * sweep * Math.PI / 180 / 2, radius / 11));
             var label = new FormattedText(slices[i].Coins.ToString("N0", CultureInfo.CurrentCulture), CultureInfo.CurrentCulture,
-                FlowDirection.LeftToRight, Typeface.Default, Math.Max(10, radius / 11), Brushes.White);
+                FlowDirection.LeftToRight, Typeface.Default, size, Brushes.White);
             using (context.PushTransform(RotationAbout(center, start + sweep / 2)))
                 context.DrawText(label, new Point(center.X - label.Width / 2, center.Y - radius * 0.86));
             start += sweep;
