@@ -27,7 +27,7 @@ public class SkinsTests
     /// <summary>
     /// View models load in the background from their constructors; this waits for what the page would show.
     /// </summary>
-    private static async Task Until(Func<bool> condition)
+    internal static async Task Until(Func<bool> condition)
     {
         for (var waited = 0; !condition(); waited += 20)
         {
@@ -300,7 +300,7 @@ public class SkinPagesTests
             (new Views.AppThemeShopView(), new AppThemesViewModel(api, session, new AppThemePreferences(Path.Combine(Directory.CreateTempSubdirectory().FullName, "themes.json"))))
         };
         await assignments.LoadAsync();
-        await Task.Delay(1500, TestContext.Current.CancellationToken);
+        await SkinsTests.Until(() => editing.Skins.Count > 0 && pages.All(page => page.ViewModel is not StoreViewModel store || store.Skins.Count > 0));
         editing.SelectedSkin = editing.Skins.First();
         editing.EditSelectedCommand.Execute(null);
 

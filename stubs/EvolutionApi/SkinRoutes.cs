@@ -1,5 +1,6 @@
 // Stand-in for the Evolution Companion backend: the skin catalog, store, collection, equip, redeem codes, refunds,
 // accents, app themes, the staff skin catalog and distribution, and the owner's admin-skin assignments.
+using System.Security.Claims;
 using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using Evolution.Shared.Auth;
@@ -547,7 +548,10 @@ public static partial class SkinRoutes
 
     private static void MapOwnerRoutes(WebApplication app)
     {
-        var owner = app.MapGroup("api/owner/admin-skins").RequireAuthorization(AuthorizationPolicies.OwnerOnly);
+        // The owner's corner shows these to owners and to whoever manages every skin.
+        var owner = app.MapGroup("api/owner/admin-skins").RequireAuthorization(policy => policy.RequireAssertion(context =>
+            context.User.IsInRole(nameof(UserRole.Owner)) || context.User.IsInRole(nameof(UserRole.Admin)) &&
+            SkinManagementAccess.HasFullSkinAccess(context.User.FindFirstValue(ClaimTypes.NameIdentifier) ?? "", UserRole.Admin)));
 
         owner.MapGet("", (StandInState state) =>
         {

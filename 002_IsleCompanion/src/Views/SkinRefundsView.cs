@@ -53,5 +53,7 @@ public sealed class SkinRefundsView : UserControl
         });
         stack.Children.Add(buttons);
         Content = stack;
+        // Each time the tab is shown the list is read again, so purchases and equips made since count.
+        AttachedToVisualTree += (_, _) => (DataContext as SkinRefundsViewModel)?.RefreshCommand.Execute(null);
     }
 }
