@@ -303,15 +303,26 @@ public static class AdminRoutes
         {
             lock (state.Sync)
             {
+                var skins = state.Skins;
                 var accounts = state.Accounts.Select(account => new OwnerAuditAccount
                 {
                     PlayerId = account.Id, SteamId = account.SteamId, Username = account.Username,
-                    Role = account.Role.ToString(), Balance = state.Balance(account)
+                    Role = account.Role.ToString(), Balance = state.Balance(account),
+                    OwnedSkinIds = [.. skins.Owned.GetValueOrDefault(account.SteamId) ?? []],
+                    EquippedSkinId = skins.Equipped.GetValueOrDefault(account.SteamId) ?? ""
                 }).ToArray();
                 return Results.Ok(new OwnerAuditSnapshot
                 {
                     GeneratedUtc = DateTimeOffset.UtcNow,
-                    Summary = new OwnerAuditSummary { RegisteredPlayers = accounts.Length, TotalEvoCoins = accounts.Sum(account => account.Balance) },
+                    Summary = new OwnerAuditSummary
+                    {
+                        RegisteredPlayers = accounts.Length,
+                        TotalEvoCoins = accounts.Sum(account => account.Balance),
+                        OwnedSkins = accounts.Sum(account => account.OwnedSkinIds.Length),
+                        Purchases = skins.Purchases.Count,
+                        ActiveCodes = skins.Codes.Values.Count(code => code.RedeemedBy == "" && !code.Disabled && !(code.ExpiresUtc <= DateTimeOffset.UtcNow)),
+                        RedeemedCodes = skins.Codes.Values.Count(code => code.RedeemedBy != "")
+                    },
                     Accounts = accounts,
                     Events = [.. state.AuditLog]
                 });
