@@ -221,6 +221,22 @@ public class SkinsTests
     }
 
     [Fact]
+    public async Task TheOwnerGivesAnAnimatedSkinToAnAdmin()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        var (api, _) = SignIn(backend, Owner);
+        var animated = new SkinManagementViewModel(api, ownerPrismaticOnly: true);
+        await Until(() => animated.Recipients.Count > 0);
+        animated.SelectedSkin = animated.VisibleSkins.Single(skin => skin.CatalogEntry.ItemId == "omar-animated");
+        animated.SelectedRecipient = animated.Recipients.Single(account => account.SteamId == Admin);
+
+        await animated.GrantToCollectionCommand.ExecuteAsync(null);
+
+        Assert.Equal("Abyssal Tide was added to braterix's Collection.", animated.StatusMessage);
+        Assert.Contains("omar-animated", (await Profile(SignIn(backend, Admin).Api)).OwnedSkinIds);
+    }
+
+    [Fact]
     public async Task TheOwnerAssignsAnAdminSkinToAnAdmin()
     {
         await using var backend = await StandInBackend.StartAsync();
