@@ -281,7 +281,8 @@ public partial class App : Application
             {
                 var folder = Path.Combine(
                     Environment.GetFolderPath(
-                        Environment.SpecialFolder.LocalApplicationData),
+                        Environment.SpecialFolder.LocalApplicationData,
+                        Environment.SpecialFolderOption.Create),
                     "VelsaLio.EvolutionCompanion.Alpha");
 
                 Directory.CreateDirectory(folder);

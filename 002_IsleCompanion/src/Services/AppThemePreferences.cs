@@ -12,7 +12,7 @@ public sealed class AppThemePreferences
     private readonly string _path;
 
     public AppThemePreferences(string? filePath) => _path = filePath ?? Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelsaLio", "EvolutionCompanion",
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "VelsaLio", "EvolutionCompanion",
         "app-themes.json");
 
     private Dictionary<string, string> Read() => !File.Exists(_path) ? []

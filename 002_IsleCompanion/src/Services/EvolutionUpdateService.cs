@@ -11,7 +11,7 @@ public sealed class EvolutionUpdateService
     private const string AttemptFileName = "update-attempt.json";
     private static readonly TimeSpan AutomaticRetryCooldown = TimeSpan.FromHours(6);
     private static string AttemptFilePath => Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "VelsaLio",
         "EvolutionCompanion",
         AttemptFileName);

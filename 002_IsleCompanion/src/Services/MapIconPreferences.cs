@@ -17,7 +17,7 @@ public sealed class MapIconPreferences
     public const double DefaultSize = 15;
 
     public MapIconPreferences(string? directory = null) => _path = Path.Combine(
-        directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelsaLio", "EvolutionCompanion"),
+        directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "VelsaLio", "EvolutionCompanion"),
         "map-icons.json");
 
     private Dictionary<string, string> Read() => !File.Exists(_path) ? []

@@ -11,7 +11,7 @@ public sealed class PatchNotesService
     private readonly string _path;
 
     public PatchNotesService(string? filePath = null) => _path = filePath ?? Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "VelsaLio.EvolutionCompanion.Alpha",
         "patch-notes-seen.txt");
 

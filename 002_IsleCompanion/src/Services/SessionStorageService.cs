@@ -12,7 +12,7 @@ public sealed class SessionStorageService
     private readonly string _path;
 
     public SessionStorageService(string? directory = null) => _path = Path.Combine(
-        directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelsaLio.EvolutionCompanion.Alpha"),
+        directory ?? Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "VelsaLio.EvolutionCompanion.Alpha"),
         "session.json");
 
     /// <summary>

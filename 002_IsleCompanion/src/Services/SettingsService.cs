@@ -16,7 +16,7 @@ public sealed class SettingsService
     private readonly string _path;
 
     public SettingsService(string? filePath = null) => _path = filePath ?? Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create),
         "VelsaLio.EvolutionCompanion.Alpha",
         "settings.json");
 

@@ -17,7 +17,7 @@ public sealed class SingleInstanceService : IDisposable
     {
         name ??= "EvolutionCompanion-" + Environment.UserName;
         _pipeName = name;
-        _lockPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "VelsaLio.EvolutionCompanion.Alpha", name + ".lock");
+        _lockPath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "VelsaLio.EvolutionCompanion.Alpha", name + ".lock");
     }
 
     /// <summary>

@@ -48,7 +48,7 @@ public partial class MapOverlayWindow : Window
     private double _followTargetOffsetY;
 
     private static readonly string ViewStateFilePath = Path.Combine(
-        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), 
+        Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), 
         "EvolutionCompanion", 
         "map-overlay-view.json");
 

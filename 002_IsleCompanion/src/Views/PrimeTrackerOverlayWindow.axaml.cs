@@ -13,7 +13,7 @@ namespace IsleCompanion.Views;
 public partial class PrimeTrackerOverlayWindow : Window
 {
     // Prime conditions and victory progress survive Isle client restarts on this computer until reset.
-    private static readonly string StateFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "EvolutionCompanion", "prime-tracker-state.json");
+    private static readonly string StateFilePath = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "EvolutionCompanion", "prime-tracker-state.json");
     private static readonly HashSet<string> VisitedMigrationZones = new(StringComparer.OrdinalIgnoreCase);
     private static readonly HashSet<string> VisitedPatrolZones = new(StringComparer.OrdinalIgnoreCase);
     private static bool _visitedSanctuary;
