@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
 using Avalonia.Logging;
@@ -22,19 +21,6 @@ public class AdminTests
     private static CancellationToken Ct => TestContext.Current.CancellationToken;
 
     /// <summary>
-    /// The app's client, signed in as the seeded account through a session the stand-in issued.
-    /// </summary>
-    private static (EvolutionApiService Api, AuthSession Session) SignIn(StandInBackend backend, string steamId)
-    {
-        var http = backend.CreateClient();
-        var session = new AuthSession();
-        var login = backend.State.IssueSession(backend.State.FindAccount(steamId)!);
-        session.SetSession(login);
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.AccessToken);
-        return (new EvolutionApiService(http, session, new SessionStorageService(Directory.CreateTempSubdirectory("admin-tests-").FullName)), session);
-    }
-
-    /// <summary>
     /// Waits for what a view model loads on its own.
     /// </summary>
     private static async Task Until(Func<bool> condition, int seconds = 10)
@@ -51,7 +37,7 @@ public class AdminTests
     public async Task AnAdminGrantsAndDeductsEvoCoinsAndTheLedgerShowsBoth()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var coins = new AdminEvoCoinsViewModel(SignIn(backend, Admin).Api);
+        var coins = new AdminEvoCoinsViewModel(backend.SignIn(Admin).Api);
         await Until(() => coins.Accounts.Count == 4 && !coins.IsBusy);
 
         coins.SearchText = "player2";
@@ -65,7 +51,7 @@ public class AdminTests
         Assert.Equal("Subtracted 100 Evo Coins from player2. New balance: 200.", coins.StatusMessage);
         Assert.Equal(200, coins.SelectedAccount!.Balance);
 
-        var audit = new OwnerAuditViewModel(SignIn(backend, Owner).Api);
+        var audit = new OwnerAuditViewModel(backend.SignIn(Owner).Api);
         await Until(() => audit.Summary.RegisteredPlayers == 4);
         audit.SelectedCategory = "Evo Coins";
         Assert.Equal(["Deduct Evo Coins:-100:200:Refund reversal", "Grant Evo Coins:250:300:Admin wallet adjustment"],
@@ -77,7 +63,7 @@ public class AdminTests
     public async Task WalletAdjustmentsOutOfRangeOrUnfundedAreRefused()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var api = SignIn(backend, Admin).Api;
+        var api = backend.SignIn(Admin).Api;
         var coins = new AdminEvoCoinsViewModel(api);
         await Until(() => coins.Accounts.Count == 4 && !coins.IsBusy);
         coins.SelectedAccount = coins.Accounts.Single(a => a.SteamId == Player2);
@@ -93,7 +79,7 @@ public class AdminTests
         // The backend keeps the same limits for any client, and never takes more than the wallet holds.
         Assert.False((await api.GrantAdminEvoCoinsAsync(new() { SteamId = Player2, Amount = 0, Reason = "x" }, Ct)).Succeeded);
         Assert.Contains("only 50", (await api.DeductAdminEvoCoinsAsync(new() { SteamId = Player2, Amount = 51, Reason = "x" }, Ct)).Error);
-        Assert.False((await SignIn(backend, Player).Api.GetAdminEvoCoinAccountsAsync(Ct)).Succeeded);
+        Assert.False((await backend.SignIn(Player).Api.GetAdminEvoCoinAccountsAsync(Ct)).Succeeded);
         lock (backend.State.Sync) Assert.Equal(50, backend.State.Wallets[Player2]);
     }
 
@@ -101,7 +87,7 @@ public class AdminTests
     public async Task AnAdminSetsTheSeasonForEveryone()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var seasons = new SeasonalDecorationsViewModel(SignIn(backend, Admin).Api);
+        var seasons = new SeasonalDecorationsViewModel(backend.SignIn(Admin).Api);
         Assert.False(seasons.ApplyCommand.CanExecute(null));
         await seasons.RefreshAsync();
 
@@ -109,7 +95,7 @@ public class AdminTests
         await seasons.ApplyCommand.ExecuteAsync(null);
 
         Assert.StartsWith("Halloween applied.", seasons.Status);
-        var seen = await SignIn(backend, Player).Api.GetSeasonalDecorationsAsync(Ct);
+        var seen = await backend.SignIn(Player).Api.GetSeasonalDecorationsAsync(Ct);
         Assert.Equal(DecorationSeasons.Halloween, seen.Value!.Season);
     }
 
@@ -117,23 +103,23 @@ public class AdminTests
     public async Task TheOwnerChangesARoleAndTheOldSessionNoLongerWorks()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var owner = SignIn(backend, Owner).Api;
-        var player = SignIn(backend, Player).Api;
+        var owner = backend.SignIn(Owner).Api;
+        var player = backend.SignIn(Player).Api;
 
         Assert.True(await owner.UpdateOwnerUserRoleAsync(Player, UserRole.Admin, Ct));
 
         Assert.Equal(UserRole.Admin, (await owner.GetOwnerUsersAsync(Ct)).Single(u => u.SteamId == Player).Role);
         Assert.False((await player.GetDinoStorageAccessAsync(Ct)).Succeeded);
-        Assert.True((await SignIn(backend, Player).Api.GetAdminEvoCoinAccountsAsync(Ct)).Succeeded);
+        Assert.True((await backend.SignIn(Player).Api.GetAdminEvoCoinAccountsAsync(Ct)).Succeeded);
     }
 
     [Fact]
     public async Task OnlyThePrimaryOwnerAppointsOrRemovesOwners()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var owner = SignIn(backend, Owner).Api;
+        var owner = backend.SignIn(Owner).Api;
         Assert.True(await owner.UpdateOwnerUserRoleAsync(Admin, UserRole.Owner, Ct));
-        var coOwner = SignIn(backend, Admin).Api;
+        var coOwner = backend.SignIn(Admin).Api;
 
         var seen = await coOwner.GetOwnerUsersAsync(Ct);
         Assert.Equal((false, false), seen.Where(u => u.SteamId == Owner).Select(u => (u.CanChangeRole, u.CanAssignOwner)).Single());
@@ -142,32 +128,32 @@ public class AdminTests
         Assert.False(await coOwner.UpdateOwnerUserRoleAsync(Player, UserRole.Owner, Ct));
         Assert.True(await coOwner.UpdateOwnerUserRoleAsync(Player, UserRole.Admin, Ct));
         // A player reaches no owner route.
-        Assert.Empty(await SignIn(backend, Player2).Api.GetOwnerUsersAsync(Ct));
-        Assert.False((await SignIn(backend, Player2).Api.GetOwnerAuditAsync(Ct)).Succeeded);
+        Assert.Empty(await backend.SignIn(Player2).Api.GetOwnerUsersAsync(Ct));
+        Assert.False((await backend.SignIn(Player2).Api.GetOwnerAuditAsync(Ct)).Succeeded);
     }
 
     [Fact]
     public async Task ServerControlsGrantedToAnAdminShowOnTheirNextPermissionCheck()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var hub = new AdminControlViewModel(SignIn(backend, Admin).Api);
+        var hub = new AdminControlViewModel(backend.SignIn(Admin).Api);
         await hub.RefreshAccessAsync();
         Assert.False(hub.CanControlServer);
 
-        var granted = await SignIn(backend, Owner).Api.SetServerControlAccessAsync(Admin, true, Ct);
+        var granted = await backend.SignIn(Owner).Api.SetServerControlAccessAsync(Admin, true, Ct);
         Assert.True(granted.Value!.Allowed);
         await hub.RefreshAccessAsync();
 
         Assert.True(hub.CanControlServer);
-        Assert.True((await SignIn(backend, Admin).Api.GetOwnerServerControlAsync(Ct)).Succeeded);
-        Assert.False((await SignIn(backend, Owner).Api.SetServerControlAccessAsync(Player, true, Ct)).Succeeded);
+        Assert.True((await backend.SignIn(Admin).Api.GetOwnerServerControlAsync(Ct)).Succeeded);
+        Assert.False((await backend.SignIn(Owner).Api.SetServerControlAccessAsync(Player, true, Ct)).Succeeded);
     }
 
     [Fact]
     public async Task TheOwnerSavesTheNormalCoinRateAndStartsATimedEvent()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var server = new OwnerServerViewModel(SignIn(backend, Owner).Api);
+        var server = new OwnerServerViewModel(backend.SignIn(Owner).Api);
         await server.RefreshCommand.ExecuteAsync(null);
         Assert.Equal("Normal rate: 50 coins per verified game hour.", server.CoinMessage);
 
@@ -181,7 +167,7 @@ public class AdminTests
         Assert.StartsWith("Event: 200 coins/hour until", server.CoinMessage);
         Assert.EndsWith("Then returns to 80 coins/hour.", server.CoinMessage);
         // A save built on an old revision is refused.
-        Assert.False((await SignIn(backend, Owner).Api.SetHourlyCoinRateAsync(new(10, 1), Ct)).Succeeded);
+        Assert.False((await backend.SignIn(Owner).Api.SetHourlyCoinRateAsync(new(10, 1), Ct)).Succeeded);
     }
 
     [Fact]
@@ -189,7 +175,7 @@ public class AdminTests
     {
         await using var backend = await StandInBackend.StartAsync();
         lock (backend.State.Sync) backend.State.RestartDuration = TimeSpan.Zero;
-        var api = SignIn(backend, Owner).Api;
+        var api = backend.SignIn(Owner).Api;
         var server = new OwnerServerViewModel(api);
         await server.RefreshCommand.ExecuteAsync(null);
         Assert.True(server.CanEdit);
@@ -223,7 +209,7 @@ public class AdminTests
             backend.State.DinoStorage.StorageCountdownSeconds = 0;
             backend.State.DinoStorage.ReplacementCountdownSeconds = 0;
         }
-        var (api, session) = SignIn(backend, Player);
+        var (api, session) = backend.SignIn(Player);
         using var storage = new MyDinosaursViewModel(api, session);
         await Until(() => !storage.IsBusy && storage.Balance == 1000);
         var slot3 = storage.StorageSlots.Single(s => s.Number == 3);
@@ -256,7 +242,7 @@ public class AdminTests
     {
         await using var backend = await StandInBackend.StartAsync();
         lock (backend.State.Sync) backend.State.DinoStorage.StorageCountdownSeconds = 2;
-        var (api, session) = SignIn(backend, Player);
+        var (api, session) = backend.SignIn(Player);
         Assert.True((await api.StoreDinoAsync(1, Player, Ct)).Succeeded);
 
         using var storage = new MyDinosaursViewModel(api, session);
@@ -268,7 +254,7 @@ public class AdminTests
     public async Task StorageRefusesASlotWithoutCoinsAndAStoreWhileNotSpawned()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, session) = SignIn(backend, Player2);
+        var (api, session) = backend.SignIn(Player2);
         using var storage = new MyDinosaursViewModel(api, session);
         await Until(() => !storage.IsBusy && storage.Balance == 50);
         var slot2 = storage.StorageSlots.Single(s => s.Number == 2);
@@ -287,7 +273,7 @@ public class AdminTests
     public async Task SlayKillsTheDinosaurOnceAndStartsTheCooldown()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, session) = SignIn(backend, Player);
+        var (api, session) = backend.SignIn(Player);
         using var storage = new MyDinosaursViewModel(api, session);
         await Until(() => storage.SlayCommand.CanExecute(null));
 
@@ -306,7 +292,7 @@ public class AdminTests
     {
         await using var backend = await StandInBackend.StartAsync();
         lock (backend.State.Sync) backend.State.DailyWheelPrizes = [new DailyWheelPrize(100, 100)];
-        var api = SignIn(backend, Player).Api;
+        var api = backend.SignIn(Player).Api;
         using var spin = new DailySpinViewModel(api);
         await Until(() => spin.CanSpin);
 
@@ -321,7 +307,7 @@ public class AdminTests
         var retried = await api.SpinDailyWheelAsync(new DailySpinRequest { RequestId = wheel.Receipt!.RequestId, Day = wheel.Day }, Ct);
         Assert.Equal((wheel.Receipt.Id, 1100), (retried.Value!.Receipt!.Id, retried.Value.Balance));
         // A player the game has never seen cannot spin yet.
-        Assert.False((await SignIn(backend, Player2).Api.GetDailyWheelAsync(Ct)).Value!.CanSpin);
+        Assert.False((await backend.SignIn(Player2).Api.GetDailyWheelAsync(Ct)).Value!.CanSpin);
     }
 
     private sealed class BindingErrors : ILogSink
@@ -342,8 +328,8 @@ public class AdminTests
     public async Task EveryAdminOwnerStorageAndSpinPageOpensWithoutABindingError()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (owner, ownerSession) = SignIn(backend, Owner);
-        var (player, playerSession) = SignIn(backend, Player);
+        var (owner, ownerSession) = backend.SignIn(Owner);
+        var (player, playerSession) = backend.SignIn(Player);
         Assert.True((await owner.GrantAdminEvoCoinsAsync(new() { SteamId = Player, Amount = 5, Reason = "Welcome" }, Ct)).Succeeded);
         var errors = new BindingErrors();
         var previous = Logger.Sink;

@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using System.Text.Json;
 using Avalonia.Controls;
 using Avalonia.Headless.XUnit;
@@ -19,19 +18,6 @@ public class MapTests
 
     private static string TempDir() => Directory.CreateTempSubdirectory("map-tests-").FullName;
 
-    /// <summary>
-    /// The app's client, signed in as the seeded account through a session the stand-in issued.
-    /// </summary>
-    private static (EvolutionApiService Api, AuthSession Session) SignIn(StandInBackend backend, string steamId)
-    {
-        var http = backend.CreateClient();
-        var session = new AuthSession();
-        var login = backend.State.IssueSession(backend.State.FindAccount(steamId)!);
-        session.SetSession(login);
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.AccessToken);
-        return (new EvolutionApiService(http, session, new SessionStorageService(TempDir())), session);
-    }
-
     private static MapViewModel MapFor(EvolutionApiService api, AuthSession session) =>
         new(api, new CurrentPlayerPositionCoordinator(api), new SettingsService(Path.Combine(TempDir(), "settings.json")), session.IsAdmin, session, new MapIconPreferences(TempDir()));
 
@@ -51,7 +37,7 @@ public class MapTests
     public async Task ThePlayersPositionComesFromTheGameServersReport()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, session) = SignIn(backend, Player);
+        var (api, session) = backend.SignIn(Player);
         Report(backend, Player, "Tenontosaurus", 1000, -2000);
 
         var position = await MapFor(api, session).LoadCurrentPlayerAsync();
@@ -65,7 +51,7 @@ public class MapTests
     {
         await using var backend = await StandInBackend.StartAsync();
         Report(backend, Player2, "Stegosaurus", 500, 500);
-        var (adminApi, adminSession) = SignIn(backend, Admin);
+        var (adminApi, adminSession) = backend.SignIn(Admin);
         var map = MapFor(adminApi, adminSession);
 
         Assert.Empty(await map.LoadAdminPlayersAsync());
@@ -77,7 +63,7 @@ public class MapTests
         map.UpdatePermissions(false);
         Assert.False(map.IsAdminOverlayEnabled);
         Assert.Empty(await map.LoadAdminPlayersAsync());
-        var (playerApi, _) = SignIn(backend, Player);
+        var (playerApi, _) = backend.SignIn(Player);
         Assert.Empty(await playerApi.GetAdminPlayersAsync(TestContext.Current.CancellationToken));
     }
 
@@ -85,7 +71,7 @@ public class MapTests
     public async Task BuyingAnIconTakesItsPriceAfterConfirmationAndSelectsIt()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, session) = SignIn(backend, Player);
+        var (api, session) = backend.SignIn(Player);
         var folder = TempDir();
         var icons = new MapIconsViewModel(api, session, new MapIconPreferences(folder));
         await icons.ReloadAsync();
@@ -105,7 +91,7 @@ public class MapTests
         Assert.Equal("star", again.Selected);
 
         // Without enough coins the purchase is refused and the marker stays.
-        var (poorApi, poorSession) = SignIn(backend, Player2);
+        var (poorApi, poorSession) = backend.SignIn(Player2);
         var poor = new MapIconsViewModel(poorApi, poorSession, new MapIconPreferences(TempDir()));
         await poor.ReloadAsync();
         await poor.ChooseAsync("star");
@@ -139,7 +125,7 @@ public class MapTests
     public async Task TheMarkerSitsAtTheBackendPositionWithTheChosenIcon()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, session) = SignIn(backend, Player);
+        var (api, session) = backend.SignIn(Player);
         Report(backend, Player, "Carnotaurus", 120500, -84200);
         var map = MapFor(api, session);
         var (window, view) = ShowMapPage(map);
@@ -192,7 +178,7 @@ public class MapTests
     {
         await using var backend = await StandInBackend.StartAsync();
         Report(backend, Player2, "Stegosaurus", 500, 500);
-        var (api, session) = SignIn(backend, Admin);
+        var (api, session) = backend.SignIn(Admin);
         var (window, view) = ShowMapPage(MapFor(api, session));
         var markers = view.FindControl<Canvas>("AdminMarkerCanvas")!;
 
@@ -213,7 +199,7 @@ public class MapTests
     public async Task ThePrimeTrackerMergesServerConditionsWithZoneVisits()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, session) = SignIn(backend, Player);
+        var (api, session) = backend.SignIn(Player);
         // The game confirms egg, fertility, no spasms and the patrol zones; the migration zones are counted here.
         bool[] conditions = [false, true, false, false, false, true, true, true, false, false];
         var outside = GameAt(454, 545);
@@ -286,7 +272,7 @@ public class MapTests
     public async Task EveryPageAndWindowOfTheMapAreaOpensWithoutBindingErrors()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, session) = SignIn(backend, Admin);
+        var (api, session) = backend.SignIn(Admin);
         var map = MapFor(api, session);
         var page = SettingsPage(Path.Combine(TempDir(), "settings.json"), api, session, out var services);
         var errors = new BindingErrors();

@@ -1,4 +1,3 @@
-using System.Net.Http.Headers;
 using Evolution.Shared.Skins;
 using IsleCompanion.Services;
 using IsleCompanion.ViewModels;
@@ -10,19 +9,6 @@ public class SkinsTests
     private const string Owner = "76561190000000002", Admin = "76561190000000001", Player = "76561190000000003", Player2 = "76561190000000004";
 
     private static CancellationToken Ct => TestContext.Current.CancellationToken;
-
-    /// <summary>
-    /// The app's client, signed in as the seeded account through a session the stand-in issued.
-    /// </summary>
-    private static (EvolutionApiService Api, AuthSession Session) SignIn(StandInBackend backend, string steamId)
-    {
-        var http = backend.CreateClient();
-        var session = new AuthSession();
-        var login = backend.State.IssueSession(backend.State.FindAccount(steamId)!);
-        session.SetSession(login);
-        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.AccessToken);
-        return (new EvolutionApiService(http, session, new SessionStorageService(Directory.CreateTempSubdirectory().FullName)), session);
-    }
 
     /// <summary>
     /// View models load in the background from their constructors; this waits for what the page would show.
@@ -42,7 +28,7 @@ public class SkinsTests
     public async Task APlayerBuysASkinWithCoinsAndCannotBuyWhatTheyCannotAfford()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, _) = SignIn(backend, Player);
+        var (api, _) = backend.SignIn(Player);
         var store = new StoreViewModel(api);
         await Until(() => store.Skins.Count > 0);
 
@@ -65,7 +51,7 @@ public class SkinsTests
     public async Task APlayerEquipsAnOwnedSkin()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, _) = SignIn(backend, Player);
+        var (api, _) = backend.SignIn(Player);
         var collection = new CollectionViewModel(api);
         await Until(() => collection.Skins.Count > 0);
 
@@ -79,7 +65,7 @@ public class SkinsTests
     public async Task ACodeGivesItsSkinOnceAndAnUnknownOrUsedCodeIsRefused()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, _) = SignIn(backend, Player);
+        var (api, _) = backend.SignIn(Player);
         var redeem = new RedeemViewModel(api);
         var redeemed = 0;
         redeem.Redeemed += (_, _) => redeemed++;
@@ -89,7 +75,7 @@ public class SkinsTests
         Assert.Equal(1, redeemed);
         Assert.Contains("pumpkin-king", (await Profile(api)).OwnedSkinIds);
 
-        var (otherApi, _) = SignIn(backend, Player2);
+        var (otherApi, _) = backend.SignIn(Player2);
         Assert.Contains("already been used", (await otherApi.RedeemSkinCodeAsync("EVO-PUMP-KING", Ct)).Error);
         Assert.Contains("not valid", (await otherApi.RedeemSkinCodeAsync("EVO-NOPE-0000", Ct)).Error);
         Assert.DoesNotContain("pumpkin-king", (await Profile(otherApi)).OwnedSkinIds);
@@ -99,7 +85,7 @@ public class SkinsTests
     public async Task ARecentPurchaseIsRefundedUnlessItIsEquipped()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, _) = SignIn(backend, Player);
+        var (api, _) = backend.SignIn(Player);
         Assert.True((await api.PurchaseSkinAsync("ocean-tide", Ct)).Succeeded);
         await api.EquipSkinAsync("ocean-tide", Ct);
         var reloads = 0;
@@ -123,7 +109,7 @@ public class SkinsTests
     public async Task AccentsUnlockOnceForTheirPriceThenPresetsApplyTogether()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, _) = SignIn(backend, Owner);
+        var (api, _) = backend.SignIn(Owner);
         var locked = await api.SaveAccentAsync("teeth", 1, "Bone", "#EEE8D5", Ct);
         Assert.False(locked.Succeeded);
 
@@ -143,7 +129,7 @@ public class SkinsTests
     public async Task AnAppThemeIsBoughtOnlyAfterConfirmingAndThenShowsAsOwned()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, session) = SignIn(backend, Player);
+        var (api, session) = backend.SignIn(Player);
         var themes = new AppThemesViewModel(api, session, new AppThemePreferences(Path.Combine(Directory.CreateTempSubdirectory().FullName, "app-themes.json")));
         await themes.ReloadAsync();
 
@@ -164,7 +150,7 @@ public class SkinsTests
     public async Task AnAdminCreatesACatalogSkinThatTheStoreThenSells()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, _) = SignIn(backend, Admin);
+        var (api, _) = backend.SignIn(Admin);
         var editor = new SkinCatalogEditorViewModel(api);
         await Until(() => editor.Skins.Count > 0);
 
@@ -176,7 +162,7 @@ public class SkinsTests
         await editor.SaveCommand.ExecuteAsync(null);
 
         Assert.Equal("dune-runner", editor.SelectedSkin?.Entry.Skin.ItemId);
-        var (playerApi, _) = SignIn(backend, Player);
+        var (playerApi, _) = backend.SignIn(Player);
         var sold = (await playerApi.GetSkinCatalogAsync(Ct)).Value!.Single(skin => skin.ItemId == "dune-runner");
         Assert.Equal((500, true), (sold.Price, sold.IsPurchasable));
     }
@@ -185,8 +171,8 @@ public class SkinsTests
     public async Task AnAdminGrantsASkinAndRemovesItAfterConfirming()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, _) = SignIn(backend, Admin);
-        var (playerApi, _) = SignIn(backend, Player);
+        var (api, _) = backend.SignIn(Admin);
+        var (playerApi, _) = backend.SignIn(Player);
         var grant = new AdminSkinGrantViewModel(api);
         await Until(() => grant.Skins.Count > 0 && grant.Recipients.Count > 0);
         grant.SelectedSkin = grant.Skins.Single(skin => skin.ItemId == "founders-flame");
@@ -205,7 +191,7 @@ public class SkinsTests
     public async Task TheCodeGeneratorMakesTheChosenNumberOfCodesThatPlayersRedeem()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, _) = SignIn(backend, Admin);
+        var (api, _) = backend.SignIn(Admin);
         var generator = new SkinManagementViewModel(api);
         await Until(() => generator.VisibleSkins.Count > 0);
         generator.SelectedSkin = generator.VisibleSkins.Single(skin => skin.CatalogEntry.ItemId == "ember-wyrm");
@@ -215,7 +201,7 @@ public class SkinsTests
 
         var codes = generator.GeneratedCode.Split(Environment.NewLine);
         Assert.Equal(3, codes.Distinct().Count());
-        var (playerApi, _) = SignIn(backend, Player);
+        var (playerApi, _) = backend.SignIn(Player);
         Assert.True((await playerApi.RedeemSkinCodeAsync(codes[1], Ct)).Succeeded);
         Assert.Contains("ember-wyrm", (await Profile(playerApi)).OwnedSkinIds);
     }
@@ -224,7 +210,7 @@ public class SkinsTests
     public async Task TheOwnerGivesAnAnimatedSkinToAnAdmin()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, _) = SignIn(backend, Owner);
+        var (api, _) = backend.SignIn(Owner);
         var animated = new SkinManagementViewModel(api, ownerPrismaticOnly: true);
         await Until(() => animated.Recipients.Count > 0);
         animated.SelectedSkin = animated.VisibleSkins.Single(skin => skin.CatalogEntry.ItemId == "omar-animated");
@@ -233,14 +219,14 @@ public class SkinsTests
         await animated.GrantToCollectionCommand.ExecuteAsync(null);
 
         Assert.Equal("Abyssal Tide was added to braterix's Collection.", animated.StatusMessage);
-        Assert.Contains("omar-animated", (await Profile(SignIn(backend, Admin).Api)).OwnedSkinIds);
+        Assert.Contains("omar-animated", (await Profile(backend.SignIn(Admin).Api)).OwnedSkinIds);
     }
 
     [Fact]
     public async Task TheOwnerAssignsAnAdminSkinToAnAdmin()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, _) = SignIn(backend, Owner);
+        var (api, _) = backend.SignIn(Owner);
         var assignments = new SkinAssignmentsViewModel(api);
         await assignments.LoadAsync();
         assignments.SelectedSkin = assignments.Skins.Single(record => record.Skin.ItemId == "braterix-forge");
@@ -259,7 +245,7 @@ public class SkinsTests
     public async Task APlayerIsRefusedOnTheStaffAndOwnerSkinRoutes()
     {
         await using var backend = await StandInBackend.StartAsync();
-        var (api, _) = SignIn(backend, Player);
+        var (api, _) = backend.SignIn(Player);
 
         Assert.Contains("403", (await api.GetAdminSkinCatalogAsync(Ct)).Error);
         Assert.Contains("403", (await api.GrantSkinToPlayerAsync("frost-fang", Player, Ct)).Error);

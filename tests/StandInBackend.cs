@@ -1,5 +1,7 @@
 // Test helper: hosts the backend stand-in (stubs/EvolutionApi) in-process on a free loopback port, with fresh seeded state.
+using System.Net.Http.Headers;
 using EvolutionApi;
+using IsleCompanion.Services;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.Extensions.DependencyInjection;
 
@@ -33,6 +35,19 @@ public sealed class StandInBackend : IAsyncDisposable
     }
 
     public HttpClient CreateClient() => new() { BaseAddress = BaseAddress };
+
+    /// <summary>
+    /// The app's client, signed in as the seeded account through a session the stand-in issued.
+    /// </summary>
+    public (EvolutionApiService Api, AuthSession Session) SignIn(string steamId)
+    {
+        var http = CreateClient();
+        var session = new AuthSession();
+        var login = State.IssueSession(State.FindAccount(steamId)!);
+        session.SetSession(login);
+        http.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Bearer", login.AccessToken);
+        return (new EvolutionApiService(http, session, new SessionStorageService(Directory.CreateTempSubdirectory().FullName)), session);
+    }
 
     public ValueTask DisposeAsync() => _app.DisposeAsync();
 }
