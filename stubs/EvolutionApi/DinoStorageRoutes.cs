@@ -94,7 +94,19 @@ public sealed partial class StandInState
             operation.FailureReason = "Your in-game dinosaur changed during the countdown. The stored dinosaur stays in its slot.";
             return;
         }
-        var record = JsonSerializer.Deserialize<PlayerGameState>(stored.PortableRecord, StandInJson.Options) ?? new PlayerGameState();
+        PlayerGameState record;
+        try
+        {
+            record = JsonSerializer.Deserialize<PlayerGameState>(stored.PortableRecord, StandInJson.Options) ?? new PlayerGameState();
+        }
+        catch (JsonException)
+        {
+            // The game can't read the stored record: nothing changes in the game and the stored copy stays in its slot.
+            stored.Status = StoredDinoStatus.Stored;
+            operation.Status = DinoOperationStatus.RolledBack;
+            operation.FailureReason = "The stored dinosaur's record could not be read. It stays in its slot.";
+            return;
+        }
         game.GameDinoId = "dino-" + Guid.NewGuid().ToString("N")[..8];
         game.DinosaurSpecies = record.DinosaurSpecies;
         game.Gender = record.Gender;
