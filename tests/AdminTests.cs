@@ -38,7 +38,7 @@ public class AdminTests
     {
         await using var backend = await StandInBackend.StartAsync();
         var coins = new AdminEvoCoinsViewModel(backend.SignIn(Admin).Api);
-        await Until(() => coins.Accounts.Count == 4 && !coins.IsBusy);
+        await Until(() => coins.Accounts.Count == 5 && !coins.IsBusy);
 
         coins.SearchText = "player2";
         coins.SelectedAccount = Assert.Single(coins.Accounts);
@@ -52,7 +52,7 @@ public class AdminTests
         Assert.Equal(200, coins.SelectedAccount!.Balance);
 
         var audit = new OwnerAuditViewModel(backend.SignIn(Owner).Api);
-        await Until(() => audit.Summary.RegisteredPlayers == 4);
+        await Until(() => audit.Summary.RegisteredPlayers == 5);
         audit.SelectedCategory = "Evo Coins";
         Assert.Equal(["Deduct Evo Coins:-100:200:Refund reversal", "Grant Evo Coins:250:300:Admin wallet adjustment"],
             audit.Events.Select(e => $"{e.ActionDisplay}:{e.Amount}:{e.BalanceAfter}:{e.Details}"));
@@ -65,7 +65,7 @@ public class AdminTests
         await using var backend = await StandInBackend.StartAsync();
         var api = backend.SignIn(Admin).Api;
         var coins = new AdminEvoCoinsViewModel(api);
-        await Until(() => coins.Accounts.Count == 4 && !coins.IsBusy);
+        await Until(() => coins.Accounts.Count == 5 && !coins.IsBusy);
         coins.SelectedAccount = coins.Accounts.Single(a => a.SteamId == Player2);
 
         coins.Amount = "1000001";

@@ -368,11 +368,12 @@ public static partial class SkinRoutes
     }
 
     /// <summary>
-    /// Whether the staff member may manage and hand out this skin: full skin access covers every skin; another admin the
-    /// admin rarities and the Admin skin the owner assigned them. Call inside lock (Sync).
+    /// Whether the staff member may manage and hand out this skin: full skin access covers every skin; an owner the animated
+    /// skins; another admin the admin rarities and the Admin skin the owner assigned them. Call inside lock (Sync).
     /// </summary>
     private static bool CanManage(StandInState state, StandInAccount caller, SkinCatalogEntry skin) =>
         SkinManagementAccess.HasFullSkinAccess(caller.SteamId, caller.Role)
+        || (skin.IsAnimated && caller.Role == UserRole.Owner)
         || (!skin.IsAnimated && AdminRarities.Contains(skin.Rarity, StringComparer.OrdinalIgnoreCase))
         || string.Equals(state.Skins.AdminSkinAssignees.GetValueOrDefault(skin.ItemId), caller.SteamId, StringComparison.Ordinal);
 
