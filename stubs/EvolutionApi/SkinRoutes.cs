@@ -517,7 +517,8 @@ public static partial class SkinRoutes
             skin.Description = request.Description;
             skin.Creator = request.Creator;
             skin.Rarity = rarity;
-            skin.EventTheme = string.IsNullOrWhiteSpace(request.EventTheme) ? "None" : request.EventTheme;
+            // A request without a theme leaves an existing skin's theme; a new skin keeps "None".
+            if (!string.IsNullOrWhiteSpace(request.EventTheme)) skin.EventTheme = request.EventTheme;
             skin.StreamerName = rarity == "Streamer" ? request.StreamerName : "";
             skin.Colors = request.Colors;
             skin.IsVisible = request.IsVisible;
