@@ -23,7 +23,7 @@ public sealed class CurrentPlayerPositionCoordinator
         Task<MapPlayerPosition?> request;
         lock (_sync)
         {
-            if (_pending is null)
+            if (_pending is not { IsCompleted: false })
             {
                 _pending = request = FetchAsync();
                 request.ContinueWith(done => { lock (_sync) { if (_pending == done) _pending = null; } }, TaskScheduler.Default);
