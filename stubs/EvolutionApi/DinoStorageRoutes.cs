@@ -88,10 +88,7 @@ public sealed partial class StandInState
         var stored = StoredDinos.FirstOrDefault(d => d.Id == operation.StoredDinoId);
         if (stored is null || game is not { Online: true } || game.GameDinoId != operation.ExpectedGameDinoId)
         {
-            // The game's dinosaur stays as it was and the stored copy stays in its slot.
-            if (stored is not null) stored.Status = StoredDinoStatus.Stored;
-            operation.Status = DinoOperationStatus.RolledBack;
-            operation.FailureReason = "Your in-game dinosaur changed during the countdown. The stored dinosaur stays in its slot.";
+            RollBack(operation, stored, "Your in-game dinosaur changed during the countdown. The stored dinosaur stays in its slot.");
             return;
         }
         PlayerGameState record;
@@ -101,10 +98,7 @@ public sealed partial class StandInState
         }
         catch (JsonException)
         {
-            // The game can't read the stored record: nothing changes in the game and the stored copy stays in its slot.
-            stored.Status = StoredDinoStatus.Stored;
-            operation.Status = DinoOperationStatus.RolledBack;
-            operation.FailureReason = "The stored dinosaur's record could not be read. It stays in its slot.";
+            RollBack(operation, stored, "The stored dinosaur's record could not be read. It stays in its slot.");
             return;
         }
         game.GameDinoId = "dino-" + Guid.NewGuid().ToString("N")[..8];
@@ -123,6 +117,16 @@ public sealed partial class StandInState
         StoredDinos.Remove(stored);
         operation.RestoreConfirmed = true;
         Complete(operation, now);
+    }
+
+    /// <summary>
+    /// The game's dinosaur stays as it was and the stored copy stays in its slot.
+    /// </summary>
+    private static void RollBack(DinoOperation operation, StoredDino? stored, string reason)
+    {
+        if (stored is not null) stored.Status = StoredDinoStatus.Stored;
+        operation.Status = DinoOperationStatus.RolledBack;
+        operation.FailureReason = reason;
     }
 
     private static void Fail(DinoOperation operation, string reason)

@@ -26,7 +26,6 @@ public sealed class CurrentPlayerPositionCoordinator
             if (_pending is not { IsCompleted: false })
             {
                 _pending = request = FetchAsync();
-                request.ContinueWith(done => { lock (_sync) { if (_pending == done) _pending = null; } }, TaskScheduler.Default);
             }
             else
             {
