@@ -85,7 +85,7 @@ public partial class App : Application
                         // login window.
                         try
                         {
-                            var response = await httpClient.GetAsync($"api/auth/steam/exchange/{steamCode}");
+                            var response = await httpClient.GetAsync($"api/auth/steam/exchange/{Uri.EscapeDataString(steamCode)}");
                             if (response.IsSuccessStatusCode)
                             {
                                 var json = await response.Content.ReadAsStringAsync();
@@ -230,7 +230,7 @@ public partial class App : Application
                                 return;
                             }
 
-                            var exchangeResponse = await httpClient.GetAsync("api/auth/steam/exchange/" + callbackCode);
+                            var exchangeResponse = await httpClient.GetAsync("api/auth/steam/exchange/" + Uri.EscapeDataString(callbackCode));
                             if (!exchangeResponse.IsSuccessStatusCode)
                             {
                                 Console.WriteLine("Steam exchange failed.");
