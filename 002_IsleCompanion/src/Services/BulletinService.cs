@@ -82,12 +82,12 @@ public sealed class BulletinAgreement(BulletinFlyer flyer, string respondent, st
     /// <summary>True while a Wanted bounty claim awaits review or is disputed.</summary>
     public bool HasPendingClaim => Flyer.Kind == "Wanted" && Stage is BulletinStage.Disputed or BulletinStage.ClaimPending;
 
-    /// <summary>The party who pays for this specific arrangement. For sale-like flyers
-    /// this may be a buyer who responded to a "Buying" notice.</summary>
-    public string Payer => Flyer.RequestsHelp ? Flyer.Author : Respondent;
+    /// <summary>The party who pays for this specific arrangement: the author of a request or a
+    /// "Buying" notice, else the respondent.</summary>
+    public string Payer => Flyer.RequestsHelp || Flyer.Kind == "Buying" ? Flyer.Author : Respondent;
 
     /// <summary>The party who performs or supplies in this specific arrangement.</summary>
-    public string Worker => Flyer.RequestsHelp ? Respondent : Flyer.Author;
+    public string Worker => Flyer.RequestsHelp || Flyer.Kind == "Buying" ? Respondent : Flyer.Author;
 
     /// <summary>Lifecycle stage of the arrangement.</summary>
     public BulletinStage Stage { get; internal set; }

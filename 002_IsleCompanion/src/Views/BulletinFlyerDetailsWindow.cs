@@ -363,7 +363,7 @@ public sealed class BulletinFlyerDetailsWindow : Window
         if (job.Stage is BulletinStage.InProgress or BulletinStage.AwaitingCompletion)
             Add("Ask for help", () => _board.JobActionAsync("Dispute", job, () => _board.Dispute(job)), true);
         // Cancelling is offered only while the job has not ended and is not under review.
-        if (job.Stage is not (BulletinStage.Completed or BulletinStage.Cancelled or BulletinStage.Disputed or BulletinStage.ClaimPending))
+        if (job.Stage is not (BulletinStage.Completed or BulletinStage.Cancelled or BulletinStage.Expired or BulletinStage.Disputed or BulletinStage.ClaimPending))
         {
             // The viewer's cancel button disappears once the viewer has asked; when the other side
             // asked first, the same button agrees to cancel.

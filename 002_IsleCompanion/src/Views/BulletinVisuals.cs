@@ -28,8 +28,8 @@ internal static class BulletinVisuals
     public static Control Backdrop(Control content)
     {
         // Unlike the shared paper, each backdrop decodes its own copy of the texture and owns it.
-        Bitmap texture = new(
-            AssetLoader.Open(new Uri("avares://IsleCompanion/Assets/ObsidianEmberTextureV3.png")));
+        using var stream = AssetLoader.Open(new Uri("avares://IsleCompanion/Assets/ObsidianEmberTextureV3.png"));
+        Bitmap texture = new(stream);
         Image image = new()
         {
             Source = texture,
@@ -226,12 +226,13 @@ internal static class BulletinVisuals
     public static Window Window(string title, double width = 810, double height = 740)
     {
         // CenterOwner only centers the window when it is shown with an owner. The icon stream is
-        // opened each time a window is created.
+        // opened each time a window is created, and closed once the icon has read it.
+        using var icon = AssetLoader.Open(new Uri("avares://IsleCompanion/Assets/EvolutionCompanion.ico"));
         return new Window
         {
             Title = title, Width = width, Height = height, MinWidth = 650, MinHeight = 550,
             Background = Brush.Parse("#151712"), WindowStartupLocation = WindowStartupLocation.CenterOwner,
-            Icon = new WindowIcon(AssetLoader.Open(new Uri("avares://IsleCompanion/Assets/EvolutionCompanion.ico")))
+            Icon = new WindowIcon(icon)
         };
     }
 }
