@@ -220,6 +220,32 @@ public class SkinsTests
 
         Assert.Equal("Abyssal Tide was added to braterix's Collection.", animated.StatusMessage);
         Assert.Contains("omar-animated", (await Profile(backend.SignIn(Admin).Api)).OwnedSkinIds);
+
+        // The local preview changes no live data, so it makes no code.
+        Environment.SetEnvironmentVariable("EVOLUTION_PRISMATIC_CARD_PREVIEW", "1");
+        try
+        {
+            var preview = new SkinManagementViewModel(api, ownerPrismaticOnly: true);
+            await Until(() => preview.Recipients.Count > 0);
+            await preview.GenerateCodeCommand.ExecuteAsync(null);
+            Assert.Equal(("", "Local review only — no code was generated."), (preview.GeneratedCode, preview.StatusMessage));
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("EVOLUTION_PRISMATIC_CARD_PREVIEW", null);
+        }
+    }
+
+    [Fact]
+    public async Task TheAdminHubsStreamerCatalogListsTheAdminSkinsTheAccountManages()
+    {
+        await using var backend = await StandInBackend.StartAsync();
+        const string curator = "76561190000000000";
+        lock (backend.State.Sync) backend.State.Skins.AdminSkinAssignees["braterix-forge"] = curator;
+        var catalog = new AdminControlViewModel(backend.SignIn(curator).Api).StreamerCatalog;
+
+        await Until(() => catalog.StatusMessage.Contains("manageable"));
+        Assert.Equal("braterix-forge", Assert.Single(catalog.Skins).Entry.Skin.ItemId);
     }
 
     [Fact]

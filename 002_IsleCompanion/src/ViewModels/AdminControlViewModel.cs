@@ -102,6 +102,7 @@ public sealed partial class AdminControlViewModel : ViewModelBase, IDisposable
 
         // This editor stays fixed to the Admin scope.
         CatalogEditor = new SkinCatalogEditorViewModel(apiService, SkinCatalogEditorScope.Admin);
+        StreamerCatalog = new SkinCatalogEditorViewModel(apiService, SkinCatalogEditorScope.StreamerManaged);
 
         EvoCoins = new AdminEvoCoinsViewModel(apiService);
         SkinDistribution = new AdminSkinGrantViewModel(apiService);

@@ -371,11 +371,12 @@ public sealed class SkinCatalogEditorViewModel : ViewModelBase
 
         _allSkins.Clear();
         // Full admins see every entry. Every other scope drops animated skins. Streamer-managed
-        // keeps only Streamer. Owner-managed keeps Admin, Owner and Streamer. Admin scope drops
+        // keeps Streamer and Admin. Owner-managed keeps Admin, Owner and Streamer. Admin scope drops
         // Owner and Streamer.
         var entries = result.Value.Where(entry => _scope == SkinCatalogEditorScope.FullSkinAdmin ||
             (_scope == SkinCatalogEditorScope.StreamerManaged
-                ? string.Equals(entry.Skin.Rarity, "Streamer", StringComparison.OrdinalIgnoreCase) && !entry.Skin.IsAnimated
+                ? (string.Equals(entry.Skin.Rarity, "Streamer", StringComparison.OrdinalIgnoreCase) ||
+                    string.Equals(entry.Skin.Rarity, "Admin", StringComparison.OrdinalIgnoreCase)) && !entry.Skin.IsAnimated
                 : _scope == SkinCatalogEditorScope.OwnerManaged
                     ? IsOwnerManagedRarity(entry.Skin.Rarity) && !entry.Skin.IsAnimated
                     : !string.Equals(entry.Skin.Rarity, "Owner", StringComparison.OrdinalIgnoreCase) &&

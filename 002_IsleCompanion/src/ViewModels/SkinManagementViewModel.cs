@@ -201,10 +201,10 @@ public sealed class SkinManagementViewModel : ViewModelBase
         if (_ownerPrismaticOnly)
         {
             var accounts = await _apiService.GetAdminEvoCoinAccountsAsync();
-            // If recipients fail to load, the method returns before ApplyFilter, so VisibleSkins
-            // keeps whatever it held before this load.
+            // If recipients fail to load, the skins are still shown, with the error as the status.
             if (!accounts.Succeeded || accounts.Value is null)
             {
+                ApplyFilter();
                 StatusMessage = accounts.Error;
                 return;
             }
@@ -255,6 +255,11 @@ public sealed class SkinManagementViewModel : ViewModelBase
     private async Task GenerateCodeAsync()
     {
         if (SelectedSkin is null) return;
+        if (_isLocalPreview)
+        {
+            StatusMessage = "Local review only — no code was generated.";
+            return;
+        }
         IsBusy = true;
         GeneratedCode = string.Empty;
         StatusMessage = $"Generating {CodeQuantity} secure {SelectedSkin.Skin.Name} code(s)...";

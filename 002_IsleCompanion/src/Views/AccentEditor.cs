@@ -23,6 +23,7 @@ internal sealed class AccentEditor : Border
 	private readonly List<AccentPreset> _presets = [];
 	private readonly Button _savePresetButton = new() { Content = "Save preset", Padding = new(10, 6), IsEnabled = false, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center };
 	private bool _saving;
+	private bool _applying;
 
 	public AccentEditor(string title, string channel, Func<int, string, string, Task<bool>> save,
 		Func<string, Task> applyColor, Action<string> message)
@@ -75,12 +76,12 @@ internal sealed class AccentEditor : Border
 		_apply.Classes.Add("emberPrimary");
 		_apply.Click += async (_, _) =>
 		{
-			_apply.IsEnabled = false;
+			_apply.IsEnabled = false; _applying = true;
 			// The button stays disabled while applyColor runs, so a double click can't send two
 			// applies. Afterwards it goes back to the account's current _canUse, not simply to
 			// true.
 			try { await applyColor(Hex(wheel.Selected)); }
-			finally { _apply.IsEnabled = _canUse; }
+			finally { _applying = false; _apply.IsEnabled = _canUse; }
 		};
 		_apply.IsEnabled = false;
 		presetsButton.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch;
@@ -193,8 +194,8 @@ internal sealed class AccentEditor : Border
 	public void SetAccount(bool canUse, List<AccentPreset>? saved = null)
 	{
 		_canUse = canUse;
-		if (_apply != null) _apply.IsEnabled = canUse;
-		// A save in progress keeps the Save preset button disabled even if permission is granted.
+		// An apply or save in progress keeps its button disabled even if permission is granted.
+		if (_apply != null) _apply.IsEnabled = canUse && !_applying;
 		_savePresetButton.IsEnabled = canUse && !_saving;
 		if (saved is null) return;
 		_presets.Clear();
