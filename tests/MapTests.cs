@@ -189,6 +189,10 @@ public class MapTests
         Assert.Equal(["Carnotaurus", "Stegosaurus"], species.Select(box => (string)box.Tag!));
         species[0].IsChecked = false;
         Assert.Equal("player2\nStegosaurus", ToolTip.GetTip(Assert.Single(markers.Children)));
+        // Select All, with the last box already checked, selects all again.
+        var selectAll = ((Panel)((Panel)species[0].Parent!.Parent!.Parent!).Children[1]).Children[0];
+        selectAll.RaiseEvent(new Avalonia.Interactivity.RoutedEventArgs(Button.ClickEvent));
+        Assert.Equal("Species: All", view.FindControl<Button>("SpeciesFilterButton")!.Content);
 
         view.FindControl<ToggleSwitch>("AdminOverlayToggle")!.IsChecked = false;
         Assert.Empty(markers.Children);

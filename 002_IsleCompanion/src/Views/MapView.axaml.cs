@@ -345,7 +345,6 @@ public partial class MapView : UserControl
 
     private void SelectAllSpecies_Click(object? sender, RoutedEventArgs e)
     {
-        _selectAllSpecies = true;
         _selectedSpecies.Clear();
 
         foreach (var checkBox in SpeciesFilterList.Children.OfType<CheckBox>())
@@ -356,6 +355,9 @@ public partial class MapView : UserControl
             _selectedSpecies.Add(species);
             checkBox.IsChecked = true;
         }
+
+        // Set after the loop: each box that turns checked recounts the flag from a partial set.
+        _selectAllSpecies = true;
 
         UpdateSpeciesFilterButton();
         RenderAdminMarkers();
