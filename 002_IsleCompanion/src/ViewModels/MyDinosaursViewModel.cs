@@ -310,7 +310,7 @@ public partial class MyDinosaursViewModel : ViewModelBase, IDisposable
                 : StoredDinosaurs.FirstOrDefault();
             // Select the slot holding the selected dinosaur. If no slot holds it, select the first
             // owned slot, which is slot 1 because ApplySlotOwnership always marks it owned.
-            SelectedSlot = StorageSlots.FirstOrDefault(slot => slot.StoredDino?.Id == SelectedStoredDino?.Id)
+            SelectedSlot = StorageSlots.FirstOrDefault(slot => slot.StoredDino is { } dino && dino.Id == SelectedStoredDino?.Id)
                 ?? StorageSlots.FirstOrDefault(slot => slot.IsOwned);
         });
     }
@@ -410,6 +410,7 @@ public partial class MyDinosaursViewModel : ViewModelBase, IDisposable
         if (IsBusy || slot.StoredDino is null || slot.IsAuctionReserved) return;
 
         IsBusy = true;
+        NotifyStorageCommands();
         slot.ClearNotice();
         try
         {
@@ -429,6 +430,7 @@ public partial class MyDinosaursViewModel : ViewModelBase, IDisposable
         finally
         {
             IsBusy = false;
+            NotifyStorageCommands();
         }
     }
 

@@ -131,10 +131,11 @@ public partial class SettingsViewModel : ViewModelBase
             AppSettings settings = _settingsService.Settings;
             // The device choice is saved before reconnecting, so it persists even when the
             // reconnect throws; the failure message in the catch block relies on this order.
+            // An "Unavailable" placeholder (neither listed nor the default) keeps its saved name.
             settings.VoiceInputDeviceId = input.Id;
-            settings.VoiceInputDeviceName = input.Name;
+            settings.VoiceInputDeviceName = input.IsDefault || InputDevices.Contains(input) ? input.Name : settings.VoiceInputDeviceName;
             settings.VoiceOutputDeviceId = output.Id;
-            settings.VoiceOutputDeviceName = output.Name;
+            settings.VoiceOutputDeviceName = output.IsDefault || OutputDevices.Contains(output) ? output.Name : settings.VoiceOutputDeviceName;
             _settingsService.Save();
 
             await _audioDeviceService.ApplyAndReconnectAsync(input, output, _mumblePositionPublisher);

@@ -52,6 +52,8 @@ public partial class OwnerManagementView : UserControl
             ? "No Steam users were returned."
             : $"{_users.Count} Steam user{(_users.Count == 1 ? "" : "s")} registered.";
  
+        // Cleared again: a reload that overlapped this one may have added its rows meanwhile.
+        UsersPanel.Children.Clear();
         foreach (var user in _users)
             UsersPanel.Children.Add(CreateUserRow(vm, user));
     }
@@ -94,6 +96,7 @@ public partial class OwnerManagementView : UserControl
         AdminSkinStatusText.Text = admins.Count == 0
             ? "Admin Skins are ready, but no Steam user currently has the Admin role."
             : $"{adminSkins.Length} Admin Skin{(adminSkins.Length == 1 ? "" : "s")} available for assignment.";
+        AdminSkinsPanel.Children.Clear();
         foreach (var item in adminSkins) AdminSkinsPanel.Children.Add(CreateAdminSkinRow(vm, item, admins));
     }
 
