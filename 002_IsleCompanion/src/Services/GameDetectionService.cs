@@ -16,9 +16,9 @@ public sealed class GameDetectionService
     /// </summary>
     public bool IsGameRunning()
     {
-        foreach (var figureName in PossibleProcessNames)
+        foreach (var processName in PossibleProcessNames)
         {
-            var matches = Process.GetProcessesByName(figureName);
+            var matches = Process.GetProcessesByName(processName);
 
             try
             {
