@@ -451,7 +451,7 @@ public partial class PrimeTrackerOverlayWindow : Window
         {
             var zone = new ZoneShape
             {
-                Id = entry.TryGetProperty("g", out var architecturalId) ? architecturalId.GetString() ?? string.Empty : string.Empty,
+                Id = entry.TryGetProperty("g", out var id) ? id.GetString() ?? string.Empty : string.Empty,
                 Name = entry.GetProperty("n").GetString() ?? "Unknown zone",
                 Type = entry.GetProperty("t").GetString() ?? string.Empty
             };
