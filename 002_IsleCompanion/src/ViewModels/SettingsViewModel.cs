@@ -378,13 +378,13 @@ public partial class SettingsViewModel : ViewModelBase
             ? settings.PrimeTrackerHotkeyVirtualKey == virtualKey && settings.PrimeTrackerHotkeyModifiers == modifiers
             : settings.MapOverlayHotkeyVirtualKey == virtualKey && settings.MapOverlayHotkeyModifiers == modifiers;
 
-        bool pushToTalkUsesIt = (settings.VoicePushToTalkVirtualKey == virtualKey
+        bool voiceKeyUsesIt = (settings.VoicePushToTalkVirtualKey == virtualKey
             && settings.VoicePushToTalkModifiers == modifiers)
             || (settings.VoiceDeafenHotkeyVirtualKey == virtualKey
                 && settings.VoiceDeafenHotkeyModifiers == modifiers);
-        if (otherUsesIt || pushToTalkUsesIt)
+        if (otherUsesIt || voiceKeyUsesIt)
         {
-            HotkeyStatus = pushToTalkUsesIt
+            HotkeyStatus = voiceKeyUsesIt
                 ? "That key is already assigned to Push to Talk."
                 : "That key is already assigned to the other overlay.";
             return false;
