@@ -137,11 +137,11 @@ internal static class KeyboardState
             if (_opened && name == _displayName) return _display;
             _opened = true;
             _displayName = name;
-            _display = Open(() => string.IsNullOrEmpty(name) ? 0 : XOpenDisplay(name));
+            _display = CallXLibrary(() => string.IsNullOrEmpty(name) ? 0 : XOpenDisplay(name));
             // XInput 2 requests are only made after the server has agreed to version 2.0.
             int major = 2, minor = 0;
             _xinput = _display != 0 && XQueryExtension(_display, "XInputExtension", out _, out _, out _) != 0 &&
-                Open(() => XIQueryVersion(_display, ref major, ref minor) == 0 ? 1 : 0) == 1;
+                CallXLibrary(() => XIQueryVersion(_display, ref major, ref minor) == 0 ? 1 : 0) == 1;
             return _display;
         }
     }
@@ -149,7 +149,7 @@ internal static class KeyboardState
     /// <summary>
     /// Zero when the X library (libX11, or libXi for the mouse buttons) is not installed.
     /// </summary>
-    private static nint Open(Func<nint> call)
+    private static nint CallXLibrary(Func<nint> call)
     {
         try
         {
@@ -177,13 +177,13 @@ internal static class KeyboardState
         >= 0x70 and <= 0x87 => [(nuint)(0xFFBE + vk - 0x70)],
         0x09 or 0x0D or 0x08 or 0x13 => [(nuint)(0xFF00 + vk)],
         >= 0x21 and <= 0x28 => [X11Navigation[vk - 0x21]],
-        _ => Other.TryGetValue(vk, out var keysym) ? [keysym] : []
+        _ => OtherKeysyms.TryGetValue(vk, out var keysym) ? [keysym] : []
     };
 
     // Page Up, Page Down, End, Home, Left, Up, Right, Down.
     private static readonly nuint[] X11Navigation = [0xFF55, 0xFF56, 0xFF57, 0xFF50, 0xFF51, 0xFF52, 0xFF53, 0xFF54];
 
-    private static readonly Dictionary<int, nuint> Other = new()
+    private static readonly Dictionary<int, nuint> OtherKeysyms = new()
     {
         [0x2E] = 0xFFFF, [0x2D] = 0xFF63, [0x14] = 0xFFE5, [0x90] = 0xFF7F, [0x91] = 0xFF14, [0x2C] = 0xFF61,
         [0x6A] = 0xFFAA, [0x6B] = 0xFFAB, [0x6D] = 0xFFAD, [0x6E] = 0xFFAE, [0x6F] = 0xFFAF,
