@@ -113,8 +113,7 @@ public partial class MapViewModel : ViewModelBase
 		// late response never shows positions after access was removed.
 		if (!IsAdmin || !IsAdminOverlayEnabled)
 		{
-			IReadOnlyList<AdminPlayerMapPosition> emptyPlayers = Array.Empty<AdminPlayerMapPosition>();
-			reference = emptyPlayers;
+			reference = Array.Empty<AdminPlayerMapPosition>();
 		}
 		else
 		{

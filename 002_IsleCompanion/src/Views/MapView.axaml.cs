@@ -233,9 +233,7 @@ public partial class MapView : UserControl
         double gameX,
         double gameY)
     {
-        var converter = new GatewayMapConverter();
-
-        return converter.Convert(
+        return new GatewayMapConverter().Convert(
             gameX,
             gameY);
     }
