@@ -108,18 +108,18 @@ public partial class MapViewModel : ViewModelBase
 			return Array.Empty<AdminPlayerMapPosition>();
 		}
 		IReadOnlyList<AdminPlayerMapPosition> players = await _evolutionApiService.GetAdminPlayersAsync(default(CancellationToken)).ConfigureAwait(continueOnCapturedContext: true);
-		IReadOnlyList<AdminPlayerMapPosition> reference;
+		IReadOnlyList<AdminPlayerMapPosition> visiblePlayers;
 		// Permissions or the toggle can change during the request. They are checked again so a
 		// late response never shows positions after access was removed.
 		if (!IsAdmin || !IsAdminOverlayEnabled)
 		{
-			reference = Array.Empty<AdminPlayerMapPosition>();
+			visiblePlayers = Array.Empty<AdminPlayerMapPosition>();
 		}
 		else
 		{
-			reference = players;
+			visiblePlayers = players;
 		}
-		return reference;
+		return visiblePlayers;
 	}
 
 	public Task<PrimeConditionStatus> LoadPrimeConditionsAsync()
