@@ -107,7 +107,7 @@ public partial class PrimeTrackerOverlayWindow : Window
         {
             RefreshDisplay();
             var position = await _viewModel.LoadCurrentPlayerAsync();
-            if (position is null || DateTimeOffset.UtcNow - position.UpdatedUtc > TimeSpan.FromSeconds(30) || !double.IsFinite(position.Growth) || position.Growth < 0f || position.Growth > 1f || string.IsNullOrWhiteSpace(position.DinosaurSpecies))
+            if (position is null || DateTimeOffset.UtcNow - position.UpdatedUtc > TimeSpan.FromSeconds(30) || !double.IsFinite(position.Growth) || position.Growth < 0 || position.Growth > 1 || string.IsNullOrWhiteSpace(position.DinosaurSpecies))
             {
                 StatusText.Text = "Waiting for live position...";
                 GrowthPercentText.Text = "--%";
