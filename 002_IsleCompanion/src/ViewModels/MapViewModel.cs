@@ -79,9 +79,9 @@ public partial class MapViewModel : ViewModelBase
 
 	public MapViewModel(EvolutionApiService evolutionApiService, CurrentPlayerPositionCoordinator positionCoordinator, SettingsService settingsService, bool isAdmin, AuthSession? session = null, MapIconPreferences? iconPreferences = null)
 	{
-		_evolutionApiService = evolutionApiService ?? throw new ArgumentNullException("evolutionApiService");
-		_positionCoordinator = positionCoordinator ?? throw new ArgumentNullException("positionCoordinator");
-        _settingsService = settingsService ?? throw new ArgumentNullException("settingsService");
+		_evolutionApiService = evolutionApiService ?? throw new ArgumentNullException(nameof(evolutionApiService));
+		_positionCoordinator = positionCoordinator ?? throw new ArgumentNullException(nameof(positionCoordinator));
+        _settingsService = settingsService ?? throw new ArgumentNullException(nameof(settingsService));
         if (session is not null)
         {
             MapIcons = new MapIconsViewModel(evolutionApiService, session, iconPreferences);
