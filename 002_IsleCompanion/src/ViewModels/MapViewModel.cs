@@ -61,7 +61,7 @@ public partial class MapViewModel : ViewModelBase
 		HasWaypoint = true;
 		WaypointX = x;
 		WaypointY = y;
-		this.WaypointChanged?.Invoke(this, System.EventArgs.Empty);
+		WaypointChanged?.Invoke(this, EventArgs.Empty);
 	}
 
 	public void ClearWaypoint()
@@ -70,7 +70,7 @@ public partial class MapViewModel : ViewModelBase
 		if (HasWaypoint)
 		{
 			HasWaypoint = false;
-			this.WaypointChanged?.Invoke(this, System.EventArgs.Empty);
+			WaypointChanged?.Invoke(this, EventArgs.Empty);
 		}
 	}
 
@@ -98,7 +98,7 @@ public partial class MapViewModel : ViewModelBase
 
 	public async Task<MapPlayerPosition?> LoadCurrentPlayerAsync()
 	{
-		return await _positionCoordinator.GetForDisplayAsync(default(CancellationToken)).ConfigureAwait(continueOnCapturedContext: true);
+		return await _positionCoordinator.GetForDisplayAsync(CancellationToken.None);
 	}
 
 	public async Task<IReadOnlyList<AdminPlayerMapPosition>> LoadAdminPlayersAsync()
@@ -107,7 +107,7 @@ public partial class MapViewModel : ViewModelBase
 		{
 			return Array.Empty<AdminPlayerMapPosition>();
 		}
-		IReadOnlyList<AdminPlayerMapPosition> players = await _evolutionApiService.GetAdminPlayersAsync(default(CancellationToken)).ConfigureAwait(continueOnCapturedContext: true);
+		IReadOnlyList<AdminPlayerMapPosition> players = await _evolutionApiService.GetAdminPlayersAsync();
 		IReadOnlyList<AdminPlayerMapPosition> visiblePlayers;
 		// Permissions or the toggle can change during the request. They are checked again so a
 		// late response never shows positions after access was removed.
@@ -124,7 +124,7 @@ public partial class MapViewModel : ViewModelBase
 
 	public Task<PrimeConditionStatus> LoadPrimeConditionsAsync()
 	{
-		return _evolutionApiService.GetPrimeConditionsAsync(default(CancellationToken));
+		return _evolutionApiService.GetPrimeConditionsAsync();
 	}
 
 	partial void OnIsLocationNamesEnabledChanged(bool value)
