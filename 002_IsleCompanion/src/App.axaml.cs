@@ -215,7 +215,7 @@ public partial class App : Application
                         {
                             // The activate request carries no code, so it is matched exactly
                             // before any query parsing.
-                            if (string.Equals(callback, "evolutioncompanion://activate",
+                            if (string.Equals(callback, Program.ActivateExistingInstanceMessage,
                                     StringComparison.OrdinalIgnoreCase))
                             {
                                 Dispatcher.UIThread.Post(ActivateMainWindow);
