@@ -20,7 +20,7 @@ public class ViewLocator : IDataTemplate
             return null;
 
         // Maps a view model name to a view name, for example
-        // IsleCompanion.ViewModels.LoginViewModel to IsleCompanion.Views.LoginView.
+        // IsleCompanion.ViewModels.DashboardViewModel to IsleCompanion.Views.DashboardView.
         var name = param.GetType().FullName!.Replace("ViewModel", "View", StringComparison.Ordinal);
         // Without an assembly-qualified name, only the calling assembly and core library are
         // searched.
