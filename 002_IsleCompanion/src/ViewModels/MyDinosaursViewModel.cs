@@ -322,15 +322,15 @@ public partial class MyDinosaursViewModel : ViewModelBase, IDisposable
         // lookups always go through Number, never through the list index.
         foreach (var number in Enumerable.Range(1, 12).OrderBy(StorageSlotDisplay.Number))
         {
-            // Slots 6 and 12 use the purchase pricing (1500, with 50 as the second value). Every
-            // other slot except slot 1 costs 1000 with 75, and slot 1 is free.
-            var isPurchaseSlot = number is 6 or 12;
+            // Slots 6 and 12 are the flexible slots (1500 coins, 50% growth minimum). Every other
+            // slot except slot 1 costs 1000 with a 75% minimum, and slot 1 is free.
+            var isFlexibleSlot = number is 6 or 12;
             StorageSlots.Add(new DinoStorageSlotViewModel(
                 number,
                 number == 1,
-                isPurchaseSlot,
-                number == 1 ? 0 : isPurchaseSlot ? 1500 : 1000,
-                isPurchaseSlot ? 50 : 75,
+                isFlexibleSlot,
+                number == 1 ? 0 : isFlexibleSlot ? 1500 : 1000,
+                isFlexibleSlot ? 50 : 75,
                 HandleSlotActionAsync,
                 HandleSlotPurchaseAsync,
                 HandleSlotRenameAsync,
