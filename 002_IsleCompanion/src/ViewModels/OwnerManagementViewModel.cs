@@ -400,7 +400,7 @@ public sealed class OwnerServerViewModel : ViewModelBase
     /// </summary>
     private void Prepare(bool save)
     {
-        if (!CanEdit || _loaded is not { } l) return;
+        if (!CanEdit || _loaded is not { } loaded) return;
         var settings = new OwnerServerSettings
         {
             ServerDayLengthMinutes = Day,
@@ -418,7 +418,7 @@ public sealed class OwnerServerViewModel : ViewModelBase
             Settings = save ? settings : null
         };
         Confirmation = save
-            ? $"Restart LIVE and save these settings?\n\nDay length: {l.ServerDayLengthMinutes} → {Day} minutes\nNight length: {l.ServerNightLengthMinutes} → {Night} minutes\nAI spawn interval: {l.AISpawnInterval} → {Interval}\nGrowth multiplier: {l.GrowthMultiplier} → {Growth}\nAI density: {l.AIDensity} → {Density}\nPlant spawn multiplier: {l.PlantSpawnMultiplier} → {Plants}\n\nAll players will be disconnected. Players should safe-log first."
+            ? $"Restart LIVE and save these settings?\n\nDay length: {loaded.ServerDayLengthMinutes} → {Day} minutes\nNight length: {loaded.ServerNightLengthMinutes} → {Night} minutes\nAI spawn interval: {loaded.AISpawnInterval} → {Interval}\nGrowth multiplier: {loaded.GrowthMultiplier} → {Growth}\nAI density: {loaded.AIDensity} → {Density}\nPlant spawn multiplier: {loaded.PlantSpawnMultiplier} → {Plants}\n\nAll players will be disconnected. Players should safe-log first."
             : "Restart the LIVE game server? All players will be disconnected. Players should safe-log first. Unsaved settings will not be applied.";
         DialogTitle = "Confirm server restart";
         DismissLabel = "Cancel";
