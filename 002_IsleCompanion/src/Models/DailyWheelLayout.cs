@@ -14,9 +14,9 @@ public static class DailyWheelLayout
         .SelectMany(p =>
         {
             var count = p.Coins switch { 10 => 8, 25 => 7, 50 => 4, 100 => 3, 250 => 2, _ => 1 };
-            return Enumerable.Range(0, count).Select(i => (new DailyWheelSlice(p.Coins, (double)p.Percent / count), (i + .5) / count));
+            return Enumerable.Range(0, count).Select(i => (Slice: new DailyWheelSlice(p.Coins, (double)p.Percent / count), Midpoint: (i + .5) / count));
         })
-        .OrderBy(p => p.Item2).ThenBy(p => p.Item1.Coins).Select(p => p.Item1).ToArray();
+        .OrderBy(p => p.Midpoint).ThenBy(p => p.Slice.Coins).Select(p => p.Slice).ToArray();
 
     public static double? LandingAngle(DailyWheelPrize[] prizes, DailySpinReceipt receipt)
     {

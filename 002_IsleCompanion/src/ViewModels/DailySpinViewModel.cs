@@ -123,8 +123,7 @@ public sealed partial class DailySpinViewModel : ViewModelBase, IDisposable
         if (this._pending?.Day != status.Day || status.Receipt != null) this._pending = null;
         if (status.Receipt != null)
         {
-            var angle = DailyWheelLayout.LandingAngle(this.Prizes, status.Receipt);
-            if (angle is { } value) this.WheelAngle = value;
+            if (DailyWheelLayout.LandingAngle(this.Prizes, status.Receipt) is { } angle) this.WheelAngle = angle;
         }
     }
 
@@ -154,8 +153,7 @@ public sealed partial class DailySpinViewModel : ViewModelBase, IDisposable
 
             var status = result.Value;
             this.Prizes = status.Prizes;
-            var final = DailyWheelLayout.LandingAngle(this.Prizes, status.Receipt);
-            if (final is { } landing)
+            if (DailyWheelLayout.LandingAngle(this.Prizes, status.Receipt) is { } landing)
             {
                 this.Message = "Spinning… Your reward is safely saved.";
                 var start = this.WheelAngle;
