@@ -7,7 +7,6 @@ using Avalonia.Layout;
 using IsleCompanion.Models;
 using IsleCompanion.ViewModels;
 
-// CollectionView · userControl
 namespace IsleCompanion.Views
 {
     public partial class CollectionView : UserControl
