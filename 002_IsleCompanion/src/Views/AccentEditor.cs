@@ -39,7 +39,6 @@ internal sealed class AccentEditor : Border
 		Child = stack;
 		var heading = new Grid { ColumnDefinitions = new("*,Auto"), ColumnSpacing = 10 };
 		heading.Children.Add(new TextBlock { Text = title, FontSize = 23, FontWeight = FontWeight.SemiBold, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center });
-		var presetsButton = _savePresetButton;
 		stack.Children.Add(heading);
 
 		var wheel = new AccentColorWheel { Width = 152, Height = 152, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Left };
@@ -84,12 +83,12 @@ internal sealed class AccentEditor : Border
 			finally { _applying = false; _apply.IsEnabled = _canUse; }
 		};
 		_apply.IsEnabled = false;
-		presetsButton.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch;
-		presetsButton.HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center;
+		_savePresetButton.HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Stretch;
+		_savePresetButton.HorizontalContentAlignment = Avalonia.Layout.HorizontalAlignment.Center;
 		var explorerColumn = new StackPanel { Spacing = 10, MaxWidth = 170, VerticalAlignment = Avalonia.Layout.VerticalAlignment.Center, HorizontalAlignment = Avalonia.Layout.HorizontalAlignment.Center };
 		explorerColumn.Children.Add(new StackPanel { Orientation = Avalonia.Layout.Orientation.Horizontal, Spacing = 6, Children = { selected, hex } });
 		explorerColumn.Children.Add(_apply);
-		explorerColumn.Children.Add(presetsButton);
+		explorerColumn.Children.Add(_savePresetButton);
 		Grid.SetColumn(explorerColumn, 1);
 		pickerRow.Children.Add(explorerColumn);
 		Selected();
@@ -98,7 +97,7 @@ internal sealed class AccentEditor : Border
 		// loads saved presets.
 		for (int i = 1; i <= 8; i++) _presets.Add(new() { Slot = i, Name = $"Color {i}" });
 		var popup = new Flyout();
-		presetsButton.Flyout = popup;
+		_savePresetButton.Flyout = popup;
 		popup.Opening += (_, _) =>
 		{
 			// The color is captured when the flyout opens, so a save always stores that color even
