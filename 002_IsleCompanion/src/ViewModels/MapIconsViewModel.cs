@@ -21,7 +21,7 @@ public sealed class MapIconsViewModel : ObservableObject
     /// </summary>
     bool _restorePending = true;
     string _selected = "dot";
-    double _iconSize = 15d;
+    double _iconSize = MapIconPreferences.DefaultSize;
 
     public MapIconsViewModel(EvolutionApiService api, AuthSession session, MapIconPreferences? preferences = null)
     {

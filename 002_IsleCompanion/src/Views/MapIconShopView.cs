@@ -2,6 +2,7 @@ using Avalonia.Controls;
 using Avalonia.Layout;
 using Avalonia.Media;
 using Avalonia.Threading;
+using IsleCompanion.Services;
 using IsleCompanion.ViewModels;
 using System;
 using System.Linq;
@@ -170,7 +171,7 @@ public sealed class MapIconShopView : StackPanel
         var reset = new Button { Content = "Reset size" };
         // Setting the slider value goes through ValueChanged, so the model and label are updated
         // as well.
-        reset.Click += (_, _) => sizeSlider.Value = 15;
+        reset.Click += (_, _) => sizeSlider.Value = MapIconPreferences.DefaultSize;
         _menu.Children.Add(reset);
 
         _menu.Children.Add(Label(model.BalanceText));
