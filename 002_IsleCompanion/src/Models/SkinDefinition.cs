@@ -483,7 +483,7 @@ namespace IsleCompanion.Models
 
         /// <summary>
         /// Always exactly six colours. Unparseable entries become grey, missing ones are padded
-        /// with grey, and anything past the sixth is dropped. Colors below pads the same way but
+        /// with grey, and anything past the sixth is dropped. Colors above pads the same way but
         /// parses through CreateBrush.
         /// </summary>
         private IReadOnlyList<Color> PaletteColors
@@ -547,7 +547,7 @@ namespace IsleCompanion.Models
             var secondary = colors
                 .Where(color => color != accent)
                 .OrderByDescending(color => color.R + color.G + color.B)
-                .FirstOrDefault()!;
+                .FirstOrDefault();
 
             return
             [
@@ -571,7 +571,7 @@ namespace IsleCompanion.Models
         }
 
         /// <summary>
-        /// Invalid or empty codes fall back to grey instead of throwing. Colour.Parse elsewhere in
+        /// Invalid or empty codes fall back to grey instead of throwing. Color.Parse elsewhere in
         /// this class only receives fixed literals.
         /// </summary>
         private static IBrush CreateBrush(string colorCode)
