@@ -24,6 +24,6 @@ namespace IsleCompanion.Views
         private Control CreateOwnedSkinCard(SkinDefinition skin) =>
             new ContentControl { Content = skin, ContentTemplate = (IDataTemplate)Resources["OwnedSkinCard"]! };
 
-    } // end of class
+    }
 
-} // end of namespace
+}
