@@ -108,7 +108,7 @@ public partial class BulletinBoardView : UserControl
                 || (moderationMode ? !board.CanModerate || item.Removed : !board.IsVisible(item))) return;
             // A failure to open is shown on the card's tooltip instead of leaving the click
             // handler.
-            try { if (Board is { } b1 && TopLevel.GetTopLevel(this) is Window w1) { await new BulletinStreamDetailsWindow(b1, item, moderationMode).ShowDialog(w1); Refresh(); } }
+            try { if (Board is { } currentBoard && TopLevel.GetTopLevel(this) is Window window) { await new BulletinStreamDetailsWindow(currentBoard, item, moderationMode).ShowDialog(window); Refresh(); } }
             catch (Exception) { ToolTip.SetTip(button, "Could not open. Please try again."); }
         };
         return button;
@@ -185,12 +185,12 @@ public partial class BulletinBoardView : UserControl
                 13, "#F4E5CD");
             issue.TextAlignment = TextAlignment.Center;
             stack.Children.Add(issue);
-            var tab = new Border {
+            var frame = new Border {
                 Child = stack, Padding = new Thickness(10), CornerRadius = new CornerRadius(6),
                 BorderThickness = new Thickness(1), BorderBrush = Brush.Parse("#B78B48"),
                 Background = Brush.Parse("#D9161813")
             };
-            var card = new Button { Content = tab, Margin = new Thickness(12, 12, 12, 20),
+            var card = new Button { Content = frame, Margin = new Thickness(12, 12, 12, 20),
                 Cursor = new Cursor(StandardCursorType.Hand) };
             card.Classes.Add("flyer");
             ToolTip.SetTip(card, "Pinned until " + vm.NewspaperExpiresUtc.ToLocalTime().ToString("MMM d, h:mm tt"));
@@ -231,10 +231,10 @@ public partial class BulletinBoardView : UserControl
             foreach (var flyer in all)
             {
                 var selected = flyer;
-                var flag = board.Jobs.Any(j => j.Flyer == flyer
+                var disputed = board.Jobs.Any(j => j.Flyer == flyer
                     && j.Stage == BulletinStage.Disputed);
                 // A dispute takes priority over the closed overlay.
-                var overlay = flag ? "Staff review needed"
+                var overlay = disputed ? "Staff review needed"
                                     : !board.IsOpen(flyer) ? "Closed" : null;
                 var button = new Button {
                     Content = BulletinVisuals.Poster(flyer, 258, 338, overlay),

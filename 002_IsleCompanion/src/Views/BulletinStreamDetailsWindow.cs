@@ -20,7 +20,7 @@ public sealed partial class BulletinStreamDetailsWindow : Window
     {
         // This is computed once, from the kind at open; it picks the button label and the
         // expand-resize behaviour.
-        var stream = item.Kind == "Stream";
+        var isStream = item.Kind == "Stream";
         Width = 560;
         Height = 330;
         MinWidth = 500;
@@ -105,7 +105,7 @@ public sealed partial class BulletinStreamDetailsWindow : Window
             url = uri;
             var visit = new Button
             {
-                Content = stream ? "Open stream" : "Visit link",
+                Content = isStream ? "Open stream" : "Visit link",
                 HorizontalAlignment = HorizontalAlignment.Center
             };
             status = new TextBlock
@@ -259,7 +259,7 @@ public sealed partial class BulletinStreamDetailsWindow : Window
         {
             // Only stream posts resize on expand, switching between the 440 and 330 heights; other
             // posts are sized once, when the window opens.
-            if (stream && e.Property == Expander.IsExpandedProperty)
+            if (isStream && e.Property == Expander.IsExpandedProperty)
                 Height = footer.IsExpanded ? 440 : 330;
         };
         panel.Children.Add(footer);

@@ -365,7 +365,7 @@ public sealed class NewBulletinFlyerWindow : Window
     }
 }
 
-internal static class WindowInitializer
+internal static class InlineConfigurationExtensions
 {
     /// <summary>
     /// This helper configures an object inline and returns it, so a panel can be built and added in
