@@ -106,7 +106,7 @@ public sealed class BulletinBoardViewModel : ViewModelBase
         catch (IOException) { return []; }
     }
 
-    public void Connect(global::IsleCompanion.Services.EvolutionApiService api)
+    public void Connect(EvolutionApiService api)
     {
         // Clears the bundled pages so they never show beside live data.
         NewspaperPages = [];

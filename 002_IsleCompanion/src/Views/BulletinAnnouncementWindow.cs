@@ -26,7 +26,7 @@ public sealed class BulletinAnnouncementWindow : Window
         var panel = new StackPanel { Spacing = 12, Margin = new Thickness(24) };
         var kind = new ComboBox { ItemsSource = new[] { "Event", "Stream advertisement" }, SelectedIndex = 0, HorizontalAlignment = HorizontalAlignment.Stretch };
         var title = new TextBox { PlaceholderText = "Advertisement title", MaxLength = 80 };
-        var description = new TextBox { PlaceholderText = "Describe this event or stream", MaxLength = 1000, AcceptsReturn = true, MinHeight = 90, TextWrapping = Avalonia.Media.TextWrapping.Wrap };
+        var description = new TextBox { PlaceholderText = "Describe this event or stream", MaxLength = 1000, AcceptsReturn = true, MinHeight = 90, TextWrapping = TextWrapping.Wrap };
         var date = new DatePicker { SelectedDate = DateTimeOffset.Now.AddDays(1) };
         var time = new TimePicker { SelectedTime = new TimeSpan(18, 0, 0), ClockIdentifier = "12HourClock" };
         var endDate = new DatePicker { SelectedDate = DateTimeOffset.Now.AddDays(1) };

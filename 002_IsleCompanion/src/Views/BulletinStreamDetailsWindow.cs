@@ -268,7 +268,7 @@ public sealed partial class BulletinStreamDetailsWindow : Window
         {
             // The 48 is the ScrollViewer padding of 24 on each side, so the panel is measured at
             // the width it will actually get.
-            panel.Measure(new Avalonia.Size(Width - 48, double.PositiveInfinity));
+            panel.Measure(new Size(Width - 48, double.PositiveInfinity));
             // The height is the content height plus the padding, kept within 200 to 440. For
             // example, a 300-high panel gives 348, and a 500-high panel is capped at 440 and
             // scrolls.

@@ -84,7 +84,7 @@ internal static class BulletinVisuals
             // Decodes at twice the poster width so the image stays sharp on high-DPI screens; a
             // 250-wide poster decodes to 500 pixels, and a fractional width like 250.3 rounds up
             // to 501.
-            Bitmap image = Bitmap.DecodeToWidth(stream, (int)Math.Ceiling(width * 2), Avalonia.Media.Imaging.BitmapInterpolationMode.HighQuality);
+            Bitmap image = Bitmap.DecodeToWidth(stream, (int)Math.Ceiling(width * 2), BitmapInterpolationMode.HighQuality);
             Image imageControl = new() { Source = image, Stretch = Stretch.Uniform, IsHitTestVisible = false };
             // This bitmap belongs to this one poster, so it is disposed when the control leaves
             // the visual tree. A poster that is detached and then reattached would show a disposed

@@ -181,7 +181,7 @@ public sealed class NewBulletinFlyerWindow : Window
                 BorderBrush = AppAccentPreview.BrushFor("#A66A32"), BorderThickness = new Avalonia.Thickness(1),
                 CornerRadius = new Avalonia.CornerRadius(8), Padding = new Avalonia.Thickness(28),
                 Child = new TextBlock { Text = "Drop your flyer here\n\nPNG or JPG · Up to 8 MB\n\nYou can also drop it anywhere in this window.",
-                    TextWrapping = TextWrapping.Wrap, TextAlignment = Avalonia.Media.TextAlignment.Center,
+                    TextWrapping = TextWrapping.Wrap, TextAlignment = TextAlignment.Center,
                     VerticalAlignment = VerticalAlignment.Center, Foreground = Brush.Parse("#E2C8A4") }
             };
             return;

@@ -95,7 +95,7 @@ public partial class NewMarketListingWindow : Window
         if (DataContext is not BlackMarketViewModel vm || vm.IsBusy) return;
         try
         {
-            var ext = System.IO.Path.GetExtension(file.Name).ToLowerInvariant();
+            var ext = Path.GetExtension(file.Name).ToLowerInvariant();
             if (ext is not ".png" and not ".jpg" and not ".jpeg") throw new InvalidDataException("Choose a PNG or JPG photo.");
             await using var input = await file.OpenReadAsync();
             using var output = new MemoryStream();
