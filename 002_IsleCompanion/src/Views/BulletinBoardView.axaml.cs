@@ -230,7 +230,6 @@ public partial class BulletinBoardView : UserControl
                     && j.Stage == BulletinStage.Disputed)).ToList();
             foreach (var flyer in all)
             {
-                var selected = flyer;
                 var disputed = board.Jobs.Any(j => j.Flyer == flyer
                     && j.Stage == BulletinStage.Disputed);
                 // A dispute takes priority over the closed overlay.
@@ -242,7 +241,7 @@ public partial class BulletinBoardView : UserControl
                 };
                 button.Classes.Add("flyer");
                 ToolTip.SetTip(button, "Open flyer and admin controls");
-                button.Click += (_, _) => Open(selected);
+                button.Click += (_, _) => Open(flyer);
                 FlyersPanel.Children.Add(button);
             }
             foreach (var item in board.Announcements.Where(a => !a.Removed))

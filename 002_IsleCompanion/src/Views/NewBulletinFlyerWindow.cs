@@ -215,7 +215,7 @@ public sealed class NewBulletinFlyerWindow : Window
                 // and carry the selected id; typing a name and then editing it after choosing a
                 // suggestion fails this check.
                 bool picked = _board.IsLive
-                    ? _players.Any(p => { Guid? id = _board.SelectedTargetId; return id != null && p.Id == id.GetValueOrDefault() && p.Username == ChosenTitle; })
+                    ? _players.Any(p => p.Id == _board.SelectedTargetId && p.Username == ChosenTitle)
                     : LocalBulletinBoardPreview.TargetUsernames.Contains(ChosenTitle, StringComparer.Ordinal);
                 if (!picked) throw new InvalidOperationException("Select a username from the suggestions.");
             }
