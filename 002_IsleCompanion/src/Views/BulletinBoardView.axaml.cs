@@ -265,7 +265,7 @@ public partial class BulletinBoardView : UserControl
 
         // This counts the newspaper and event cards already added. Streams are later mixed only
         // among the entries placed after them.
-        int resumeLength = FlyersPanel.Children.Count;
+        int firstEntryIndex = FlyersPanel.Children.Count;
 
         for (int entryIndex = 0; entryIndex < entries.Count; entryIndex++)
         {
@@ -328,7 +328,7 @@ public partial class BulletinBoardView : UserControl
         {
             foreach (var item in board.Announcements.Where(a => a.Kind == "Stream" && board.IsVisible(a))
                 .OrderBy(a => a.MixOrder))
-                FlyersPanel.Children.Insert(resumeLength + item.MixOrder % (FlyersPanel.Children.Count - resumeLength + 1), AdvertisementCard(item));
+                FlyersPanel.Children.Insert(firstEntryIndex + item.MixOrder % (FlyersPanel.Children.Count - firstEntryIndex + 1), AdvertisementCard(item));
         }
         // The placeholder appears only when nothing at all was drawn, including the newspaper,
         // events and streams.
