@@ -11,13 +11,13 @@ namespace IsleCompanion.Views;
 
 public partial class SkinCatalogEditorView : UserControl
 {
-    private partial class XamlClosure_12
+    private static class CatalogCardTemplate
     {
         /// <summary>
         /// Builds one catalog card; every binding path is relative to the DataContext the host
         /// sets, so all but "Availability" read through its Card property.
         /// </summary>
-        public static object Build_3(IServiceProvider _)
+        public static Control Build()
         {
             var card = new Border
             {

@@ -63,5 +63,5 @@ public partial class SkinCatalogEditorView : UserControl
 
     private static Panel BuildCatalogItemsPanel() => BuildEntryPanel()!;
 
-    private static Control BuildCatalogItem(SkinCatalogEditorItemViewModel item) => (Control)XamlClosure_12.Build_3(null!);
+    private static Control BuildCatalogItem(SkinCatalogEditorItemViewModel item) => CatalogCardTemplate.Build();
 }
