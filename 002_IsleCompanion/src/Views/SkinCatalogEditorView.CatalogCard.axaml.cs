@@ -25,7 +25,7 @@ public partial class SkinCatalogEditorView : UserControl
                 MinHeight = 230.0,
                 Margin = new Thickness(0.0, 0.0, 12.0, 12.0),
                 Padding = new Thickness(14.0),
-                Background = new ImmutableSolidColorBrush(3759478550u),
+                Background = new ImmutableSolidColorBrush(0xE0151716),
                 BorderThickness = new Thickness(2.0),
                 CornerRadius = new CornerRadius(12.0)
             };
@@ -102,9 +102,9 @@ public partial class SkinCatalogEditorView : UserControl
             // Colors are packed ARGB as uint; uint.MaxValue is opaque white, and the low opacities
             // keep each watermark faint.
             grid.Children.Add(CreateGlyph("✦", 104.0, uint.MaxValue, 0.07, "Skin.IsSecret"));
-            grid.Children.Add(CreateGlyph("♛", 100.0, 4294929297u, 0.09, "Skin.IsOwner"));
-            grid.Children.Add(CreateGlyph("⚙", 94.0, 4294937131u, 0.1, "Skin.IsAdmin"));
-            grid.Children.Add(CreateGlyph("◆", 98.0, 4294924890u, 0.08, "Skin.IsExclusive"));
+            grid.Children.Add(CreateGlyph("♛", 100.0, 0xFFFF6B91, 0.09, "Skin.IsOwner"));
+            grid.Children.Add(CreateGlyph("⚙", 94.0, 0xFFFF8A2B, 0.1, "Skin.IsAdmin"));
+            grid.Children.Add(CreateGlyph("◆", 98.0, 0xFFFF5A5A, 0.08, "Skin.IsExclusive"));
 
             var palette = new SkinPalettePreview
             {
@@ -195,7 +195,7 @@ public partial class SkinCatalogEditorView : UserControl
             var definition = new TextBlock
             {
                 HorizontalAlignment = HorizontalAlignment.Center,
-                Foreground = new ImmutableSolidColorBrush(4294231362u),
+                Foreground = new ImmutableSolidColorBrush(0xFFF4C542),
                 FontWeight = FontWeight.SemiBold
             };
             Grid.SetRow(definition, 4);
