@@ -15,7 +15,7 @@ public partial class SkinCatalogEditorView : UserControl
     {
         /// <summary>
         /// Builds one catalog card; every binding path is relative to the DataContext the host
-        /// sets, so all but "Availability" read through its Card property.
+        /// sets, so all but "Availability" read through its Skin property.
         /// </summary>
         public static Control Build()
         {
@@ -66,8 +66,8 @@ public partial class SkinCatalogEditorView : UserControl
                 Margin = new Thickness(-11.0)
             };
             Grid.SetRowSpan(pulse, 5);
-            // Both premium effects bind to the whole Card object rather than a flag, so they
-            // receive the full card data.
+            // Both premium effects bind to the whole Skin object rather than a flag, so they
+            // receive the full skin data.
             pulse.Bind(SkinPremiumPulse.SkinProperty, new Binding("Skin"));
             grid.Children.Add(pulse);
 
@@ -114,8 +114,8 @@ public partial class SkinCatalogEditorView : UserControl
             // when the flags don't overlap, only one shows at a time.
             Grid.SetRow(palette, 0);
             palette.Bind(SkinPalettePreview.ColorsProperty, new Binding("Skin.Colors"));
-            // Hidden when Card.HasColorPalette is true; the "!" negates the bound value, so this
-            // default preview only shows for cards without that flag.
+            // Shown only while Skin.IsStandardPalette is true, so this default preview stays hidden
+            // for owner-prismatic and seasonal skins.
             palette.Bind(Visual.IsVisibleProperty, new Binding("Skin.IsStandardPalette"));
             grid.Children.Add(palette);
 
@@ -199,8 +199,8 @@ public partial class SkinCatalogEditorView : UserControl
                 FontWeight = FontWeight.SemiBold
             };
             Grid.SetRow(definition, 4);
-            // Bound to "Availability" on the DataContext itself, not "Card.Definition", so the
-            // footer text comes from the item that owns Card.
+            // Bound to "Availability" on the DataContext itself, not through Skin, so the
+            // footer text comes from the item that owns Skin.
             definition.Bind(TextBlock.TextProperty, new Binding("Availability"));
             grid.Children.Add(definition);
 
