@@ -16,7 +16,7 @@ public partial class SkinManagementView : UserControl
     /// Both inputs are ignored, so every item gets a new row built the same way, bound to its own
     /// "Username" and "SteamId".
     /// </summary>
-    private static readonly FuncDataTemplate<object> SkinEntryTemplate = new((_, _) => BuildSkinEntryRow());
+    private static readonly FuncDataTemplate<object> RecipientRowTemplate = new((_, _) => BuildRecipientRow());
 
     /// <summary>
     /// Items flow left to right and wrap onto new lines.
@@ -27,7 +27,7 @@ public partial class SkinManagementView : UserControl
         HorizontalAlignment = HorizontalAlignment.Left
     });
 
-    private static Control BuildSkinEntryRow()
+    private static Control BuildRecipientRow()
     {
         // The star column takes the leftover width for the name, and the auto column sizes to the
         // detail, keeping it right-aligned.
@@ -70,5 +70,5 @@ public partial class SkinManagementView : UserControl
     /// <summary>
     /// Recipient rows of the owner's Player Access box: each account's username and Steam id.
     /// </summary>
-    private static IDataTemplate CreateRecipientItemTemplate() => SkinEntryTemplate;
+    private static IDataTemplate CreateRecipientItemTemplate() => RecipientRowTemplate;
 }
