@@ -11,7 +11,7 @@ public partial class SkinManagementView : UserControl
 {
     private static Control BuildEditionCards()
     {
-        // Both cards share one Grid cell and overlap. Only the IsAdminSkin/IsOwnerSkin bindings
+        // Both cards share one Grid cell and overlap. Only the IsAnimatedAdmin/IsOwnerPrismatic bindings
         // decide which one shows; if both are true, the owner card is added later and draws on
         // top.
         var root = new Grid();

@@ -13,8 +13,8 @@ namespace IsleCompanion.Views;
 public partial class SkinManagementView : UserControl
 {
     /// <summary>
-    /// Two layouts share root; generator rows and the issue grid toggle visibility, both bound to
-    /// SelectedIssuableSkin.
+    /// Two layouts share root; generator rows and the issue grid toggle visibility, bound to
+    /// ShowStandardSkinManagement and ShowOwnerPrismaticRemoval.
     /// </summary>
     private void InitializeComponent()
     {

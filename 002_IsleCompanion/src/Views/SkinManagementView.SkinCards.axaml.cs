@@ -29,7 +29,7 @@ public partial class SkinManagementView : UserControl
     private static Control BuildSkinCard()
     {
         // Both cards share one Grid cell and overlap; which one shows depends only on the
-        // ShowStandardCard and ShowPrismaticCard bindings, so if both are true the prismatic card,
+        // IsNotOwnerPrismatic and IsOwnerPrismatic bindings, so if both are true the prismatic card,
         // added last, draws over the standard one.
         var root = new Grid();
         root.Children.Add(BuildStandardCard());
@@ -133,7 +133,7 @@ public partial class SkinManagementView : UserControl
         Grid.SetRow(badge, 2);
         BindSkin(badge, Border.BackgroundProperty, "RarityBadgeBackground");
         BindSkin(badge, Border.BorderBrushProperty, "RarityBrush");
-        // The badge shares AccentBrush with the card border so both outlines always match.
+        // The badge shares RarityBrush with the card border so both outlines always match.
         var badgeText = new TextBlock { FontSize = 11, FontWeight = FontWeight.Bold };
         BindSkin(badgeText, TextBlock.TextProperty, "RarityName");
         BindSkin(badgeText, TextBlock.ForegroundProperty, "RarityTextBrush");
@@ -168,7 +168,7 @@ public partial class SkinManagementView : UserControl
     private static Border BuildPrismaticCard()
     {
         // Same width, minimum height and margin as the standard card so swapping between them does
-        // not shift the layout; the 2 padding lets the PrismaticBrush background show as a thin
+        // not shift the layout; the 2 padding lets the OwnerPrismaticBrush background show as a thin
         // outer frame around the inner border.
         var card = new Border
         {
