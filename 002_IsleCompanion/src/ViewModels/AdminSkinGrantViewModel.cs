@@ -141,8 +141,8 @@ public sealed class AdminSkinGrantViewModel : ViewModelBase
         foreach (var skin in skinsResult.Value.OrderBy(skin => skin.Name, StringComparer.OrdinalIgnoreCase)) _allSkins.Add(skin);
         _allRecipients.Clear();
         foreach (var player in recipientsResult.Value.OrderBy(player => player.Username, StringComparer.OrdinalIgnoreCase)) _allRecipients.Add(player);
-        ApplySkinFilter(preferredSkin);
-        ApplyRecipientFilter(preferredRecipient);
+        RefillSkins(preferredSkin);
+        RefillRecipients(preferredRecipient);
         StatusMessage = "Choose a skin once, then send it directly to a player or generate a redemption code.";
         IsBusy = false;
     }
@@ -151,7 +151,7 @@ public sealed class AdminSkinGrantViewModel : ViewModelBase
     /// No search filter is applied, so SkinSearchText has no effect here. The list is always the
     /// full sorted catalog.
     /// </summary>
-    private void ApplySkinFilter(string? preferredItemId = null)
+    private void RefillSkins(string? preferredItemId = null)
     {
         Skins.Clear();
         foreach (var skin in _allSkins) Skins.Add(skin);
@@ -160,7 +160,7 @@ public sealed class AdminSkinGrantViewModel : ViewModelBase
         SelectedSkin = preferredItemId is null ? null : Skins.FirstOrDefault(skin => skin.ItemId == preferredItemId);
     }
 
-    private void ApplyRecipientFilter(string? preferredSteamId = null)
+    private void RefillRecipients(string? preferredSteamId = null)
     {
         Recipients.Clear();
         foreach (var player in _allRecipients) Recipients.Add(player);
